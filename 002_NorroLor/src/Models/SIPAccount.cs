@@ -1,0 +1,89 @@
+namespace NorroLor.Models;
+
+/// <summary>
+/// Call state enumeration
+/// </summary>
+public enum CallState
+{
+    Idle,
+    Dialing,
+    Ringing,
+    EarlyMedia,
+    Connecting,
+    Connected,
+    Held,
+    Incoming,
+    Ended,
+    Error
+}
+
+/// <summary>
+/// Call state extension methods
+/// </summary>
+public static class CallStateExtensions
+{
+    /// <summary>
+    /// Switch keeps every state mapped to a label; a new enum member shows "Unknown" until added
+    /// here.
+    /// </summary>
+    public static string GetDisplayName(this CallState state) => state switch
+    {
+        CallState.Idle => "Idle",
+        CallState.Dialing => "Dialing",
+        CallState.Ringing => "Ringing",
+        CallState.EarlyMedia => "Early Media",
+        CallState.Connecting => "Connecting",
+        CallState.Connected => "Connected",
+        CallState.Held => "On Hold",
+        CallState.Incoming => "Incoming",
+        CallState.Ended => "Ended",
+        CallState.Error => "Error",
+        _ => "Unknown"
+    };
+}
+
+/// <summary>
+/// Registration state enumeration
+/// </summary>
+public enum RegistrationState
+{
+    None,
+    Progress,
+    Ok,
+    Failed,
+    Cleared
+}
+
+/// <summary>
+/// Registration state extension methods
+/// </summary>
+public static class RegistrationStateExtensions
+{
+    /// <summary>
+    /// Unmapped registration states fall through to "Unknown".
+    /// </summary>
+    public static string GetDisplayName(this RegistrationState state) => state switch
+    {
+        RegistrationState.None => "Not Registered",
+        RegistrationState.Progress => "Registering...",
+        RegistrationState.Ok => "Registered",
+        RegistrationState.Failed => "Failed",
+        RegistrationState.Cleared => "Cleared",
+        _ => "Unknown"
+    };
+}
+
+/// <summary>
+/// Account status tracking
+/// </summary>
+public class AccountStatus(Guid accountId, RegistrationState state, string? error = null, string? registeredAddress = null)
+{
+    public Guid AccountId { get; set; } = accountId;
+    public RegistrationState State { get; set; } = state;
+    public string? Error { get; set; } = error;
+    public string? RegisteredAddress { get; set; } = registeredAddress;
+    /// <summary>
+    /// Stamped in UTC when the object is built; callers changing State must refresh it themselves.
+    /// </summary>
+    public DateTime LastUpdate { get; set; } = DateTime.UtcNow;
+}
