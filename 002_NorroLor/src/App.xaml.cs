@@ -157,6 +157,18 @@ public partial class App : Application
 
         // --- Existing startup logic ---
         var log = _host.Services.GetRequiredService<LogService>();
+        // v3.5.1 crash-triage: if the previous run (any version) died without
+        // its clean-shutdown path deleting the sentinel (i.e. a NATIVE crash that
+        // skips .NET unhandled-exception handlers — typically codec FFI), stash
+        // its final app.log lines to CrashReports before this run's logging
+        // rotates them away. Everything the previous run logged up to the point
+        // of death is already on disk (write-through file appender).
+        // It runs before log.Initialize(), so the newest log file is still the previous
+        // session's; its own log lines go to the in-memory buffer only.
+        try { DetectAndPreservePriorCrash(log); } catch (Exception ex) { log.Warning($"Crash-detect failed: {ex.Message}"); }
+        // Failure to write the sentinel is ignored. The only effect is that a crash in this run
+        // goes undetected next start.
+        try { WriteSessionSentinel(); } catch { }
         log.Initialize();
         log.Info($"═══════════════════════════════════════════════════");
         log.Info($"NorroLor v{VersionHelper.AppVersion} starting on Windows");
@@ -164,17 +176,6 @@ public partial class App : Application
         log.Info($".NET Runtime: {Environment.Version}");
         log.Info($"OS: {Environment.OSVersion}");
         log.Info($"═══════════════════════════════════════════════════");
-
-        // v3.5.1 crash-triage: if the previous run (any version) died without
-        // its clean-shutdown path deleting the sentinel (i.e. a NATIVE crash that
-        // skips .NET unhandled-exception handlers — typically codec FFI), stash
-        // its final app.log lines to CrashReports before this run's logging
-        // rotates them away. Everything the previous run logged up to the point
-        // of death is already on disk (write-through file appender).
-        try { DetectAndPreservePriorCrash(log); } catch (Exception ex) { log.Warning($"Crash-detect failed: {ex.Message}"); }
-        // Failure to write the sentinel is ignored. The only effect is that a crash in this run
-        // goes undetected next start.
-        try { WriteSessionSentinel(); } catch { }
 
         // Apply theme
         ApplicationThemeManager.Apply(ApplicationTheme.Dark);

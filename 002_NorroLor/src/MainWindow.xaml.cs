@@ -209,6 +209,21 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         }
     }
 
+    /// <summary>
+    /// Walks up from the clicked element to the nearest ancestor of type T, or null when there is
+    /// none. Text runs are not visuals, so they are left through their logical parent.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T)
+        {
+            current = current is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current);
+        }
+        return current as T;
+    }
+
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
         if (msg == SingleInstanceHelper.WM_SHOWALSATIA)
@@ -400,6 +415,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             _viewModel.SettingsRequested -= OnSettingsRequested;
             _viewModel.CallPopupRequested -= OnCallPopupRequested;
             _viewModel.FeedbackRequested -= OnFeedbackRequested;
+            _viewModel.MessageTabRequested -= OnMessageTabRequested;
             _viewModel.Dispose();
         }
     }

@@ -838,6 +838,8 @@ public class MainViewModel : ObservableObject
         // Invoke is synchronous, so the window exists once this method returns.
         System.Windows.Application.Current?.Dispatcher.Invoke(() =>
         {
+            // The main window switches to its Messages tab, where the new conversation will show.
+            MessageTabRequested?.Invoke(this, EventArgs.Empty);
             var win = new Views.ComposeMessageWindow(msgVM, phoneNumber);
             win.Show();
         });

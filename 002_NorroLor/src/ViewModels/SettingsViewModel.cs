@@ -63,7 +63,8 @@ public class SettingsViewModel : ObservableObject
     public ObservableCollection<SIPAccount> Accounts
     {
         get => _accounts;
-        set => SetProperty(ref _accounts, value);
+        // The plan's account limit is counted on the stored list, which the collection is rebuilt from.
+        set { if (SetProperty(ref _accounts, value)) OnPropertyChanged(nameof(CanAddAccount)); }
     }
 
     private SIPAccount? _selectedAccount;
@@ -290,6 +291,7 @@ public class SettingsViewModel : ObservableObject
                 OnPropertyChanged(nameof(DialRulesCountText));
                 OnPropertyChanged(nameof(DialRulesAtCap));
                 OnPropertyChanged(nameof(ShowDialRulesCount));
+                OnPropertyChanged(nameof(CanAddDialRule));
             }
         }
     }
@@ -524,7 +526,8 @@ public class SettingsViewModel : ObservableObject
     public ObservableCollection<Models.IntegrationConfig> Integrations
     {
         get => _integrations;
-        set => SetProperty(ref _integrations, value);
+        // The plan's limit is counted on the stored list, which the collection is rebuilt from.
+        set { if (SetProperty(ref _integrations, value)) OnPropertyChanged(nameof(CanAddIntegration)); }
     }
 
     private Models.IntegrationConfig? _selectedIntegration;

@@ -65,6 +65,7 @@ public partial class SettingsWindow : FluentWindow
         _viewModel.SaveCompleted += OnSaveCompleted;
         _viewModel.ShowAddDialog += OnShowAddDialog;
         _viewModel.FeedbackRequested += OnFeedbackRequested;
+        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         // Keeps the window's light or dark theme and Mica backdrop in step with the system setting
         // while it is open.
@@ -196,6 +197,24 @@ public partial class SettingsWindow : FluentWindow
     }
 
     /// <summary>
+    /// A tab chosen from outside the tab bar (LockedFeatureOverlay's "View Plans" sets
+    /// SelectedTabTag) is shown, and its radio button checked. ShowPage sets the same tag, so a
+    /// change made by ShowPage finds its page already visible and stops here.
+    /// </summary>
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(SettingsViewModel.SelectedTabTag)) return;
+        var tag = _viewModel.SelectedTabTag;
+        if (_pageMap == null || !_pageMap.TryGetValue(tag, out var page) || page.Visibility == Visibility.Visible)
+            return;
+        foreach (var radio in TabBar.Children.OfType<RadioButton>())
+        {
+            if (radio.Tag as string == tag) radio.IsChecked = true;
+        }
+        ShowPage(tag);
+    }
+
+    /// <summary>
     /// Handles close request from ViewModel.
     /// </summary>
     private void OnCloseRequested(object? sender, EventArgs e)
@@ -256,6 +275,7 @@ public partial class SettingsWindow : FluentWindow
         _viewModel.SaveCompleted -= OnSaveCompleted;
         _viewModel.ShowAddDialog -= OnShowAddDialog;
         _viewModel.FeedbackRequested -= OnFeedbackRequested;
+        _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
 
         base.OnClosing(e);
     }

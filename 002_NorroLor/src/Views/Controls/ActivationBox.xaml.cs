@@ -1,3 +1,6 @@
+using NorroLor.ViewModels;
+using System.ComponentModel;
+
 namespace NorroLor.Views.Controls;
 
 public partial class ActivationBox : System.Windows.Controls.UserControl
@@ -9,5 +12,9 @@ public partial class ActivationBox : System.Windows.Controls.UserControl
     public ActivationBox()
     {
         InitializeComponent();
+        // As in the subscription controls, the view model comes from the service container, which
+        // the designer does not have.
+        if (!DesignerProperties.GetIsInDesignMode(this))
+            LayoutRoot.DataContext = App.GetService<ActivationBoxViewModel>();
     }
 }

@@ -8,7 +8,8 @@ namespace NorroLor.Views.Settings;
 public partial class AudioSettingsPage : UserControl
 {
     /// <summary>
-    /// Shows only a static notice; nothing is bound.
+    /// Devices, volumes, ringtone, codecs and the recordings folder bind to the window's
+    /// SettingsViewModel DataContext.
     /// </summary>
     public AudioSettingsPage()
     {

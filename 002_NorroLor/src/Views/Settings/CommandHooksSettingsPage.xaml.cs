@@ -8,7 +8,7 @@ namespace NorroLor.Views.Settings;
 public partial class CommandHooksSettingsPage : UserControl
 {
     /// <summary>
-    /// Shows only a notice, and SettingsWindow does not host this page.
+    /// Hosted inside the General page; the hook URLs bind to the inherited SettingsViewModel.
     /// </summary>
     public CommandHooksSettingsPage()
     {

@@ -8,7 +8,8 @@ namespace NorroLor.Views.Settings;
 public partial class DialRulesSettingsPage : UserControl
 {
     /// <summary>
-    /// Shows only a placeholder notice; nothing is bound.
+    /// The rule list and the selected rule's form bind to the window's SettingsViewModel
+    /// DataContext.
     /// </summary>
     public DialRulesSettingsPage()
     {

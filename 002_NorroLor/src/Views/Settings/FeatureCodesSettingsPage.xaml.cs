@@ -8,7 +8,7 @@ namespace NorroLor.Views.Settings;
 public partial class FeatureCodesSettingsPage : UserControl
 {
     /// <summary>
-    /// Shows only a placeholder notice; nothing is bound.
+    /// Each code binds to SettingsViewModel.FeatureCodes.
     /// </summary>
     public FeatureCodesSettingsPage()
     {

@@ -3,15 +3,9 @@ using System.Windows.Controls;
 namespace NorroLor.Views.Settings;
 
 /// <summary>
-/// Messaging, Recording, and SOS settings page.
+/// Messaging settings page. The constructor, the API-secret box and the device fetch on load are
+/// in MessagingSettingsPage.2.xaml.cs.
 /// </summary>
 public partial class MessagingSettingsPage : UserControl
 {
-    /// <summary>
-    /// Shows only a placeholder notice; nothing is bound.
-    /// </summary>
-    public MessagingSettingsPage()
-    {
-        InitializeComponent();
-    }
 }
