@@ -39,7 +39,7 @@ public class DialRule
                     applied = true;
                     result = Action switch
                     {
-                        DialRuleAction.StripPrefix => number[Pattern.Length..],
+                        DialRuleAction.Remove => number[Pattern.Length..],
                         DialRuleAction.Replace => Replacement + number[Pattern.Length..],
                         _ => number
                     };
@@ -52,7 +52,7 @@ public class DialRule
                     applied = true;
                     result = Action switch
                     {
-                        DialRuleAction.StripPrefix => number[..^Pattern.Length],
+                        DialRuleAction.Remove => number[..^Pattern.Length],
                         DialRuleAction.Replace => number[..^Pattern.Length] + Replacement,
                         _ => number
                     };
@@ -65,7 +65,7 @@ public class DialRule
                     applied = true;
                     result = Action switch
                     {
-                        DialRuleAction.StripPrefix => number.Replace(Pattern, ""),
+                        DialRuleAction.Remove => number.Replace(Pattern, ""),
                         DialRuleAction.Replace => number.Replace(Pattern, Replacement),
                         _ => number
                     };
@@ -78,7 +78,7 @@ public class DialRule
                     applied = true;
                     result = Action switch
                     {
-                        DialRuleAction.StripPrefix => "",
+                        DialRuleAction.Remove => "",
                         DialRuleAction.Replace => Replacement,
                         _ => number
                     };
@@ -96,7 +96,7 @@ public class DialRule
                         applied = true;
                         result = Action switch
                         {
-                            DialRuleAction.StripPrefix => regex.Replace(number, ""),
+                            DialRuleAction.Remove => regex.Replace(number, ""),
                             DialRuleAction.Replace => regex.Replace(number, Replacement),
                             _ => number
                         };

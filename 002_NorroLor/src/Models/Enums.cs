@@ -3,18 +3,6 @@ using System.Text.Json.Serialization;
 namespace NorroLor.Models;
 
 /// <summary>
-/// These values are not tagged for string JSON conversion, so if serialised they are written as
-/// numbers and reordering changes their meaning.
-/// </summary>
-public enum RegistrationState { None, Progress, Ok, Failed, Cleared }
-
-public enum CallState
-{
-    Idle, Dialing, Ringing, EarlyMedia, Connecting, Connected,
-    Held, Incoming, Ended, Error
-}
-
-/// <summary>
 /// Values are written to JSON by name, so renaming a member breaks stored settings while reordering
 /// does not.
 /// </summary>

@@ -1,19 +1,6 @@
 namespace NorroLor.Models;
 
 /// <summary>
-/// PBX connection mode
-/// </summary>
-public enum PBXConnectionMode
-{
-    /// <summary>No PBX connection</summary>
-    Disabled,
-    /// <summary>Direct AMI (TCP socket, local network)</summary>
-    AMI,
-    /// <summary>PBXTools Agent (WebSocket relay)</summary>
-    Agent
-}
-
-/// <summary>
 /// PBX connection mode extension methods
 /// </summary>
 public static class PBXConnectionModeExtensions

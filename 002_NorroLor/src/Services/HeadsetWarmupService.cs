@@ -62,7 +62,7 @@ public sealed class HeadsetWarmupService
             CancelStopTimer();
             Start(_sip.SelectedOutputDevice);
         }
-        else if (states.Any(s => s is CallState.Connected or CallState.OnHold))
+        else if (states.Any(s => s is CallState.Connected or CallState.Held))
         {
             // Answered — keep the stream for the overlap, then let it go.
             if (_output is null || _stopTimer is not null) return;

@@ -199,7 +199,7 @@ public class IntegrationService
         }
 
         // Any direction other than Inbound is reported as outgoing.
-        var direction = call.Direction == CallDirection.Inbound ? "incoming" : "outgoing";
+        var direction = call.Direction == CallDirection.Incoming ? "incoming" : "outgoing";
 
         foreach (var cfg in customConfigs)
         {

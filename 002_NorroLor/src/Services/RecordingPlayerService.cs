@@ -75,7 +75,7 @@ public sealed class RecordingPlayerService : ObservableObject
         sip.OnCallStateChanged += call =>
         {
             if (call.State is CallState.Dialing
-                or CallState.Held or CallState.OnHoldByPeer)
+                or CallState.Held)
             {
                 OnCallEvent(call.State == CallState.Dialing ? "A call was placed" : "A call ended");
             }

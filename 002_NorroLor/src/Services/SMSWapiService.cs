@@ -700,7 +700,7 @@ public sealed class SMSWapiService : IDisposable
         {
             MessageChannel.SMS => await SendSMSAsync(phone, message, deviceId, sim),
             MessageChannel.WhatsApp => await SendWhatsAppAsync(phone, message, whatsAppAccount),
-            _ => (false, 0, "Unknown channel")
+            _ => (success: false, messageId: 0, error: "Unknown channel")
         };
 
         lock (_localLock)

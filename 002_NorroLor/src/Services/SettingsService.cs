@@ -646,7 +646,7 @@ public class SettingsService : ObservableObject
         // otherwise. LoadSettings does the same inference but leaves the current mode untouched
         // when AMI is disabled.
         PbxConnectionMode = export.Settings.PbxConnectionMode
-                            ?? (export.Settings.AmiSettings.Enabled ? PBXConnectionMode.AMI : PBXConnectionMode.None);
+                            ?? (export.Settings.AmiSettings.Enabled ? PBXConnectionMode.AMI : PBXConnectionMode.Disabled);
         CallPopupSettings = export.Settings.CallPopupSettings;
         NetworkSettings = export.Settings.NetworkSettings;
         AudioSettings = export.Settings.AudioSettings;

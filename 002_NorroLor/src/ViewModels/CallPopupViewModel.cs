@@ -92,7 +92,7 @@ public class CallPopupViewModel : ObservableObject, IDisposable
         (CallState is Models.CallState.Incoming or Models.CallState.Ringing or Models.CallState.EarlyMedia or Models.CallState.Connecting);
     public bool IsConnected => CallState is Models.CallState.Connected or Models.CallState.Held;
     public bool IsEnded => CallState == Models.CallState.Ended;
-    public bool IsActive => !IsEnded && CallState != Models.CallState.None;
+    public bool IsActive => !IsEnded && CallState != Models.CallState.Idle;
 
     // ── Call action visibility ──
     // Ringing + Incoming → Answer / Reject

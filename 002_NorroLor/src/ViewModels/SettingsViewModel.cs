@@ -2897,5 +2897,3 @@ public class SettingsViewModel : ObservableObject
         Accounts = new ObservableCollection<SIPAccount>(_settingsService.Accounts);
     }
 }
-
-public record PollingIntervalOption(int Seconds, string Label);

@@ -7,11 +7,5 @@ namespace NorroLor.Views.Settings;
 /// </summary>
 public partial class MessagingSettingsPage : UserControl
 {
-    /// <summary>
-    /// Shows only a placeholder notice; nothing is bound.
-    /// </summary>
-    public MessagingSettingsPage()
-    {
-        InitializeComponent();
-    }
+    // The constructor and handlers are in MessagingSettingsPage.2.xaml.cs.
 }
