@@ -87,3 +87,38 @@ public class AccountStatus(Guid accountId, RegistrationState state, string? erro
     /// </summary>
     public DateTime LastUpdate { get; set; } = DateTime.UtcNow;
 }
+
+/// <summary>
+/// A SIP account the phone registers; saved encrypted by SettingsService (accounts).
+/// </summary>
+public class SIPAccount
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public string Username { get; set; } = "";
+    /// <summary>
+    /// Authentication user when it differs from the SIP user; null or empty means the same.
+    /// </summary>
+    public string? AuthUsername { get; set; }
+    public string Password { get; set; } = "";
+    public string Domain { get; set; } = "";
+    public int Port { get; set; } = 5060;
+    public TransportType Transport { get; set; } = TransportType.UDP;
+    public string? OutboundProxy { get; set; }
+    public int OutboundProxyPort { get; set; } = 5060;
+    public bool Enabled { get; set; } = true;
+    public bool IsDefault { get; set; }
+    /// <summary>
+    /// Set when the account came from auto-provisioning.
+    /// </summary>
+    public bool IsProvisioned { get; set; }
+
+    /// <summary>
+    /// The account name, or user@domain when it has none.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string DisplayName => !string.IsNullOrWhiteSpace(Name) ? Name : $"{Username}@{Domain}";
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string EffectiveAuthUsername => !string.IsNullOrEmpty(AuthUsername) ? AuthUsername : Username;
+}

@@ -154,3 +154,34 @@ public abstract class AMICallEvent
         public string State { get; init; } = "";
     }
 }
+
+/// <summary>
+/// Reply to an AMI action, matched to it by ActionID.
+/// </summary>
+public class AMIResponse
+{
+    public string ActionId { get; set; } = "";
+
+    /// <summary>True when the reply says "Response: Success".</summary>
+    public bool Success { get; set; }
+
+    public string? Message { get; set; }
+
+    /// <summary>Every header of the reply.</summary>
+    public Dictionary<string, string> Headers { get; set; } = new();
+}
+
+/// <summary>
+/// A member (agent) of an AMI queue, from a QueueMember event.
+/// </summary>
+public class AMIQueueMember
+{
+    public string Name { get; set; } = "";
+    public string Interface { get; set; } = "";
+
+    /// <summary>Asterisk device state number (0 unknown, 1 not in use, 2 in use, …).</summary>
+    public int Status { get; set; }
+
+    public bool Paused { get; set; }
+    public int CallsTaken { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace NorroLor.Services;
+
+/// <summary>
+/// Kind of failure carried by a SIPException.
+/// </summary>
+public enum SIPErrorType
+{
+    NotInitialized,
+    RegistrationFailed,
+    CallFailed,
+    NoActiveCall,
+    TransferFailed
+}
