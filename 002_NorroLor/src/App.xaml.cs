@@ -29,7 +29,8 @@ public partial class App : Application
     private bool _isSecondInstance;
     // v3.2.6 Hardening 3: persisted-token handoff (FileSystemWatcher + token file).
     private FileSystemWatcher? _pendingProvisionWatcher;
-    private static readonly SemaphoreSlim _consumeLock = new(1, 1);
+    // The same lock the activation box's code path holds: one consume at a time, link or code.
+    private static readonly SemaphoreSlim _consumeLock = PendingProvisionToken.ConsumeLock;
 
     // True only once App.Services is fully wired — the end of OnStartup's
     // services.InitializeAsync() block. Before this flips, NO code may
@@ -111,6 +112,8 @@ public partial class App : Application
         services.AddTransient<SettingsViewModel>();
         services.AddTransient<CallPopupViewModel>();
         services.AddSingleton<MessagesViewModel>();
+        services.AddSingleton<SubscriptionViewModel>();
+        services.AddTransient<ActivationBoxViewModel>();
 
         // Window Managers
         services.AddSingleton<FloatingCallWindowManager>();

@@ -246,7 +246,7 @@ public class ActivationBoxViewModel : ObservableObject
         }
         _log.Info($"[Code] Result: outcome={result.Outcome}, message={result.Message ?? "(none)"}, extension={result.Extension ?? "(none)"}");
 
-        if (result.Outcome == ConsumeOutcome.Provisioned)
+        if (result.Outcome == ConsumeOutcome.Success)
         {
             Input = "";
             Show($"Connected: extension {result.Extension}.", error: false);
