@@ -60,7 +60,6 @@ public class ProvisionConsumeServiceTests
         Assert.Equal(ConsumeOutcome.JwtRejected, result.Outcome);
         Assert.Contains("\"code\":\"120-X7K2Q9\"", server.LastRequestBody);
         Assert.Equal(keyBefore, license.LicenseKey);
-        Assert.NotEqual("BP-ABCD-EFGH-JKLM-NPQR", license.LicenseKey);
     }
 
     [Fact]
