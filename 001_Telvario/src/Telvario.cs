@@ -873,12 +873,12 @@ public static class Telvario
     {
         Telvario.Check(NativeMethods.telvario_media_record_stop(media));
     }
-    public static unsafe (uint Active, ulong Samples) MediaRecordState(ulong media)
+    public static unsafe (uint Active, ulong RecordedMs) MediaRecordState(ulong media)
     {
         uint active;
-        ulong samples;
-        Telvario.Check(NativeMethods.telvario_media_record_state(media, out active, out samples));
-        return (Active: active, Samples: samples);
+        ulong recordedMs;
+        Telvario.Check(NativeMethods.telvario_media_record_state(media, out active, out recordedMs));
+        return (Active: active, RecordedMs: recordedMs);
     }
     public static unsafe void StackPollTransmit(ulong stack, ref TelvarioTransmit transmit)
     {
@@ -1001,15 +1001,15 @@ public static class Telvario
         Telvario.Check(NativeMethods.telvario_message_header_count(message, (nuint)message.Length, nameC, (nuint)nameC.Length, out count));
         return count;
     }
-    public static unsafe (nuint NameOffset, nuint ValueOffset) MessageHeader(byte[] message, string name, nuint index)
+    public static unsafe (nuint Offset, nuint Length) MessageHeader(byte[] message, string name, nuint index)
     {
         byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(name);
         sbyte[] nameC = new sbyte[nameBytes.Length];
         Buffer.BlockCopy(nameBytes, 0, nameC, 0, nameBytes.Length);
-        nuint valueOffset;
-        nuint nameOffset;
-        Telvario.Check(NativeMethods.telvario_message_header(message, (nuint)message.Length, nameC, (nuint)nameC.Length, index, out valueOffset, out nameOffset));
-        return (NameOffset: valueOffset, ValueOffset: nameOffset);
+        nuint offset;
+        nuint len;
+        Telvario.Check(NativeMethods.telvario_message_header(message, (nuint)message.Length, nameC, (nuint)nameC.Length, index, out offset, out len));
+        return (Offset: offset, Length: len);
     }
     public static unsafe nuint MessageHeaderElementCount(byte[] message, string name)
     {
@@ -1020,15 +1020,15 @@ public static class Telvario
         Telvario.Check(NativeMethods.telvario_message_header_element_count(message, (nuint)message.Length, nameC, (nuint)nameC.Length, out count));
         return count;
     }
-    public static unsafe (nuint NameOffset, nuint ValueOffset) MessageHeaderElement(byte[] message, string name, nuint index)
+    public static unsafe (nuint Offset, nuint Length) MessageHeaderElement(byte[] message, string name, nuint index)
     {
         byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(name);
         sbyte[] nameC = new sbyte[nameBytes.Length];
         Buffer.BlockCopy(nameBytes, 0, nameC, 0, nameBytes.Length);
-        nuint valueOffset;
-        nuint nameOffset;
-        Telvario.Check(NativeMethods.telvario_message_header_element(message, (nuint)message.Length, nameC, (nuint)nameC.Length, index, out valueOffset, out nameOffset));
-        return (NameOffset: valueOffset, ValueOffset: nameOffset);
+        nuint offset;
+        nuint len;
+        Telvario.Check(NativeMethods.telvario_message_header_element(message, (nuint)message.Length, nameC, (nuint)nameC.Length, index, out offset, out len));
+        return (Offset: offset, Length: len);
     }
     public static unsafe TelvarioSuspending StackSuspending(ulong stack, ulong nowMs)
     {
@@ -1263,12 +1263,12 @@ public static class Telvario
     {
         Telvario.Check(NativeMethods.telvario_audio_select(stack, role, device));
     }
-    public static unsafe (uint Disabled, uint Device) AudioSelection(ulong stack, uint role)
+    public static unsafe (uint Selected, uint Running) AudioSelection(ulong stack, uint role)
     {
-        uint disabled;
-        uint device;
-        Telvario.Check(NativeMethods.telvario_audio_selection(stack, role, out disabled, out device));
-        return (Disabled: disabled, Device: device);
+        uint selected;
+        uint running;
+        Telvario.Check(NativeMethods.telvario_audio_selection(stack, role, out selected, out running));
+        return (Selected: selected, Running: running);
     }
     public static unsafe void AudioSetGain(ulong stack, uint direction, uint gain)
     {

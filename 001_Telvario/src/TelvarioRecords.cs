@@ -96,7 +96,8 @@ public unsafe struct TelvarioStackConfig
 /// <summary>
 /// What one StackPoll hands back. Events points at EventsLen native-owned TelvarioEvent records
 /// that stay valid until the next poll or destroy of the same stack; Pending counts the events
-/// still queued behind them, and NextPollMs is the nowMs by which the stack wants polling again.
+/// still queued behind them, and NextPollMs is the nowMs by which the stack wants polling again
+/// (zero when nothing is due).
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct TelvarioPollResult
