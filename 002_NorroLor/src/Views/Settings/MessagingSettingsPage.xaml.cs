@@ -3,9 +3,9 @@ using System.Windows.Controls;
 namespace NorroLor.Views.Settings;
 
 /// <summary>
-/// Messaging settings page. The constructor, the API-secret box and the device fetch on load are
-/// in MessagingSettingsPage.2.xaml.cs.
+/// Messaging, Recording, and SOS settings page.
 /// </summary>
 public partial class MessagingSettingsPage : UserControl
 {
+    // The constructor and handlers are in MessagingSettingsPage.2.xaml.cs.
 }
