@@ -140,6 +140,9 @@ namespace NorroLor.Services
                 // registers.
                 _sip.Ringtone = _ringtone; // plays on the single-call path's SIP ringing event
                 _sip.Initialize();
+                // Output wake-up and the recording player follow the calls from here on.
+                HeadsetWarmupService.Instance.ObserveCalls(_sip);
+                RecordingPlayerService.Instance.ObserveCalls(_sip);
 
                 // Watch for USB headset plug/unplug. Apply saved audio settings on each change.
                 _audioWatcher = new AudioDeviceWatcher(_log);

@@ -732,9 +732,10 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         if (!finalDest.StartsWith("sip:", StringComparison.OrdinalIgnoreCase))
         {
             // The port is added to the URI only when it is not 5060. For example, 201 on pbx port
-            // 5080 gives "sip:201@pbx:5080".
-            sipUri = selectedAccount.Port != 5060
-                ? $"sip:{finalDest}@{selectedAccount.Domain}:{selectedAccount.Port}"
+            // 5080 gives "sip:201@pbx:5080". The port follows the rule RegisterAccount applies.
+            var port = (selectedAccount.IsProvisioned || _featureGate.CanEditPort) ? selectedAccount.Port : 5060;
+            sipUri = port != 5060
+                ? $"sip:{finalDest}@{selectedAccount.Domain}:{port}"
                 : $"sip:{finalDest}@{selectedAccount.Domain}";
         }
         _log.Info($"[SIPService] Calling SIP URI: {sipUri}");
@@ -1007,6 +1008,8 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         // bridge ignores it.
         IsMuted = !IsMuted;
         Native.PjsipBridge.pjsip_bridge_set_mute(IsMuted);
+        // The bridge mutes the microphone for every call, so each call reports the same state.
+        foreach (var c in _activeCalls) c.IsMuted = IsMuted;
     }
 
     public void SendDTMF(string digit)

@@ -2102,17 +2102,13 @@ public class SettingsViewModel : ObservableObject
             _log.Error($"[Audio] Failed to persist {type} device selection: {ex.Message}");
         }
 
-        // Clamp to valid device indices; out-of-range ids fall back to device 0.
-        var maxValid = _sipService.AudioDevices.Count - 1;
-        var inputId  = SelectedInputDeviceId  < 0 ? 0 : SelectedInputDeviceId;
-        var outputId = SelectedOutputDeviceId < 0 ? 0 : SelectedOutputDeviceId;
-        var safeDeviceId = deviceId < 0 ? 0 : deviceId;
-        if (maxValid >= 0)
-        {
-            if (safeDeviceId > maxValid) safeDeviceId = 0;
-            if (inputId  > maxValid)     inputId  = 0;
-            if (outputId > maxValid)     outputId = 0;
-        }
+        // Ids are PJSIP device indices from the filtered device list; an id that list does not
+        // hold falls back to device 0.
+        var devices = _sipService.AudioDevices;
+        int Known(int id) => id < 0 || (devices.Count > 0 && !devices.Any(d => d.Id == id)) ? 0 : id;
+        var inputId  = Known(SelectedInputDeviceId);
+        var outputId = Known(SelectedOutputDeviceId);
+        var safeDeviceId = Known(deviceId);
 
         // Defer the actual endpoint change so WPF's ComboBox Binding can finish
         // updating the source property first.
@@ -2125,7 +2121,9 @@ public class SettingsViewModel : ObservableObject
                 {
                     case "input":  _sipService.SetAudioDevices(safeDeviceId, outputId); break;
                     case "output": _sipService.SetAudioDevices(inputId,      safeDeviceId); break;
-                    case "ring":   _sipService.SetAudioDevices(inputId,      safeDeviceId); break;
+                    // The ring device only carries the ringtone (RingtoneService reads
+                    // AudioSettings.RingDevice); the call's devices stay as they are.
+                    case "ring":   break;
                 }
             }
             catch (Exception ex)
