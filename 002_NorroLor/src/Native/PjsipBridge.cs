@@ -81,7 +81,7 @@ public static class PjsipBridge
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
     public static extern int pjsip_bridge_resume_call(int callId);
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void pjsip_bridge_set_mute([MarshalAs(UnmanagedType.I4)] bool mute);
+    public static extern void pjsip_bridge_set_mute([MarshalAs(UnmanagedType.Bool)] bool mute);
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
     public static extern void pjsip_bridge_send_dtmf(int callId, [MarshalAs(UnmanagedType.LPStr)] string digits);
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
