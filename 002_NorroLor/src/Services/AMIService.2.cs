@@ -805,9 +805,13 @@ public sealed class AMIService : IDisposable
                 _log.Debug($"[AMI] IVR Path now: {info.IvrPath ?? ""} (added: {value})");
                 break;
 
-            case "IVR_NAME" or "IVRDESC" or "IVRNAME":
+            case "IVR_NAME" or "IVRDESC" or "IVRNAME" or "IVR_NAME_EXTRACTED":
                 info.IvrName = value;
                 _log.Debug($"[AMI] Set IVR Name: '{value}' from variable '{variable}'");
+                break;
+
+            case "IVR_ID":
+                info.IvrPath = value;
                 break;
 
             case "QUEUENAME" or "QUEUE_NAME" or "QUEUE":

@@ -244,6 +244,7 @@ public class ContactsService
     {
         _localContacts.Add(contact);
         _isCacheValid = false;
+        _phoneCache.Clear();
         SaveLocalAddressBook();
         ContactsChanged?.Invoke();
     }
@@ -252,6 +253,7 @@ public class ContactsService
     {
         _localContacts.RemoveAll(c => c.Id == contactId);
         _isCacheValid = false;
+        _phoneCache.Clear();
         SaveLocalAddressBook();
         ContactsChanged?.Invoke();
     }
@@ -263,6 +265,7 @@ public class ContactsService
         {
             _localContacts[idx] = contact;
             _isCacheValid = false;
+            _phoneCache.Clear();
             SaveLocalAddressBook();
             ContactsChanged?.Invoke();
         }

@@ -13,9 +13,11 @@ public class HubSpotIntegration : BaseHTTPIntegration
     /// An empty api_key still yields the header "Bearer ", so a missing key shows up only when
     /// ConnectAsync fails.
     /// </summary>
+    internal static string BaseURL = "https://api.hubapi.com";
+
     public HubSpotIntegration(IntegrationConfig config, LogService log) : base(config, log)
     {
-        _baseURL = "https://api.hubapi.com";
+        _baseURL = BaseURL;
         _headers["Authorization"] = "Bearer " + config.Settings.GetValueOrDefault("api_key", "");
         _headers["Content-Type"] = "application/json";
     }

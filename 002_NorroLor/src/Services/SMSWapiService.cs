@@ -28,7 +28,7 @@ public sealed class SMSWapiService : IDisposable
     private readonly FeatureGateService _featureGate;
     private readonly UsageStatsService _usageStats;
     private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(15) };
-    private const string BaseURL = "https://smswapi.com/api";
+    internal static string BaseURL = "https://smswapi.com/api";
     private static readonly string SeenIdsFilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "NorroLor", "smswapi_seen_ids.json");
@@ -215,9 +215,9 @@ public sealed class SMSWapiService : IDisposable
         }
     }
 
-    public async Task FetchSubscriptionAsync()
+    public async Task<bool> FetchSubscriptionAsync()
     {
-        if (string.IsNullOrEmpty(_apiSecret)) return;
+        if (string.IsNullOrEmpty(_apiSecret)) return false;
         try
         {
             var json = await ApiGetAsync("/get/subscription");
@@ -254,6 +254,7 @@ public sealed class SMSWapiService : IDisposable
                     usageItems.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.Ordinal));
                     Subscription = new SMSWapiSubscription { Name = name, Usage = usageItems };
                     _log.Info($"[SMSWapi] Subscription: {name}, {usageItems.Count} usage items");
+                    return true;
                 }
             }
         }
@@ -261,6 +262,7 @@ public sealed class SMSWapiService : IDisposable
         {
             _log.Error("[SMSWapi] fetchSubscription failed: " + ex.Message);
         }
+        return false;
     }
 
     public async Task FetchAllMessagesAsync()

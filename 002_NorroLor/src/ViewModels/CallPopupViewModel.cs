@@ -880,7 +880,7 @@ public class CallPopupViewModel : ObservableObject, IDisposable
     private void ExecuteReject()
     {
         // Decline an incoming call and close the popup.
-        _sipService.Hangup(_activeCall);
+        _sipService.DeclineCall(_activeCall);
         // Reject closes the popup immediately and does not wait for the Ended event, unlike
         // hangup, which waits so the user sees "Call Ended".
         CloseRequested?.Invoke(this, EventArgs.Empty);

@@ -22,10 +22,10 @@ public class SettingField : NorroLor.Helpers.ObservableObject
     }
     
     /// <summary>
-    /// Only the master switch and keys starting with "event_" count as on/off; "event_url" matches
-    /// that prefix too, so it is treated as boolean.
+    /// Only the master switch and the per-event keys starting with "event_" count as on/off;
+    /// "event_url" is the endpoint's text field.
     /// </summary>
-    public bool IsBoolean => Key == "events_enabled" || Key.StartsWith("event_", System.StringComparison.Ordinal);
+    public bool IsBoolean => Key == "events_enabled" || (Key.StartsWith("event_", System.StringComparison.Ordinal) && Key != "event_url");
     
     public bool BoolValue
     {

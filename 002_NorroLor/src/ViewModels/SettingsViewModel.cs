@@ -1530,7 +1530,7 @@ public class SettingsViewModel : ObservableObject
             {
                 var settings = new AMISettings
                 {
-                    Host = AMIHost, Port = int.TryParse(AMIPort, out var p) ? p : 5038,
+                    Enabled = true, Host = AMIHost, Port = int.TryParse(AMIPort, out var p) ? p : 5038,
                     Username = AMIUsername, Password = ResolvePassword(AMIPassword, _actualAmiPassword), UseTLS = AMIUseTLS
                 };
                 await ami.ConnectAsync(settings);
