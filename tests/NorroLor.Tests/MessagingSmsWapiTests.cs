@@ -1,0 +1,46 @@
+using NorroLor.Models;
+using NorroLor.Services;
+using NorroLor.Stubs.Servers;
+using Xunit;
+
+namespace NorroLor.Tests;
+
+/// SMS / WhatsApp messages and plan quota through SMSWapiService, against the local SMSwapi replacement.
+[Collection("AppData")]
+public class MessagingSmsWapiTests
+{
+    [Theory]
+    [InlineData(MessageChannel.SMS, "sms_send")]
+    [InlineData(MessageChannel.WhatsApp, "wa_send")]
+    public async Task Send_RefusesEmpty_StoresMessage_FetchesConversationAndQuota(MessageChannel channel, string usageKey)
+    {
+        using var server = new SmsWapiServer("api-secret", "Business", smsLimit: 500, waLimit: 300);
+        server.AddDevice("dev-1", "Office phone", "Google");
+        server.AddWhatsAppAccount("wa-1", "+40700000001");
+        SMSWapiService.BaseURL = server.ApiUrl;
+        var log = new LogService();
+        var enc = new EncryptionService(log);
+        var settings = new SettingsService(log, enc);
+        var gate = new FeatureGateService(log, settings);
+        using var sms = new SMSWapiService(log, settings, gate, new UsageStatsService(log, enc, new LicenseService(log, enc, gate)));
+        sms.Configure(new SMSWapiSettings { ApiSecret = "api-secret", DefaultDeviceId = "dev-1", DefaultWhatsAppAccount = "wa-1" });
+        var number = "07" + Random.Shared.Next(10_000_000, 99_999_999);
+        Task<(bool success, int messageId, string? error)> Send(string text) => channel == MessageChannel.SMS
+            ? sms.SendSMSAsync(number, text) : sms.SendWhatsAppAsync(number, text);
+
+        Assert.Equal((false, "Message cannot be empty."), ((await Send("")).success, (await Send("")).error));
+        await sms.SendMessageTrackedAsync(channel, number, "Hello from NorroLor", "dev-1", 1, "wa-1");
+        server.Receive("+4" + number, "Thanks, got it", channel == MessageChannel.SMS ? "dev-1" : "wa-1", channel == MessageChannel.WhatsApp);
+        await sms.FetchAllMessagesAsync();
+
+        var conversation = Assert.Single(sms.Conversations, c => c.Phone == number[1..]);
+        Assert.Equal(new[] { (SMSDirection.Received, "Thanks, got it"), (SMSDirection.Sent, "Hello from NorroLor") },
+            conversation.Messages.Select(m => (m.Direction, m.Message)));
+        Assert.All(conversation.Messages, m => Assert.Equal(channel, m.Channel));
+
+        Assert.True(await sms.FetchSubscriptionAsync());
+        Assert.Equal("Business", sms.Subscription!.Name);
+        var usage = Assert.Single(sms.Subscription.Usage, u => u.Name == usageKey);
+        Assert.Equal((1, channel == MessageChannel.SMS ? 500 : 300), (usage.Used, usage.Limit));
+    }
+}
