@@ -16,7 +16,7 @@ public sealed class SmsWapiServer : LocalHttpServer
     private readonly string _secret, _planName;
     private readonly int _smsLimit, _waLimit;
     private readonly List<(string Unique, string Name, string Manufacturer, string Version, bool Online)> _devices = new();
-    private readonly List<(int Id, string Unique, string Phone)> _waAccounts = new();
+    private readonly List<(string Unique, string Phone)> _waAccounts = new();
     private readonly List<Message> _messages = new();
     private int _nextId = 1000;
 
@@ -30,7 +30,7 @@ public sealed class SmsWapiServer : LocalHttpServer
     { lock (_lock) _devices.Add((unique, name, manufacturer, version, online)); }
 
     public void AddWhatsAppAccount(string unique, string phone)
-    { lock (_lock) _waAccounts.Add((_waAccounts.Count + 1, unique, phone)); }
+    { lock (_lock) _waAccounts.Add((unique, phone)); }
 
     /// <summary>A message arriving at one of the held devices (SMS) or WhatsApp accounts.</summary>
     public int Receive(string fromPhone, string text, string deviceOrAccount, bool whatsApp = false)
@@ -75,7 +75,7 @@ public sealed class SmsWapiServer : LocalHttpServer
                 break;
             case "GET /api/get/wa.accounts":
                 Reply(res, 200, new { status = 200, message = "WhatsApp Accounts", data = _waAccounts.Take(limit).Select(a => new
-                    { id = a.Id, unique = a.Unique, phone = a.Phone }).ToList() });
+                    { unique = a.Unique, phone = a.Phone }).ToList() });
                 break;
             case "GET /api/get/subscription":
                 Reply(res, 200, new { status = 200, message = "Subscription", data = new { name = _planName, usage = new Dictionary<string, object>

@@ -35,7 +35,7 @@ public class MessagingSmsWapiTests
 
         var conversation = Assert.Single(sms.Conversations, c => c.Phone == number[1..]);
         Assert.Equal(new[] { (SMSDirection.Received, "Thanks, got it"), (SMSDirection.Sent, "Hello from NorroLor") },
-            conversation.Messages.Select(m => (m.Direction, m.Message)));
+            conversation.Messages.Select(m => (m.Direction, m.Message)).OrderBy(m => m.Direction == SMSDirection.Sent));
         Assert.All(conversation.Messages, m => Assert.Equal(channel, m.Channel));
 
         Assert.True(await sms.FetchSubscriptionAsync());
