@@ -1,0 +1,35 @@
+// Stands in for the update feed that UpdateService reads: serves the files published to it (the update
+// manifest, an installer) by path, with their length; anything else is 404. It cannot sign a manifest:
+// it serves the bytes it is given.
+using System.Net;
+
+namespace NorroLor.Stubs.Servers;
+
+public sealed class UpdateFeedServer : LoopbackServer
+{
+    private readonly Dictionary<string, (byte[] Data, string ContentType)> _files = new();
+    private readonly List<string> _requested = new();
+
+    /// <summary>Serves data at path (e.g. "/windows/stable/manifest.json") from now on.</summary>
+    public void Publish(string path, byte[] data, string contentType = "application/json")
+    {
+        lock (_lock) _files[path] = (data, contentType);
+    }
+
+    /// <summary>Paths requested so far, in order.</summary>
+    public List<string> Requested { get { lock (_lock) return _requested.ToList(); } }
+
+    protected override Task HandleAsync(HttpListenerContext ctx)
+    {
+        var path = ctx.Request.Url!.AbsolutePath;
+        lock (_lock)
+        {
+            _requested.Add(path);
+            if (ctx.Request.HttpMethod == "GET" && _files.TryGetValue(path, out var f))
+                ReplyBytes(ctx.Response, 200, f.Data, f.ContentType);
+            else
+                Reply(ctx.Response, 404, new { message = "Not found." });
+        }
+        return Task.CompletedTask;
+    }
+}
