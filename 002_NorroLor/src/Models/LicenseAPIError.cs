@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace NorroLor.Models;
 
 /// <summary>
@@ -64,11 +66,15 @@ public class LicenseAPIError : Exception
     {
         get
         {
-            // This matches only when the stored object is exactly List<Dictionary<string,
-            // object>>. Other shapes, such as a JsonElement or List<object>, give an empty list.
-            if (ResponseBody?.GetValueOrDefault("candidates") is List<Dictionary<string, object>> candidates)
+            // The body is parsed JSON, so the list arrives as a JsonElement array; its objects are
+            // read with integer numbers as int and everything else as text.
+            if (ResponseBody?.GetValueOrDefault("candidates") is JsonElement { ValueKind: JsonValueKind.Array } candidates)
             {
-                return EvictCandidate.FromArray(candidates);
+                return EvictCandidate.FromArray(candidates.EnumerateArray()
+                    .Where(c => c.ValueKind == JsonValueKind.Object)
+                    .Select(c => c.EnumerateObject().ToDictionary(p => p.Name,
+                        p => p.Value.ValueKind == JsonValueKind.Number && p.Value.TryGetInt32(out var n) ? (object)n : p.Value.ToString()))
+                    .ToList());
             }
             // A new empty list is returned on every miss and is never null, so callers can
             // enumerate without checks.

@@ -52,8 +52,8 @@ public class LicensePackage
             Id = id,
             Name = name,
             Description = dict.GetValueOrDefault("description")?.ToString() ?? "",
-            Price = dict.GetValueOrDefault("price") is double p ? p : (dict.GetValueOrDefault("price_monthly") is double pm ? pm : null),
-            PriceYearly = dict.GetValueOrDefault("price_yearly") is double py ? py : null,
+            Price = Number(dict.GetValueOrDefault("price")) ?? Number(dict.GetValueOrDefault("price_monthly")),
+            PriceYearly = Number(dict.GetValueOrDefault("price_yearly")),
             Currency = dict.GetValueOrDefault("currency")?.ToString() ?? "EUR",
             Features = LicensePackageFeatures.FromDictionary(featuresDict),
             RawFeatures = featuresDict,
@@ -61,6 +61,11 @@ public class LicensePackage
             SortOrder = dict.GetValueOrDefault("sort_order") is int so ? so : 0,
         };
     }
+
+    /// <summary>
+    /// A price as parsed JSON holds it: a whole number arrives as int or long, a fraction as double.
+    /// </summary>
+    private static double? Number(object? value) => value switch { double d => d, int i => i, long l => l, _ => null };
 
     /// <summary>
     /// Dynamic features dictionary from the API, used for rendering features table dynamically.

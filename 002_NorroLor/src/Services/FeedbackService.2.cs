@@ -21,7 +21,7 @@ public class FeedbackService
     private readonly LicenseService _license;
     private readonly HttpClient _httpClient;
 
-    private const string ServerBaseURL = "https://licensing.example";
+    internal static string ServerBaseURL = "https://licensing.example";
     private const int RequestTimeoutSeconds = 15;
 
     // Observable state for UI binding

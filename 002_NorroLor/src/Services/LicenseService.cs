@@ -214,7 +214,7 @@ public class LicenseService : ObservableObject
 
     // ── Server ──
 
-    private const string ServerBaseURL = "https://licensing.example";
+    internal static string ServerBaseURL = "https://licensing.example";
     private const double HeartbeatInterval = 3600; // 1 hour
     private const double RuntimeCounterInterval = 60; // 1 minute
     private const double RequestTimeout = 10;
@@ -643,8 +643,8 @@ public class LicenseService : ObservableObject
                 LicenseFeatures? freeFeatures = null;
                 if (ex.ResponseBody != null && ex.ResponseBody.TryGetValue("features", out var featuresObj))
                 {
-                    if (featuresObj is Dictionary<string, object?> featuresDict)
-                        freeFeatures = LicenseFeatures.FromDictionary(featuresDict);
+                    if (featuresObj is JsonElement { ValueKind: JsonValueKind.Object } or Dictionary<string, object?>)
+                        freeFeatures = LicenseFeatures.FromDictionary(ToDictionary(featuresObj));
                 }
                 DowngradeToFree(ex.Code, freeFeatures);
             }
@@ -755,8 +755,8 @@ public class LicenseService : ObservableObject
                 LicenseFeatures? freeFeatures = null;
                 if (ex.ResponseBody != null && ex.ResponseBody.TryGetValue("features", out var featuresObj))
                 {
-                    if (featuresObj is Dictionary<string, object?> featuresDict)
-                        freeFeatures = LicenseFeatures.FromDictionary(featuresDict);
+                    if (featuresObj is JsonElement { ValueKind: JsonValueKind.Object } or Dictionary<string, object?>)
+                        freeFeatures = LicenseFeatures.FromDictionary(ToDictionary(featuresObj));
                 }
                 DowngradeToFree(ex.Code, freeFeatures);
             }
@@ -845,7 +845,7 @@ public class LicenseService : ObservableObject
 
         try
         {
-            const string url = ServerBaseURL + "/api/license/features";
+            var url = ServerBaseURL + "/api/license/features";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             if (!string.IsNullOrEmpty(_freeFeaturesETag))
@@ -1322,7 +1322,7 @@ public class LicenseService : ObservableObject
         IsLoadingPackages = true;
         try
         {
-            const string url = ServerBaseURL + "/api/license/packages";
+            var url = ServerBaseURL + "/api/license/packages";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 

@@ -16,7 +16,7 @@ namespace NorroLor.Services;
 /// </summary>
 public class PresenceService : IDisposable
 {
-    private const string PresenceWsUrl = "wss://pbxtools.example/ws/presence";
+    internal static string PresenceWsUrl = "wss://pbxtools.example/ws/presence";
 
     private const double PingIntervalSeconds = 25;
     private const double InitialReconnectDelaySeconds = 5;

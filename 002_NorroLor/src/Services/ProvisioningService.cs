@@ -20,7 +20,7 @@ namespace NorroLor.Services;
 public class ProvisioningService : ObservableObject, IDisposable
 {
     // ─── Constants ───
-    private const string ServerBaseURL = "https://provisioning.example";
+    internal static string ServerBaseURL = "https://provisioning.example";
     private const string ProvisioningBase = "/api/provisioning";
     private const string StorageKey = "bp_provisioning_session";
 

@@ -22,7 +22,7 @@ namespace NorroLor.Services;
 /// </summary>
 public class UsageStatsService
 {
-    private const string ServerBaseURL = "https://pbxtools.example";
+    internal static string ServerBaseURL = "https://pbxtools.example";
     private const string StorageKey = "bp_usage_stats";
     private const double FlushIntervalMs = 3_600_000;                    // 1h check
     private const int SchemaVersion = 1;
