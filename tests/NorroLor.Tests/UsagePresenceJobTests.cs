@@ -48,7 +48,7 @@ public class UsagePresenceJobTests
         await AppLayer.Until(() => server.PresenceMessages.Count > 0);
 
         var hello = server.PresenceMessages[0];
-        Assert.Equal(("hello", "windows", VersionHelper.AppVersion, ""),
+        Assert.Equal(("hello", "windows", VersionHelper.AppVersion, sp.GetRequiredService<LicenseService>().LicenseKey ?? ""),
             (hello.GetProperty("type").GetString(), hello.GetProperty("platform").GetString(),
              hello.GetProperty("app_version").GetString(), hello.GetProperty("license_key").GetString()));
         Assert.Equal(MachineIdHelper.GetMachineId(), hello.GetProperty("machine_id").GetString());
