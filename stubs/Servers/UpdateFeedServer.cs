@@ -16,7 +16,7 @@ public sealed class UpdateFeedServer : LoopbackServer
         lock (_lock) _files[path] = (data, contentType);
     }
 
-    /// <summary>Paths requested so far, in order.</summary>
+    /// <summary>Paths requested so far with their query, in order.</summary>
     public List<string> Requested { get { lock (_lock) return _requested.ToList(); } }
 
     protected override Task HandleAsync(HttpListenerContext ctx)
@@ -24,7 +24,7 @@ public sealed class UpdateFeedServer : LoopbackServer
         var path = ctx.Request.Url!.AbsolutePath;
         lock (_lock)
         {
-            _requested.Add(path);
+            _requested.Add(ctx.Request.Url.PathAndQuery);
             if (ctx.Request.HttpMethod == "GET" && _files.TryGetValue(path, out var f))
                 ReplyBytes(ctx.Response, 200, f.Data, f.ContentType);
             else
