@@ -24,9 +24,10 @@ public class AudioSettings
     public bool AutoGainControl { get; set; }
 
     /// <summary>
-    /// Codec ids (e.g. "PCMU/8000/1") in priority order; empty keeps the engine's order.
+    /// Codec ids or their prefixes (e.g. "PCMU/8000/1", "opus") in priority order; a codec not
+    /// listed is disabled.
     /// </summary>
-    public List<string> PreferredCodecs { get; set; } = [];
+    public List<string> PreferredCodecs { get; set; } = ["opus", "G722", "PCMA", "PCMU"];
 
     /// <summary>
     /// Folder for call recordings; null or empty uses the default folder.
