@@ -29,7 +29,7 @@ public class ProvisionConsumeServiceTests
     {
         var reply = code is null ? "<html>down</html>" : $$"""{"code":"{{code}}","message":"refused: {{code}}"}""";
         using var server = new LocalHttpResponder(status, reply);
-        ProvisionConsumeService.ServerBaseURL = server.BaseUrl;
+        LicenseService.ServerBaseURL = server.BaseUrl;
         var (consume, _) = Create();
         PendingProvisionToken.Write("tok-" + status);
         var pending = PendingProvisionToken.TryRead()!;
@@ -51,7 +51,7 @@ public class ProvisionConsumeServiceTests
         const string forged = "eyJhbGciOiJSUzI1NiJ9.eyJ0aWVyIjoiRU5URVJQUklTRSJ9.c2lnbmF0dXJl";
         using var server = new LocalHttpResponder(200,
             $$"""{"license_key":"BP-ABCD-EFGH-JKLM-NPQR","token":"{{forged}}","package_name":"Enterprise","sip_extension":"120"}""");
-        ProvisionConsumeService.ServerBaseURL = server.BaseUrl;
+        LicenseService.ServerBaseURL = server.BaseUrl;
         var (consume, license) = Create();
         var keyBefore = license.LicenseKey;
 
@@ -69,7 +69,7 @@ public class ProvisionConsumeServiceTests
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        ProvisionConsumeService.ServerBaseURL = $"http://127.0.0.1:{port}";
+        LicenseService.ServerBaseURL = $"http://127.0.0.1:{port}";
 
         var result = await Create().consume.ConnectWithCodeAsync("120-X7K2Q9");
 
