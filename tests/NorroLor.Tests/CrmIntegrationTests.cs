@@ -29,7 +29,7 @@ public class CrmIntegrationTests
         var odoo = new OdooServer("crm", "admin", "pw");
         odoo.AddRecord("crm.lead", new() { ["name"] = "Renewal 2025", ["contact_name"] = "Ana Pop", ["partner_name"] = "Acme",
             ["phone"] = "0721234567", ["user_id"] = new object[] { 2, "Mitchell Admin" } });
-        odoo.AddRecord("res.partner", new() { ["name"] = "Dan Ion", ["phone"] = "0744 555 666",
+        odoo.AddRecord("res.partner", new() { ["name"] = "Dan Ion", ["phone"] = "0744555666",
             ["company_id"] = new object[] { 1, "My Company" } });
         return odoo;
     }
