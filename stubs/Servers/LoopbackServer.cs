@@ -1,6 +1,7 @@
-// Shared listener for the replacements of the licence server, provisioning portal, feedback endpoint,
-// update feed and usage/presence server: an HttpListener on 127.0.0.1 at a free port that hands each
-// request (WebSocket upgrades included) to the server's own async handler.
+// Shared listener for the replacements in this folder (licence server, provisioning portal, feedback
+// endpoint, update feed, usage/presence server, and through LocalHttpServer the plain HTTP ones): an
+// HttpListener on 127.0.0.1 at a free port that hands each request (WebSocket upgrades included) to the
+// server's own async handler.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
