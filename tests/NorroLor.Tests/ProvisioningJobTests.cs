@@ -30,7 +30,7 @@ public class ProvisioningJobTests
         var amiUser = "phone-" + Guid.NewGuid().ToString("N")[..6];
         using var portal = new ProvisioningServer(Key, domain)
         {
-            Ami = ("10.1.2.3", 5038, amiUser, "s3cret"),
+            Ami = ("pbx.invalid", 5038, amiUser, "s3cret"),
             PopupConfig = new() { ["show_did"] = false, ["show_queue"] = true },
             LockedSettings = new() { "sip_accounts", "ami" },
         };
@@ -46,7 +46,7 @@ public class ProvisioningJobTests
 
         var account = Assert.Single(settings.Accounts, a => a.Domain == domain);
         Assert.Equal(("201", "pw-201", "Reception", true), (account.Username, account.Password, account.Name, account.IsProvisioned));
-        Assert.Equal(("10.1.2.3", amiUser, "s3cret", false), (settings.AmiSettings.Host, settings.AmiSettings.Username, settings.AmiSettings.Password, settings.AmiSettings.Enabled));
+        Assert.Equal(("pbx.invalid", amiUser, "s3cret", false), (settings.AmiSettings.Host, settings.AmiSettings.Username, settings.AmiSettings.Password, settings.AmiSettings.Enabled));
         Assert.Equal(PBXConnectionMode.Agent, settings.PbxConnectionMode);
         Assert.False(settings.CallPopupSettings.ShowDID);
         Assert.True(settings.CallPopupSettings.ShowQueue);
