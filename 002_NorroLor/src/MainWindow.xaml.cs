@@ -300,6 +300,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         {
             window.Owner = this;
             window.ShowDialog();
+            _viewModel.LoadBLFEntries();
         }
     }
 

@@ -49,9 +49,24 @@ public class SettingsPersistenceTests
     }
 
     [Fact]
-    public void Accounts_exported_and_imported_keep_their_fields_and_the_default()
+    public void An_edited_BLF_key_is_saved_and_read_back_with_its_new_extension()
+    {
+        var first = Start();
+        var key = new BLFEntry { Extension = "701", DisplayName = "Desk" };
+        first.AddBLFEntry(key);
+        // The edit dialog changes the entry in place; the Settings window then saves it.
+        key.Extension = "702";
+        first.UpdateBLFEntry(key);
+
+        Assert.Equal("702", Assert.Single(Start().BlfEntries, e => e.Id == key.Id).Extension);
+        first.DeleteBLFEntry(key);
+    }
+
+    [Fact]
+    public void Accounts_and_dial_rules_exported_and_imported_keep_their_fields_and_the_default()
     {
         var source = Start();
+        source.DialRules = [DialRule.CreateStrip4PrefixRule()];
         source.Accounts = [];
         source.AddAccount(new SIPAccount
         {
@@ -70,5 +85,6 @@ public class SettingsPersistenceTests
             (first.DisplayName, first.EffectiveAuthUsername, first.Password, first.Port, first.Transport, first.OutboundProxy, first.OutboundProxyPort));
         var second = target.Accounts[1];
         Assert.Equal(("Back office", "202", false, false), (second.DisplayName, second.EffectiveAuthUsername, second.Enabled, second.IsDefault));
+        Assert.Equal(source.DialRules[0].Id, Assert.Single(Start().DialRules).Id);
     }
 }

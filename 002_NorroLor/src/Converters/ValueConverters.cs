@@ -357,27 +357,3 @@ public class MultiBoolAndConverter : IMultiValueConverter
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
         => throw new NotSupportedException();
 }
-
-/// <summary>
-/// True when the value is a count above zero; used to enable buttons that act on a selection.
-/// </summary>
-public class CountToBoolConverter : IValueConverter
-{
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is int count && count > 0;
-
-    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => throw new NotSupportedException();
-}
-
-/// <summary>
-/// Negates a bool both ways; a non-bool value reads as false and so converts to true.
-/// </summary>
-public class InvertBoolConverter : IValueConverter
-{
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is not true;
-
-    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is not true;
-}

@@ -24,6 +24,11 @@ public class AudioSettings
     public bool AutoGainControl { get; set; }
 
     /// <summary>
+    /// DTMF method as SIPService.DTMFMethod's index: 0 RFC 2833, 1 SIP INFO.
+    /// </summary>
+    public int DtmfMethod { get; set; }
+
+    /// <summary>
     /// Codec ids or their prefixes (e.g. "PCMU/8000/1", "opus") in priority order; a codec not
     /// listed is disabled.
     /// </summary>

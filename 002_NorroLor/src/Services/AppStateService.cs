@@ -331,6 +331,7 @@ namespace NorroLor.Services
             _sip.SetInputVolume((int)(audio.InputVolume * 100));
             _sip.SetOutputVolume((int)(audio.OutputVolume * 100));
             _sip.SetEchoCancellation(audio.EchoCancellation);
+            _sip.DtmfMethod = (SIPService.DTMFMethod)audio.DtmfMethod;
             _log.Info("[Audio] Volume + echo settings applied");
 
             // Device IDs:

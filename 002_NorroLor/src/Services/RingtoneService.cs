@@ -8,7 +8,7 @@ namespace NorroLor.Services;
 /// Plays the incoming-call ringtone on the ring device chosen in Settings
 /// (<c>AudioSettings.RingDevice</c>) at the ring volume, looping until StopRingtone. The tones
 /// other than System need the Ringtones licence feature; without it System plays.
-/// The choice of tone and the volume are kept in ringtone.json beside the settings.
+/// The choice of tone is kept in ringtone.json beside the settings; the volume is saved with them.
 /// </summary>
 public sealed class RingtoneService : IDisposable
 {
@@ -66,7 +66,7 @@ public sealed class RingtoneService : IDisposable
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, JsonSerializer.Serialize(new Stored(SelectedRingtone, Volume)));
+            File.WriteAllText(_path, JsonSerializer.Serialize(new Stored(SelectedRingtone)));
         }
         catch (Exception ex)
         {
@@ -76,7 +76,7 @@ public sealed class RingtoneService : IDisposable
 
     public void Dispose() => StopRingtone();
 
-    private record Stored(RingtoneType Ringtone, float Volume);
+    private record Stored(RingtoneType Ringtone);
 
     private void LoadSettings()
     {
@@ -86,7 +86,6 @@ public sealed class RingtoneService : IDisposable
             var stored = JsonSerializer.Deserialize<Stored>(File.ReadAllText(_path));
             if (stored is null) return;
             SelectedRingtone = Enum.IsDefined(stored.Ringtone) ? stored.Ringtone : RingtoneType.System;
-            Volume = stored.Volume;
         }
         catch (Exception ex)
         {

@@ -635,9 +635,9 @@ public class SettingsService : ObservableObject
         var export = JsonSerializer.Deserialize<ExportData>(json, JsonOptions)
                      ?? throw new InvalidDataException("Invalid settings data");
 
-        // Import replaces accounts, BLF keys, integrations and most settings wholesale, then
-        // SaveAll persists them. Dial rules, blocked numbers and port knocking are not read from
-        // the import, so the current values survive and are re-saved as they are.
+        // Import replaces accounts, BLF keys, integrations, dial rules and most settings
+        // wholesale, then SaveAll persists them. Blocked numbers and port knocking are not in the
+        // export, so the current values survive and are re-saved as they are.
         Accounts = export.Accounts;
         BlfEntries = export.BlfEntries;
         FeatureCodes = export.Settings.FeatureCodes;
@@ -651,6 +651,7 @@ public class SettingsService : ObservableObject
         NetworkSettings = export.Settings.NetworkSettings;
         AudioSettings = export.Settings.AudioSettings;
         UiSettings = export.Settings.UiSettings;
+        DialRules = export.Settings.DialRules ?? DialRules;
         Integrations = export.Integrations;
         SaveAll();
     }

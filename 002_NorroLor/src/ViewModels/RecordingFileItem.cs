@@ -127,8 +127,10 @@ public sealed class RecordingFileItem : ObservableObject
         OnPropertyChanged(nameof(IsCurrent));
         OnPropertyChanged(nameof(ShowPlayer));
         OnPropertyChanged(nameof(PlayLabel));
-        OnPropertyChanged(nameof(Duration));
+        // Position before Duration: a slider whose maximum shrank first would clamp its value
+        // and write it back here as a held drag.
         OnPropertyChanged(nameof(Position));
+        OnPropertyChanged(nameof(Duration));
         OnPropertyChanged(nameof(TimeText));
         OnPropertyChanged(nameof(PlayerError));
         OnPropertyChanged(nameof(HasPlayerError));

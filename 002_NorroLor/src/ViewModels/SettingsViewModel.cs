@@ -241,7 +241,8 @@ public class SettingsViewModel : ObservableObject
     public ObservableCollection<BLFEntry> BLFEntries
     {
         get => _blfEntries;
-        set => SetProperty(ref _blfEntries, value);
+        // The plan's limit is counted on the stored list, which the collection is rebuilt from.
+        set { if (SetProperty(ref _blfEntries, value)) OnPropertyChanged(nameof(CanAddBLF)); }
     }
 
     private BLFEntry? _selectedBLFEntry;
@@ -543,9 +544,12 @@ public class SettingsViewModel : ObservableObject
                 OnPropertyChanged(nameof(IntegrationIsLookupOnly));
                 OnPropertyChanged(nameof(IntegrationIsConfigurable));
                 OnPropertyChanged(nameof(IntegrationIsCustom));
+                OnPropertyChanged(nameof(HasSelectedIntegration));
             }
         }
     }
+
+    public bool HasSelectedIntegration => _selectedIntegration != null;
 
     public bool IntegrationIsComingSoon => SelectedIntegration?.Type.IsComingSoon() == true;
     public bool IntegrationIsLookupOnly => SelectedIntegration?.Type.IsLookupOnly() == true;
@@ -664,12 +668,12 @@ public class SettingsViewModel : ObservableObject
     public int InputVolumePercent
     {
         get => (int)(AudioSettings.InputVolume * 100);
-        set { AudioSettings.InputVolume = value / 100f; OnPropertyChanged(nameof(InputVolumePercent)); }
+        set { AudioSettings.InputVolume = value / 100f; _sipService.SetInputVolume(value); OnPropertyChanged(nameof(InputVolumePercent)); }
     }
     public int OutputVolumePercent
     {
         get => (int)(AudioSettings.OutputVolume * 100);
-        set { AudioSettings.OutputVolume = value / 100f; OnPropertyChanged(nameof(OutputVolumePercent)); }
+        set { AudioSettings.OutputVolume = value / 100f; _sipService.SetOutputVolume(value); OnPropertyChanged(nameof(OutputVolumePercent)); }
     }
     public int RingVolumePercent
     {
@@ -684,10 +688,10 @@ public class SettingsViewModel : ObservableObject
     }
     public int DtmfMethodIndex
     {
-        get => (int)_sipService.DtmfMethod;
+        get => AudioSettings.DtmfMethod;
         // The index is cast straight to the engine's DTMF enum, so the combo order must match that
         // enum's order.
-        set { _sipService.DtmfMethod = (Services.SIPService.DTMFMethod)value; OnPropertyChanged(nameof(DtmfMethodIndex)); }
+        set { AudioSettings.DtmfMethod = value; _sipService.DtmfMethod = (Services.SIPService.DTMFMethod)value; OnPropertyChanged(nameof(DtmfMethodIndex)); }
     }
 
     public RelayCommand RefreshAudioDevicesCommand { get; }
@@ -707,18 +711,6 @@ public class SettingsViewModel : ObservableObject
                 rt.SelectedRingtone = type;
                 OnPropertyChanged(nameof(SelectedRingtone));
             }
-        }
-    }
-
-    public int RingtoneVolume
-    {
-        // With no ringtone service the volume reads as 80 percent, and setting it only raises the
-        // change.
-        get => (int)((App.GetService<Services.RingtoneService>()?.Volume ?? 0.8f) * 100);
-        set
-        {
-            if (App.GetService<Services.RingtoneService>() is { } rt) rt.Volume = value / 100f;
-            OnPropertyChanged(nameof(RingtoneVolume));
         }
     }
 
@@ -861,8 +853,23 @@ public class SettingsViewModel : ObservableObject
             // Unlike most settings, the recordings folder is saved immediately, not on Save.
             _settingsService.SaveSettings();
             OnPropertyChanged(nameof(RecordingsPath));
+            LoadRecordings();
         }
     }
+
+    /// <summary>One row per WAV file in the recordings folder.</summary>
+    public ObservableCollection<RecordingFileItem> Recordings { get; } = new();
+    public RelayCommand<RecordingFileItem?> PlayRecordingCommand { get; }
+
+    private void LoadRecordings()
+    {
+        foreach (var row in Recordings) row.Detach();
+        Recordings.Clear();
+        if (!System.IO.Directory.Exists(RecordingsPath)) return;
+        foreach (var file in System.IO.Directory.GetFiles(RecordingsPath, "*.wav"))
+            Recordings.Add(new RecordingFileItem(file));
+    }
+
     public RelayCommand OpenDefaultAppsSettingsCommand { get; }
     public RelayCommand ReportBugCommand { get; }
     public RelayCommand SendSuggestionCommand { get; }
@@ -1015,6 +1022,13 @@ public class SettingsViewModel : ObservableObject
     {
         get => _allowCommandApi;
         set => SetProperty(ref _allowCommandApi, value);
+    }
+
+    private bool _showInSystemTray = true;
+    public bool ShowInSystemTray
+    {
+        get => _showInSystemTray;
+        set => SetProperty(ref _showInSystemTray, value);
     }
 
     private bool _setAsDefaultCallApp = true;
@@ -1490,6 +1504,7 @@ public class SettingsViewModel : ObservableObject
             catch { }
         });
         ResetRecordingsFolderCommand = new RelayCommand(() => RecordingsPath = "");
+        PlayRecordingCommand = new RelayCommand<RecordingFileItem?>(r => { if (r != null) RecordingPlayerService.Instance.Toggle(r.Path); });
 
         OpenDefaultAppsSettingsCommand = new RelayCommand(() => App.OpenDefaultAppsSettings());
         ReportBugCommand = new RelayCommand(() =>
@@ -1522,11 +1537,11 @@ public class SettingsViewModel : ObservableObject
         });
 
         // Tests with the form's values, not the saved ones. An unparsable port falls back to 5038,
-        // and the masked password resolves to the stored one.
+        // and the masked password resolves to the stored one. The test runs on a throwaway service
+        // that never reconnects, so the app's own connection is left alone.
         TestAMIConnectionCommand = new AsyncRelayCommand(async () =>
         {
-            var ami = App.GetService<Services.AMIService>();
-            if (ami == null) return;
+            using var ami = new Services.AMIService(_log);
             IsTestingAMI = true;
             AMITestResult = null;
             try
@@ -1534,14 +1549,12 @@ public class SettingsViewModel : ObservableObject
                 var settings = new AMISettings
                 {
                     Enabled = true, Host = AMIHost, Port = int.TryParse(AMIPort, out var p) ? p : 5038,
-                    Username = AMIUsername, Password = ResolvePassword(AMIPassword, _actualAmiPassword), UseTLS = AMIUseTLS
+                    Username = AMIUsername, Password = ResolvePassword(AMIPassword, _actualAmiPassword), UseTLS = AMIUseTLS,
+                    AutoReconnect = false
                 };
                 await ami.ConnectAsync(settings);
                 AMITestResult = "✅ Connection successful";
                 AMITestSuccess = true;
-                // The connected flag is updated only on success; on failure it keeps its previous
-                // value.
-                IsAMIConnected = ami.IsConnected;
             }
             catch (Exception ex)
             {
@@ -1765,6 +1778,18 @@ public class SettingsViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Saves an entry edited in place: the old extension's lamp is dropped and the entry
+    /// subscribed under its new one.
+    /// </summary>
+    public void UpdateBLFEntry(BLFEntry entry, string oldExtension)
+    {
+        _sipService.UnsubscribeBLF(oldExtension);
+        _settingsService.UpdateBLFEntry(entry);
+        _sipService.SubscribeBLF(new[] { entry });
+        RefreshBLFEntries();
+    }
+
+    /// <summary>
     /// Uses the row passed from the list if there is one, otherwise the current selection; with
     /// neither it does nothing.
     /// </summary>
@@ -1842,6 +1867,7 @@ public class SettingsViewModel : ObservableObject
     private void ExecuteDeleteIntegration()
     {
         if (SelectedIntegration == null) return;
+        App.GetService<Services.IntegrationService>()?.ShutdownIntegration(SelectedIntegration.Id);
         _settingsService.DeleteIntegration(SelectedIntegration);
         SelectedIntegration = null;
         Integrations = new ObservableCollection<Models.IntegrationConfig>(_settingsService.Integrations);
@@ -2545,11 +2571,10 @@ public class SettingsViewModel : ObservableObject
 
         // Network
         _networkSettings = _settingsService.NetworkSettings;
-        // The TURN password is masked inside the NetworkSettings object itself. That object is the
-        // same instance the settings service returned, so until save resolves it back, the
-        // service's copy also holds the mask.
+        // The NetworkSettings object is the settings service's own instance, so the real TURN
+        // password stays in it: a mask there would be saved by any other save and read back as
+        // the password by the next load. The form's TURNPassword box replaces it only when typed.
         _actualTurnPassword = _networkSettings.TurnPassword;
-        _networkSettings.TurnPassword = string.IsNullOrEmpty(_actualTurnPassword) ? "" : PasswordMask;
 
         // Audio
         _audioSettings = _settingsService.AudioSettings;
@@ -2569,6 +2594,7 @@ public class SettingsViewModel : ObservableObject
 
         // Codec priority list
         LoadCodecItems();
+        LoadRecordings();
 
         // Messaging (wAPI Smart SMS)
         var sms = _settingsService.SmsWapiSettings;
@@ -2586,6 +2612,7 @@ public class SettingsViewModel : ObservableObject
         _launchAtLogin = Helpers.StartupHelper.IsEnabled();
         _detailedLogging = ui.DetailedLogging;
         _allowCommandApi = ui.AllowCommandApi;
+        _showInSystemTray = ui.ShowInSystemTray;
         _setAsDefaultCallApp = ui.SetAsDefaultCallApp;
 
         // Update service
@@ -2667,7 +2694,7 @@ public class SettingsViewModel : ObservableObject
         // Apply the codec priority to the live endpoint right away (and on future registrations)
         _sipService.ApplyCodecPriorities(AudioSettings.PreferredCodecs);
 
-        // Persist ringtone selection + volume (independent of the SettingsService round-trip)
+        // Persist the ringtone selection (independent of the SettingsService round-trip)
         try { App.GetService<Services.RingtoneService>()?.SaveSettings(); } catch { }
 
         // Messaging (write to dedicated key, then save it separately from the generic SettingsService round-trip)
@@ -2691,6 +2718,7 @@ public class SettingsViewModel : ObservableObject
         ui.LaunchAtLogin = LaunchAtLogin;
         ui.DetailedLogging = DetailedLogging;
         ui.AllowCommandApi = AllowCommandApi;
+        ui.ShowInSystemTray = ShowInSystemTray;
         ui.SetAsDefaultCallApp = SetAsDefaultCallApp;
         _settingsService.UiSettings = ui;
 
@@ -2872,6 +2900,12 @@ public class SettingsViewModel : ObservableObject
         foreach (var field in IntegrationSettings)
             i.Settings[field.Key] = field.Value;
         _settingsService.UpdateIntegration(i);
+        // The live integration is rebuilt from the saved config; a disabled one is not started.
+        if (App.GetService<Services.IntegrationService>() is { } intSvc)
+        {
+            intSvc.ShutdownIntegration(i.Id);
+            _ = intSvc.InitializeIntegrationAsync(i);
+        }
     }
 
     /// <summary>

@@ -145,12 +145,13 @@ public partial class SettingsWindow : FluentWindow
             case "EditBLF":
                 if (_viewModel.SelectedBLFEntry != null)
                 {
-                    // The dialog receives the selected entry itself, so on success the list is
-                    // refreshed rather than an item being added.
+                    // The dialog edits the selected entry itself, so its old extension is kept
+                    // first for the view model to unsubscribe.
+                    var oldExtension = _viewModel.SelectedBLFEntry.Extension;
                     var editBLFDialog = new EditBLFDialog(_viewModel.SelectedBLFEntry) { Owner = this };
                     if (editBLFDialog.ShowDialog() == true)
                     {
-                        _viewModel.RefreshBLFEntries();
+                        _viewModel.UpdateBLFEntry(_viewModel.SelectedBLFEntry, oldExtension);
                     }
                 }
                 break;
