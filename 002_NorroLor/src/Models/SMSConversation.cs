@@ -92,15 +92,16 @@ public class SMSConversation
             // Comparison uses local calendar dates. A message from 23:59 yesterday shows
             // "Yesterday", not a time, even if it is only minutes old.
             var today = DateTime.Now.Date;
-            var lastDate = LastMessage.Timestamp.Date;
+            var local = LastMessage.Timestamp.ToLocalTime();
+            var lastDate = local.Date;
             // Today shows as "HH:mm" (e.g. "14:05"), the previous day as "Yesterday", and anything
             // older as "dd/MM" (e.g. "03/11"). The year is never shown, so dates a year apart look
             // the same.
             return lastDate == today
-                ? LastMessage.Timestamp.ToString("HH:mm")
+                ? local.ToString("HH:mm")
                 : lastDate == today.AddDays(-1)
                     ? "Yesterday"
-                    : LastMessage.Timestamp.ToString("dd/MM");
+                    : local.ToString("dd/MM");
         }
     }
 

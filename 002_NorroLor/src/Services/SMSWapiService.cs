@@ -528,15 +528,15 @@ public sealed class SMSWapiService : IDisposable
         string phone, string message, string? deviceId = null, int? sim = null)
     {
         if (string.IsNullOrEmpty(_apiSecret))
-            return (false, 0, "Messaging is not configured. Add your API secret in Settings → Messaging.");
+            return Refused("Messaging is not configured. Add your API secret in Settings → Messaging.");
         if (string.IsNullOrWhiteSpace(phone))
-            return (false, 0, "Invalid phone number.");
+            return Refused("Invalid phone number.");
         if (string.IsNullOrEmpty(message))
-            return (false, 0, "Message cannot be empty.");
+            return Refused("Message cannot be empty.");
 
         var useDevice = !string.IsNullOrEmpty(deviceId) ? deviceId : _defaultDeviceId;
         if (string.IsNullOrEmpty(useDevice))
-            return (false, 0, "No device selected. Configure a default device in Settings → Messaging.");
+            return Refused("No device selected. Configure a default device in Settings → Messaging.");
         var useSim = sim ?? _defaultSim;
 
         var candidates = BuildPhoneCandidates(phone);
@@ -569,7 +569,7 @@ public sealed class SMSWapiService : IDisposable
                 {
                     // Transport error/timeout: do NOT resend (could double-send).
                     _log.Error($"[SMSWapi] sendSMS transport error for '{candidate}': {ex.GetType().Name}: {ex.Message}");
-                    return (false, 0, "Network/timeout error — the message may or may not have been sent. Check the conversation before resending. (" + ex.Message + ")");
+                    return Refused("Network/timeout error — the message may or may not have been sent. Check the conversation before resending. (" + ex.Message + ")");
                 }
 
                 // Only status 200 counts as accepted here, while list responses also accept 0.
@@ -581,6 +581,7 @@ public sealed class SMSWapiService : IDisposable
                     // The refresh runs in the background so the caller gets the result without
                     // waiting for the four message fetches.
                     _ = Task.Run(async () => await FetchAllMessagesAsync());
+                    LastError = null;
                     return (true, outcome.MessageId, null);
                 }
 
@@ -593,11 +594,11 @@ public sealed class SMSWapiService : IDisposable
                            $"validation={isValidation}) for '{candidate}': {lastError}");
 
                 if (!isValidation)
-                    return (false, 0, "SMSWapi: " + lastError);
+                    return Refused("SMSWapi: " + lastError);
                 // Phone-format reject → definitively not sent → safe to try next format.
             }
 
-            return (false, 0, $"SMSWapi: {lastError}");
+            return Refused($"SMSWapi: {lastError}");
         }
         finally { IsSending = false; }
     }
@@ -605,15 +606,15 @@ public sealed class SMSWapiService : IDisposable
     public async Task<(bool success, int messageId, string? error)> SendWhatsAppAsync(string phone, string message, string? account = null)
     {
         if (string.IsNullOrEmpty(_apiSecret))
-            return (false, 0, "Messaging is not configured. Add your API secret in Settings → Messaging.");
+            return Refused("Messaging is not configured. Add your API secret in Settings → Messaging.");
         if (string.IsNullOrWhiteSpace(phone))
-            return (false, 0, "Invalid phone number.");
+            return Refused("Invalid phone number.");
         if (string.IsNullOrEmpty(message))
-            return (false, 0, "Message cannot be empty.");
+            return Refused("Message cannot be empty.");
 
         var useAccount = !string.IsNullOrEmpty(account) ? account : _defaultWhatsAppAccount;
         if (string.IsNullOrEmpty(useAccount))
-            return (false, 0, "No WhatsApp account selected. Configure a WhatsApp account in Settings → Messaging.");
+            return Refused("No WhatsApp account selected. Configure a WhatsApp account in Settings → Messaging.");
 
         // Same format fallback as SendSMSAsync. The WhatsApp endpoint uses
         // `recipient` (not `phone`).
@@ -645,7 +646,7 @@ public sealed class SMSWapiService : IDisposable
                 catch (Exception ex)
                 {
                     _log.Error($"[SMSWapi] sendWhatsApp transport error for '{candidate}': {ex.GetType().Name}: {ex.Message}");
-                    return (false, 0, "Network/timeout error — the message may or may not have been sent. Check the conversation before resending. (" + ex.Message + ")");
+                    return Refused("Network/timeout error — the message may or may not have been sent. Check the conversation before resending. (" + ex.Message + ")");
                 }
 
                 if (outcome.Status == 200)
@@ -654,6 +655,7 @@ public sealed class SMSWapiService : IDisposable
                     _usageStats.RecordWaSent();
                     RememberLastUsed(MessageChannel.WhatsApp, accountId: useAccount);
                     _ = Task.Run(async () => await FetchAllMessagesAsync());
+                    LastError = null;
                     return (true, outcome.MessageId, null);
                 }
 
@@ -665,12 +667,19 @@ public sealed class SMSWapiService : IDisposable
                            $"validation={isValidation}) for '{candidate}': {lastError}");
 
                 if (!isValidation)
-                    return (false, 0, "SMSWapi: " + lastError);
+                    return Refused("SMSWapi: " + lastError);
             }
 
-            return (false, 0, $"SMSWapi: {lastError}");
+            return Refused($"SMSWapi: {lastError}");
         }
         finally { IsSending = false; }
+    }
+
+    /// <summary>A refused send: its reason goes to <see cref="LastError"/> before IsSending clears.</summary>
+    private (bool success, int messageId, string? error) Refused(string error)
+    {
+        LastError = error;
+        return (false, 0, error);
     }
 
     public async Task SendMessageTrackedAsync(MessageChannel channel, string phone, string message, string deviceId, int sim, string whatsAppAccount)
@@ -851,9 +860,9 @@ public sealed class SMSWapiService : IDisposable
     public string PreferredDeviceId() =>
         string.IsNullOrEmpty(_lastUsedDeviceId) ? _defaultDeviceId : _lastUsedDeviceId;
 
-    /// <summary>Last-used SIM slot — same intent as
-    /// <see cref="PreferredDeviceId"/>.</summary>
-    public int PreferredSim() => _lastUsedSim;
+    /// <summary>Last-used SIM slot, falling back to the Settings default while no SMS was sent
+    /// yet (no last-used device) — same intent as <see cref="PreferredDeviceId"/>.</summary>
+    public int PreferredSim() => string.IsNullOrEmpty(_lastUsedDeviceId) ? _defaultSim : _lastUsedSim;
 
     /// <summary>Default WhatsApp account for a fresh send — last used, falling
     /// back to Settings default.</summary>

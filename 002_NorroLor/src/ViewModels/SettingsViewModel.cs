@@ -2676,15 +2676,19 @@ public class SettingsViewModel : ObservableObject
         MessagingDefaultSim = MessagingSim;
         if (MessagingWhatsAppAccount != null)
             MessagingDefaultWhatsApp = MessagingWhatsAppAccount.Id;
+        var lastSms = _settingsService.SmsWapiSettings;
         _settingsService.SmsWapiSettings = new SMSWapiSettings
         {
             Enabled = MessagingEnabled, ApiSecret = ResolvePassword(MessagingApiSecret, _actualMessagingApiSecret),
             DefaultDeviceId = MessagingDefaultDeviceId, DefaultSim = MessagingDefaultSim,
-            DefaultWhatsAppAccount = MessagingDefaultWhatsApp, PollingIntervalSeconds = MessagingPollingInterval
+            DefaultWhatsAppAccount = MessagingDefaultWhatsApp, PollingIntervalSeconds = MessagingPollingInterval,
+            LastUsedChannelRawValue = lastSms.LastUsedChannelRawValue, LastUsedDeviceId = lastSms.LastUsedDeviceId,
+            LastUsedSim = lastSms.LastUsedSim, LastUsedWhatsAppAccount = lastSms.LastUsedWhatsAppAccount
         };
         // The messaging settings are persisted by their own call, separately from the general
-        // SaveSettings at the end.
+        // SaveSettings at the end, and applied to the running service at once.
         _settingsService.SaveSMSWapiSettings();
+        App.GetService<Services.SMSWapiService>()?.Configure(_settingsService.SmsWapiSettings);
 
         // General
         var ui = _settingsService.UiSettings;
