@@ -1434,7 +1434,7 @@ public class SettingsViewModel : ObservableObject
         // License
         ActivateLicenseCommand = new AsyncRelayCommand(ExecuteActivateLicense);
         DeactivateLicenseCommand = new AsyncRelayCommand(ExecuteDeactivateLicense);
-        ContinueAsFreeCommand = new RelayCommand(() => _licenseService.ContinueAsFree());
+        ContinueAsFreeCommand = new RelayCommand(() => { _licenseService.ContinueAsFree(); OnLicenseChanged(this, EventArgs.Empty); });
         FetchPackagesCommand = new AsyncRelayCommand(ExecuteFetchPackages);
         // Fire and forget, because RelayCommand cannot await; the confirmation panel is closed
         // when the deactivation finishes.
@@ -1655,6 +1655,7 @@ public class SettingsViewModel : ObservableObject
 
         // Subscribe to license changes so UI updates in real time
         _licenseService.LicenseActivated += OnLicenseChanged;
+        _licenseService.LicenseDowngraded += OnLicenseChanged;
 
         // Subscribe to AMI connection state changes
         try
@@ -1732,6 +1733,7 @@ public class SettingsViewModel : ObservableObject
     public void Cleanup()
     {
         _licenseService.LicenseActivated -= OnLicenseChanged;
+        _licenseService.LicenseDowngraded -= OnLicenseChanged;
         var ami = App.GetService<Services.AMIService>();
         if (ami != null) ami.ConnectionStateChanged -= OnAMIConnectionStateChanged;
     }
@@ -2209,10 +2211,7 @@ public class SettingsViewModel : ObservableObject
             // A generic message is shown when the service gives no reason.
             ActivationError = _licenseService.ActivationError ?? "Failed to deactivate license. Please try again.";
         }
-        OnPropertyChanged(nameof(IsActivated));
-        OnPropertyChanged(nameof(CurrentTier));
-        OnPropertyChanged(nameof(PackageDisplayName));
-        OnPropertyChanged(nameof(PackageSlug));
+        OnLicenseChanged(this, EventArgs.Empty);
         ShowDeactivateConfirm = false;
     }
 
@@ -2425,6 +2424,8 @@ public class SettingsViewModel : ObservableObject
             OnPropertyChanged(nameof(CanUseTLS));
         });
     }
+
+    private void OnLicenseChanged(object? sender, string reason) => OnLicenseChanged(sender, EventArgs.Empty);
 
     /// <summary>
     /// Normalises whatever the user types or pastes into the canonical key shape. Only letters,
