@@ -139,7 +139,7 @@ public partial class App : Application
             Shutdown();
             // base.OnStartup and _host.StartAsync are skipped, so _host.Services must not be used
             // on this path. OnExit checks _isSecondInstance for the same reason.
-            return;     // Fast exit — no logging, no file I/O, no POST
+            return;     // Fast exit — no logging, no POST; file I/O only for a link the pipe lost
         }
 
         base.OnStartup(e);

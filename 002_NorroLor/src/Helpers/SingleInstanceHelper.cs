@@ -3,6 +3,7 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using NorroLor.Services;
 
 namespace NorroLor.Helpers;
 
@@ -44,8 +45,18 @@ public static class SingleInstanceHelper
         }
         catch (Exception)
         {
-            // The first instance is not listening (still starting or hung): the arguments are lost,
-            // the window is still asked to come forward.
+            // The first instance is not listening (still starting or hung): a provisioning link's
+            // token goes to the pending file, which that instance's watcher (or its post-init drain)
+            // consumes; other arguments are lost. The window is still asked to come forward.
+            foreach (var arg in args)
+            {
+                if (!Uri.TryCreate(arg, UriKind.Absolute, out var uri) || uri.Scheme != "norrolor" ||
+                    !uri.Host.Equals("provision", StringComparison.OrdinalIgnoreCase)) continue;
+                var token = uri.Query.TrimStart('?').Split('&').Select(kv => kv.Split('=', 2))
+                    .Where(kv => kv.Length == 2 && Uri.UnescapeDataString(kv[0]) == "token")
+                    .Select(kv => Uri.UnescapeDataString(kv[1])).FirstOrDefault();
+                if (!string.IsNullOrWhiteSpace(token)) PendingProvisionToken.Write(token);
+            }
         }
 
         try
