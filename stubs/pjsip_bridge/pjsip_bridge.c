@@ -96,6 +96,7 @@ static network_config net;
 static char acl_ext[1024], acl_ip[1024];
 static account accounts[MAX_ACC];
 static call calls[MAX_CALLS];
+static int next_call; /* call ids are handed out in rotation, so an ended call's id is not reused at once */
 static buddy buddies[MAX_BUDDIES];
 static int muted, capture_dev, playback_dev, in_volume = 100, out_volume = 100, echo_cancel = 1;
 
@@ -407,8 +408,9 @@ EXPORT int pjsip_bridge_make_call(int acc, const char *uri) {
     if (!running) { fail("PJSUA not initialized"); goto out; }
     if (!valid_acc(acc)) { fail("Invalid account"); goto out; }
     if (!uri || strncasecmp(uri, "sip:", 4) != 0 || strlen(uri) <= 4) { fail("Invalid URI"); goto out; }
-    for (int i = 0; i < MAX_CALLS; i++) if (!calls[i].used) { id = i; break; }
+    for (int n = 0, i; n < MAX_CALLS; n++) if (!calls[i = (next_call + n) % MAX_CALLS].used) { id = i; break; }
     if (id < 0) { fail("Too many calls"); goto out; }
+    next_call = (id + 1) % MAX_CALLS;
     memset(&calls[id], 0, sizeof calls[id]);
     calls[id].used = 1;
     calls[id].acc = acc;
