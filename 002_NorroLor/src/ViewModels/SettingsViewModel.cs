@@ -1448,7 +1448,7 @@ public class SettingsViewModel : ObservableObject
         // License
         ActivateLicenseCommand = new AsyncRelayCommand(ExecuteActivateLicense);
         DeactivateLicenseCommand = new AsyncRelayCommand(ExecuteDeactivateLicense);
-        ContinueAsFreeCommand = new RelayCommand(() => _licenseService.ContinueAsFree());
+        ContinueAsFreeCommand = new RelayCommand(() => { _licenseService.ContinueAsFree(); OnLicenseChanged(this, EventArgs.Empty); });
         FetchPackagesCommand = new AsyncRelayCommand(ExecuteFetchPackages);
         // Fire and forget, because RelayCommand cannot await; the confirmation panel is closed
         // when the deactivation finishes.
@@ -1668,6 +1668,7 @@ public class SettingsViewModel : ObservableObject
 
         // Subscribe to license changes so UI updates in real time
         _licenseService.LicenseActivated += OnLicenseChanged;
+        _licenseService.LicenseDowngraded += OnLicenseChanged;
 
         // Subscribe to AMI connection state changes
         try
@@ -1745,6 +1746,7 @@ public class SettingsViewModel : ObservableObject
     public void Cleanup()
     {
         _licenseService.LicenseActivated -= OnLicenseChanged;
+        _licenseService.LicenseDowngraded -= OnLicenseChanged;
         var ami = App.GetService<Services.AMIService>();
         if (ami != null) ami.ConnectionStateChanged -= OnAMIConnectionStateChanged;
     }
@@ -2235,10 +2237,7 @@ public class SettingsViewModel : ObservableObject
             // A generic message is shown when the service gives no reason.
             ActivationError = _licenseService.ActivationError ?? "Failed to deactivate license. Please try again.";
         }
-        OnPropertyChanged(nameof(IsActivated));
-        OnPropertyChanged(nameof(CurrentTier));
-        OnPropertyChanged(nameof(PackageDisplayName));
-        OnPropertyChanged(nameof(PackageSlug));
+        OnLicenseChanged(this, EventArgs.Empty);
         ShowDeactivateConfirm = false;
     }
 
@@ -2451,6 +2450,8 @@ public class SettingsViewModel : ObservableObject
             OnPropertyChanged(nameof(CanUseTLS));
         });
     }
+
+    private void OnLicenseChanged(object? sender, string reason) => OnLicenseChanged(sender, EventArgs.Empty);
 
     /// <summary>
     /// Normalises whatever the user types or pastes into the canonical key shape. Only letters,
@@ -2703,15 +2704,19 @@ public class SettingsViewModel : ObservableObject
         MessagingDefaultSim = MessagingSim;
         if (MessagingWhatsAppAccount != null)
             MessagingDefaultWhatsApp = MessagingWhatsAppAccount.Id;
+        var lastSms = _settingsService.SmsWapiSettings;
         _settingsService.SmsWapiSettings = new SMSWapiSettings
         {
             Enabled = MessagingEnabled, ApiSecret = ResolvePassword(MessagingApiSecret, _actualMessagingApiSecret),
             DefaultDeviceId = MessagingDefaultDeviceId, DefaultSim = MessagingDefaultSim,
-            DefaultWhatsAppAccount = MessagingDefaultWhatsApp, PollingIntervalSeconds = MessagingPollingInterval
+            DefaultWhatsAppAccount = MessagingDefaultWhatsApp, PollingIntervalSeconds = MessagingPollingInterval,
+            LastUsedChannelRawValue = lastSms.LastUsedChannelRawValue, LastUsedDeviceId = lastSms.LastUsedDeviceId,
+            LastUsedSim = lastSms.LastUsedSim, LastUsedWhatsAppAccount = lastSms.LastUsedWhatsAppAccount
         };
         // The messaging settings are persisted by their own call, separately from the general
-        // SaveSettings at the end.
+        // SaveSettings at the end, and applied to the running service at once.
         _settingsService.SaveSMSWapiSettings();
+        App.GetService<Services.SMSWapiService>()?.Configure(_settingsService.SmsWapiSettings);
 
         // General
         var ui = _settingsService.UiSettings;
