@@ -1165,7 +1165,8 @@ public partial class App : Application
 
             case "answer":
                 // Only the first ringing call in ActiveCalls is answered when several are ringing.
-                var ringingCall = sipService.ActiveCalls.FirstOrDefault(c => c.State == Models.CallState.Ringing);
+                // Incoming calls start as Incoming; the tray answers both states too.
+                var ringingCall = sipService.ActiveCalls.FirstOrDefault(c => c.State is Models.CallState.Ringing or Models.CallState.Incoming);
                 if (ringingCall != null)
                 {
                     sipService.AnswerCall(ringingCall);

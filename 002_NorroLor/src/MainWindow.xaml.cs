@@ -173,7 +173,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
     private void OnHistoryDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (HistoryList.SelectedItem is CallHistoryEntry entry)
+        if (HistoryListBox.SelectedItem is CallHistoryEntry entry)
         {
             _viewModel.CallHistoryItemCommand.Execute(entry);
         }

@@ -94,7 +94,8 @@ public class CrmIntegrationTests
         settings.Integrations = new() { cfg };
         await svc.InitializeIntegrationAsync(cfg);
 
-        svc.PushCustomApiEvent("call_ringing", new ActiveCall { RemoteAddress = "+40721234567", DisplayName = "Ana Pop", Direction = CallDirection.Incoming });
+        svc.PushCustomApiEvent("call_ringing", new ActiveCall { RemoteAddress = "+40721234567", DisplayName = "Ana Pop", Direction = CallDirection.Incoming },
+            pbxInfo: new CallInfo { DidNumber = "0215550100", QueueName = "Sales" });
 
         for (int i = 0; i < 150 && custom.Events.Count == 0; i++) await Task.Delay(100);
         var ev = Assert.Single(custom.Events);
@@ -103,6 +104,7 @@ public class CrmIntegrationTests
         Assert.Equal("call_ringing", ev.GetProperty("event").GetString());
         Assert.Equal("incoming", ev.GetProperty("direction").GetString());
         Assert.Equal("Ana Pop", ev.GetProperty("caller_name").GetString());
+        Assert.Equal(("0215550100", "Sales"), (ev.GetProperty("did_number").GetString(), ev.GetProperty("queue_name").GetString()));
     }
 
     [Theory]

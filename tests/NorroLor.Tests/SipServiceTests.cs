@@ -114,6 +114,43 @@ public sealed class SipServiceTests : IDisposable
     }
 
     [Fact]
+    public void A_dialled_number_passes_the_dial_rules_once()
+    {
+        _settings.DialRules = [new DialRule { Condition = DialRuleCondition.LengthLessThan, Pattern = "5", Action = DialRuleAction.Prefix, Replacement = "9" }];
+        _sip.Initialize();
+        _sip.RegisterAccount(Account());
+
+        Assert.Equal("9123", _sip.MakeCall("123").RemoteAddress);
+    }
+
+    [Fact]
+    public void A_call_placed_while_muted_starts_muted()
+    {
+        _sip.Initialize();
+        _sip.RegisterAccount(Account());
+        _sip.MakeCall("201");
+        _sip.ToggleMute();
+
+        Assert.True(_sip.MakeCall("202").IsMuted);
+    }
+
+    [Fact]
+    public void Without_the_native_engine_BLF_status_is_Unknown_and_unsubscribing_leaves_the_engine_alone()
+    {
+        _sip.Initialize();
+        _sip.RegisterAccount(Account());
+        _sip.SubscribeBLF([new BLFEntry { Extension = "201" }]);
+        var native = typeof(SIPService).GetProperty(nameof(SIPService.IsNativeAvailable))!;
+        native.SetValue(_sip, false); // as the constructor leaves it when pjsip_bridge is missing
+
+        Assert.Equal(BLFStatus.Unknown, _sip.GetBLFStatus("201"));
+        _sip.UnsubscribeBLF("201");
+        _sip.UnsubscribeAllBLF();
+        native.SetValue(_sip, true);
+        Assert.NotEqual(BLFStatus.Unknown, _sip.GetBLFStatus("201")); // still subscribed in the engine
+    }
+
+    [Fact]
     public async Task A_placed_call_is_muted_and_recorded_to_a_WAV_file_in_the_recordings_folder()
     {
         var folder = Directory.CreateTempSubdirectory("norrolor-rec").FullName;

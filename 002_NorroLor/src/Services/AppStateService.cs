@@ -160,8 +160,9 @@ namespace NorroLor.Services
                             _sip.RefreshAudioDevices();
 
                             // The device list is refreshed straight away, but the saved device is
-                            // applied only once no call is active.
-                            if (_sip.ActiveCalls.Any())
+                            // applied only once no call is active. An ended call stays listed for a
+                            // moment, so only calls that have not ended count.
+                            if (_sip.ActiveCalls.Any(c => c.State != CallState.Ended))
                             {
                                 // Defer the device switch until the call ends — switching mid-call would drop audio.
                                 _log.Info("[Audio] Active call in progress — deferring ApplySavedAudioSettings until call ends");
@@ -187,7 +188,7 @@ namespace NorroLor.Services
                 _sip.OnCallStateChanged += call =>
                 {
                     if (!_audioApplyPending) return;
-                    if (_sip.ActiveCalls.Any()) return; // still have calls
+                    if (_sip.ActiveCalls.Any(c => c.State != CallState.Ended)) return; // still have calls
 
                     // All calls ended — apply the deferred device change
                     Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
@@ -195,7 +196,7 @@ namespace NorroLor.Services
                         // Checked again on the dispatcher because the call state may have changed
                         // between queueing and running. The flag is cleared before applying, so
                         // the change runs only once.
-                        if (_audioApplyPending && !_sip.ActiveCalls.Any())
+                        if (_audioApplyPending && !_sip.ActiveCalls.Any(c => c.State != CallState.Ended))
                         {
                             _log.Info("[Audio] Calls ended — applying deferred audio settings");
                             _audioApplyPending = false;

@@ -131,10 +131,18 @@ public class FloatingCallWindowManager
     {
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
         {
+            // A row clicked again (a double click raises the click too) brings its open popup
+            // forward, as ShowPopupForCall does.
+            var historyId = $"history-{entry.Id}";
+            if (_popupWindows.TryGetValue(historyId, out var existing))
+            {
+                existing.Activate();
+                return;
+            }
+
             var vm = new CallPopupViewModel(_sipService, _settingsService, _log, _labelMapping, _featureGate, _contacts);
             vm.InitializeFromHistory(entry);
 
-            var historyId = $"history-{entry.Id}";
             vm.CloseRequested += (_, _) => ClosePopup(historyId);
             vm.SendMessageRequested += (_, _) =>
             {
@@ -149,8 +157,6 @@ public class FloatingCallWindowManager
                 Title = "Call History"
             };
             window.Show();
-            // An existing entry with the same key is overwritten without being closed, leaving the
-            // old window open and untracked.
             _popupWindows[historyId] = window;
         });
     }

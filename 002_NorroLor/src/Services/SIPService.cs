@@ -219,6 +219,10 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         return _settings.Accounts.FirstOrDefault(a => a.Id == call.AccountId);
     }
 
+    // The PBX data (DID, IVR, queue, wait) the call's open popup holds, as the history entry takes it.
+    private static CallInfo? FindPopupCallInfo(ActiveCall call) =>
+        App.GetService<FloatingCallWindowManager>()?.GetPopupCallInfo(call.Id);
+
     // Bind the UI-thread dispatcher lazily (Application.Current only exists once
     // WPF has finished startup; earlier calls fall back to the current thread).
     private System.Windows.Threading.Dispatcher Dispatcher
@@ -246,7 +250,7 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         try
         {
             string? accountUsername = FindAccountForCall(call)?.Username;
-            IntegrationService?.PushCustomApiEvent(eventName, call, durationSeconds, null, accountUsername);
+            IntegrationService?.PushCustomApiEvent(eventName, call, durationSeconds, FindPopupCallInfo(call), accountUsername);
         }
         catch (Exception ex)
         {
@@ -777,7 +781,9 @@ public class SIPService : NorroLor.Helpers.ObservableObject
             var call = new ActiveCall(finalDest, destination, CallState.Dialing, CallDirection.Outgoing, selectedAccount.Id)
             {
                 Id = ourCallId,
-                StartTime = DateTime.UtcNow
+                StartTime = DateTime.UtcNow,
+                // The bridge's mute holds for every call, so a new call starts with it.
+                IsMuted = IsMuted
             };
 
             _activeCalls.Add(call);
@@ -1241,6 +1247,7 @@ public class SIPService : NorroLor.Helpers.ObservableObject
     /// </summary>
     public BLFStatus GetBLFStatus(string extension_)
     {
+        if (!IsNativeAvailable) return BLFStatus.Unknown;
         var state = Native.PjsipBridge.pjsip_bridge_get_blf_status(extension_);
         return state switch
         {
@@ -1254,6 +1261,7 @@ public class SIPService : NorroLor.Helpers.ObservableObject
 
     public void UnsubscribeBLF(string extension_)
     {
+        if (!IsNativeAvailable) return;
         Native.PjsipBridge.pjsip_bridge_unsubscribe_blf(extension_);
         _blfSubscriptions.Remove(extension_);
         _blfStatuses.Remove(extension_);
@@ -1262,6 +1270,7 @@ public class SIPService : NorroLor.Helpers.ObservableObject
 
     public void UnsubscribeAllBLF()
     {
+        if (!IsNativeAvailable) return;
         foreach (var ext in _blfSubscriptions.Keys.ToList())
             Native.PjsipBridge.pjsip_bridge_unsubscribe_blf(ext);
         _blfSubscriptions.Clear();
@@ -2127,7 +2136,8 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         var call = new ActiveCall(number, displayName, CallState.Incoming, CallDirection.Incoming, accountGuid)
         {
             Id = ourCallId,
-            StartTime = DateTime.UtcNow
+            StartTime = DateTime.UtcNow,
+            IsMuted = IsMuted
         };
 
         // Store PAI values on the call for caller info display

@@ -265,7 +265,12 @@ public class TrayIconService : IDisposable
         _contextMenu.Items.Add(openItem);
 
         var settingsItem = new Forms.ToolStripMenuItem("Settings...");
-        settingsItem.Click += (_, _) => BringMainWindowToFront();
+        settingsItem.Click += (_, _) =>
+        {
+            BringMainWindowToFront();
+            // Queued after the window is brought forward, so Settings opens over it.
+            _dispatcher.BeginInvoke(new Action(() => App.GetService<ViewModels.MainViewModel>()?.OpenSettingsCommand.Execute(null)));
+        };
         _contextMenu.Items.Add(settingsItem);
 
         _contextMenu.Items.Add(new Forms.ToolStripSeparator());

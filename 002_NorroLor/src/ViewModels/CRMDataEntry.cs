@@ -37,12 +37,14 @@ namespace NorroLor.ViewModels
         public string? CustomColor { get; set; }
 
         /// <summary>
-        /// Returns an emoji icon based on the field label, or a custom icon if specified.
+        /// Returns an emoji icon based on the field label, or a custom icon if specified; a header
+        /// gets its source's icon.
         /// </summary>
         public string FieldIcon
         {
             get
             {
+                if (IsHeader) return SourceIcon;
                 // The check is for null only, so an empty or unknown CustomIcon gives the generic
                 // clipboard emoji instead of the label's own icon.
                 if (CustomIcon != null)

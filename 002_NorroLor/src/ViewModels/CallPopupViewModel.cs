@@ -286,6 +286,7 @@ public class CallPopupViewModel : ObservableObject, IDisposable
                 OnPropertyChanged(nameof(QueueDisplay));
                 OnPropertyChanged(nameof(WaitTimeDisplay));
                 OnPropertyChanged(nameof(HasCRMData));
+                OnPropertyChanged(nameof(ShowCRMData));
                 OnPropertyChanged(nameof(CRMDataEntries));
             }
         }
@@ -387,6 +388,9 @@ public class CallPopupViewModel : ObservableObject, IDisposable
     /// </summary>
     public bool HasCRMData => PBXCallInfo?.IntegrationData?.Count > 0;
 
+    /// <summary>CRM rows show when the popup setting allows them and there is CRM data.</summary>
+    public bool ShowCRMData => _settingsService.CallPopupSettings.ShowIntegrationData && HasCRMData;
+
     /// <summary>
     /// Parsed CRM/integration data entries for rendering.
     /// </summary>
@@ -401,13 +405,11 @@ public class CallPopupViewModel : ObservableObject, IDisposable
             // is a header, then the fixed fields, then custom fields, then display fields.
             foreach (var (source, integData) in data)
             {
-                var icon = CRMDataEntry.GetSourceIcon(source);
-
-                // Header with URL
+                // Header with URL; its FieldIcon is the source's icon.
                 yield return new CRMDataEntry
                 {
                     Source = source,
-                    Label = $"{icon} {char.ToUpper(source[0])}{source[1..]}",
+                    Label = $"{char.ToUpper(source[0])}{source[1..]}",
                     IsHeader = true,
                     HasUrl = !string.IsNullOrEmpty(integData.Url),
                     UrlValue = integData.Url ?? ""
@@ -585,6 +587,7 @@ public class CallPopupViewModel : ObservableObject, IDisposable
         if (!isNewInfo)
         {
             OnPropertyChanged(nameof(HasCRMData));
+            OnPropertyChanged(nameof(ShowCRMData));
             OnPropertyChanged(nameof(CRMDataEntries));
         }
 

@@ -649,6 +649,20 @@ public class MainViewModel : ObservableObject
                     LoadBLFEntries();
                 });
             }
+            // The Contacts and Messages tabs and the capped history and contacts lists follow too.
+            else if (e.PropertyName is nameof(FeatureGateService.CanUseContacts) or nameof(FeatureGateService.CanUseMessaging)
+                     or nameof(FeatureGateService.CanUseCallHistory))
+            {
+                Application.Current?.Dispatcher.BeginInvoke(() =>
+                {
+                    OnPropertyChanged(nameof(CanUseContacts));
+                    OnPropertyChanged(nameof(CanUseMessaging));
+                    OnPropertyChanged(nameof(FilteredCallHistory));
+                    OnPropertyChanged(nameof(HasMoreHistory));
+                    OnPropertyChanged(nameof(FilteredContacts));
+                    OnPropertyChanged(nameof(HasMoreContacts));
+                });
+            }
         };
 
         // The BLF polling timer starts before the first BLF load. Its first tick comes 30 seconds
@@ -663,11 +677,9 @@ public class MainViewModel : ObservableObject
     private void ExecuteDial()
     {
         if (string.IsNullOrWhiteSpace(DialNumber)) return;
-        // Dial rules apply to the trimmed input. Both forms are logged so the rewrite can be
-        // traced.
-        var dialed = _settingsService.ApplyDialRules(DialNumber.Trim());
-        _log.Info($"[MainVM] Dialing: {DialNumber} → {dialed}");
-        _sipService.MakeCall(dialed, SelectedAccount);
+        // MakeCall applies the dial rules to the trimmed input and logs the rewrite.
+        _log.Info($"[MainVM] Dialing: {DialNumber}");
+        _sipService.MakeCall(DialNumber.Trim(), SelectedAccount);
         // Clearing the number also clears the history and contacts filter.
         DialNumber = "";
     }
@@ -793,6 +805,7 @@ public class MainViewModel : ObservableObject
             });
         }
         OnPropertyChanged(nameof(FilteredContacts));
+        OnPropertyChanged(nameof(HasMoreContacts));
     }
 
     private void ExecuteBLFPickup(string? ext)
@@ -857,6 +870,7 @@ public class MainViewModel : ObservableObject
     {
         Application.Current?.Dispatcher.BeginInvoke(() =>
         {
+            UpdateActiveCall(call);
             // The popup opens on outgoing dialing or early media. Incoming calls raise it through
             // HandleIncomingCall instead.
             if (call.Direction == CallDirection.Outgoing &&
@@ -868,13 +882,13 @@ public class MainViewModel : ObservableObject
             if (call.State == CallState.Connected)
             {
                 // The duration timer runs only from the Connected state. Ended stops it, and the
-                // call is then recorded.
+                // history SIPService has saved for the call is reloaded.
                 StartCallDurationTimer();
             }
             else if (call.State == CallState.Ended)
             {
                 StopCallDurationTimer();
-                AddToCallHistory(call);
+                LoadCallHistory();
             }
             // Registration is re-read after every call state change, not just on registration
             // events.
@@ -886,34 +900,37 @@ public class MainViewModel : ObservableObject
     {
         Application.Current?.Dispatcher.BeginInvoke(() =>
         {
+            UpdateActiveCall(call);
             CallPopupRequested?.Invoke(this, call);
         });
+    }
+
+    /// <summary>
+    /// The in-call panel follows the call whose state changed and, once it ends, the next call not
+    /// ended. The call object changes in place, so the properties read from it are raised here.
+    /// </summary>
+    private void UpdateActiveCall(ActiveCall call)
+    {
+        if (call.State != CallState.Ended)
+            ActiveCall = call;
+        else if (ActiveCall == null || ActiveCall.State == CallState.Ended)
+            ActiveCall = _sipService.ActiveCalls.FirstOrDefault(c => c.State != CallState.Ended);
+        OnPropertyChanged(nameof(HasActiveCall));
+        OnPropertyChanged(nameof(IsIncoming));
+        OnPropertyChanged(nameof(IsConnected));
+        OnPropertyChanged(nameof(ActiveCallRemoteAddress));
     }
 
     public void LoadCallHistory()
     {
         CallHistory.Clear();
-        // The list is kept newest first, matching the position Insert(0) uses in AddToCallHistory.
+        // The list is kept newest first.
         foreach (var entry in _settingsService.CallHistory.OrderByDescending(h => h.Timestamp))
         {
             CallHistory.Add(entry);
         }
         OnPropertyChanged(nameof(FilteredCallHistory));
-    }
-
-    private void AddToCallHistory(ActiveCall call)
-    {
-        var entry = new CallHistoryEntry(
-            call.RemoteAddress,
-            call.DisplayName,
-            call.Direction,
-            call.StartTime ?? DateTime.UtcNow,
-            call.ConnectTime.HasValue ? (DateTime.UtcNow - call.ConnectTime.Value).TotalSeconds : 0,
-            call.ConnectTime.HasValue);
-        _settingsService.AddToHistory(entry);
-        // The entry is persisted first, then shown at the top without reloading the whole history.
-        CallHistory.Insert(0, entry);
-        OnPropertyChanged(nameof(FilteredCallHistory));
+        OnPropertyChanged(nameof(HasMoreHistory));
     }
 
     public void LoadBLFEntries()
