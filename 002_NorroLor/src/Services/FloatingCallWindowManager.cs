@@ -132,9 +132,9 @@ public class FloatingCallWindowManager
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
         {
             // A row clicked again (a double click raises the click too) brings its open popup
-            // forward, as ShowPopupForCall does.
+            // forward, as ShowPopupForCall does; one closed by the window itself opens anew.
             var historyId = $"history-{entry.Id}";
-            if (_popupWindows.TryGetValue(historyId, out var existing))
+            if (_popupWindows.TryGetValue(historyId, out var existing) && existing.IsVisible)
             {
                 existing.Activate();
                 return;
