@@ -45,6 +45,8 @@ public enum TelvarioEventKind : uint
     SubscriptionState = 5,
     /// <summary>Payload.Presence.</summary>
     PresenceStateChanged = 6,
+    /// <summary>Payload.Message; a SIP MESSAGE for Account.</summary>
+    Message = 7,
 }
 
 public enum TelvarioRegistrationState
