@@ -32,6 +32,8 @@
 enum { OK, INVALID_ARGUMENT, INVALID_HANDLE, INVALID_STATE, NOT_FOUND, BUFFER_TOO_SMALL, BUSY, CLOCK_BEHIND, UNSUPPORTED };
 /* EV_MESSAGE is TelvarioEventKind.Message: a SIP MESSAGE for an account (Payload.Message). */
 enum { EV_NONE, EV_REGISTRATION, EV_CALL_STATE, EV_CALL_MEDIA, EV_TRANSFER_STATUS, EV_SUBSCRIPTION_STATE, EV_PRESENCE, EV_MESSAGE };
+static const char *event_names[] = { "none", "registration", "call_state", "call_media", "transfer_status",
+                                     "subscription_state", "presence_state_changed", "message" };
 enum { REG_UNREGISTERED = 0, REG_REGISTERED = 2, REG_REFRESHING = 3, REG_RETRYING = 4, REG_FAILED = 5 };
 enum { FAILURE_NONE, FAILURE_AUTH, FAILURE_TRANSPORT, FAILURE_TRANSIENT };
 enum { CALL_NULL, CALL_CALLING, CALL_INCOMING, CALL_EARLY, CALL_CONFIRMED, CALL_DISCONNECTED };
@@ -330,7 +332,7 @@ enum { N_EVENTS, N_CALLS_PLACED, N_CALLS_INCOMING, N_CALLS_ANSWERED, N_CALLS_END
 typedef struct {
     uint64_t handle, stack, account, other;
     int kind;
-    uint32_t state, held;                 /* account: registration state; call: call state, held here */
+    uint32_t state, held;                 /* account: registration state; call: call state, held here; network media: its port */
     uint64_t placed_ms, expires_ms, answered_ms;
     char *target, *call_id;               /* account: its AOR; call: the remote party; subscription: the watched entity */
     char *token, *note, *headers, *local_media, *package;
@@ -460,7 +462,8 @@ static int put_text(const char *text, size_t len, char *buffer, size_t capacity,
 static void set_field(char *field, size_t size, const char *text, size_t len)
 {
     len = !text ? 0 : len < size - 1 ? len : size - 1;
-    memcpy(field, text, len);
+    if (len)
+        memcpy(field, text, len);
     field[len] = 0;
 }
 
@@ -521,9 +524,7 @@ static tv_event *queue_event(object *s, uint32_t kind, uint64_t account, uint64_
     q->ev.call = call;
     st(s)->counts[N_EVENTS]++;
     if (st(s)->capturing)
-        add_text(&st(s)->capture, "%s account %llu call %llu\n", kind <= EV_MESSAGE ? (const char *[]){ "none", "registration",
-                 "call_state", "call_media", "transfer_status", "subscription_state", "presence_state_changed", "message" }[kind] : "unknown",
-                 (unsigned long long)account, (unsigned long long)call);
+        add_text(&st(s)->capture, "%s account %llu call %llu\n", event_names[kind], (unsigned long long)account, (unsigned long long)call);
     return &q->ev;
 }
 
@@ -638,12 +639,7 @@ EXPORT const char *telvario_status_name(int status)
     return status >= 0 && status <= UNSUPPORTED ? names[status] : "unknown";
 }
 
-EXPORT const char *telvario_event_kind_name(uint32_t kind)
-{
-    static const char *names[] = { "none", "registration", "call_state", "call_media", "transfer_status",
-                                   "subscription_state", "presence_state_changed", "message" };
-    return kind <= EV_MESSAGE ? names[kind] : "unknown";
-}
+EXPORT const char *telvario_event_kind_name(uint32_t kind) { return kind <= EV_MESSAGE ? event_names[kind] : "unknown"; }
 
 EXPORT int telvario_abi_version(tv_abi_version *out)
 {
@@ -1266,10 +1262,8 @@ EXPORT int telvario_account_push_echo(uint64_t stack, uint64_t account, tv_push_
 EXPORT int telvario_account_rebind(uint64_t stack, uint64_t account, uint32_t transport, const char *remote, size_t remote_len,
                                    const char *contact, size_t contact_len, uint64_t now_ms)
 {
-    (void)transport, (void)remote, (void)remote_len, (void)now_ms;
+    (void)transport, (void)remote, (void)remote_len, (void)contact, (void)contact_len, (void)now_ms;
     IN_STACK(s, a, account, O_ACCOUNT);
-    if (contact_len)
-        replace(&a->note, contact, contact_len);
     registration_event(s, a, REG_REGISTERED, FAILURE_NONE, 200);
     return done(OK);
 }
@@ -3888,7 +3882,7 @@ EXPORT int telvario_network_media_open(uint64_t stack, char *buffer, size_t capa
     object *n = add(O_NETWORK_MEDIA, stack);
     if (!n)
         return done(fail(BUSY, "no free handle"));
-    n->target = copy(address, strlen(address)), n->expires_ms = port;
+    n->target = copy(address, strlen(address)), n->state = port;
     st(s)->ports[st(s)->port_count++] = port;
     return done(OK);
 }
@@ -3927,7 +3921,7 @@ EXPORT int telvario_network_media_close(uint64_t stack, const char *address, siz
     object *n = network_media(stack, address, address_len);
     if (!n)
         return done(fail(NOT_FOUND, "no network media at %.*s", (int)address_len, address));
-    release_port(st(s), (uint32_t)n->expires_ms);
+    release_port(st(s), n->state);
     forget(n);
     return done(OK);
 }
