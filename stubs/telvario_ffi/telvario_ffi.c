@@ -1167,6 +1167,22 @@ static int apply_call_config(object *s, object *c, const tv_call_config *config)
     return OK;
 }
 
+/* Places a call from the account to the config's target (under the lock). */
+static int place(object *s, uint64_t account, const tv_call_config *config, uint64_t now_ms, object **placed)
+{
+    object *c = new_call(s, account, config->target, now_ms, CALL_CALLING);
+    if (!c)
+        return fail(BUSY, "no free handle");
+    if (apply_call_config(s, c, config)) {
+        forget(c);
+        return INVALID_ARGUMENT;
+    }
+    call_event(s, c, EV_CALL_STATE, 0, 0, 0, NULL);
+    st(s)->counts[N_CALLS_PLACED]++;
+    *placed = c;
+    return OK;
+}
+
 /* ---- accounts ---- */
 
 EXPORT int telvario_account_add(uint64_t stack, const tv_account_config *config, uint64_t *account)
@@ -1801,17 +1817,11 @@ EXPORT int telvario_call_place(uint64_t stack, uint64_t account, const tv_call_c
         return fail(INVALID_ARGUMENT, "the call has no target");
     IN_STACK(s, a, account, O_ACCOUNT);
     (void)a;
-    object *c = new_call(s, account, config->target, now_ms, CALL_CALLING);
-    if (!c)
-        return done(fail(BUSY, "no free handle"));
-    if (apply_call_config(s, c, config)) {
-        forget(c);
-        return done(INVALID_ARGUMENT);
-    }
-    call_event(s, c, EV_CALL_STATE, 0, 0, 0, NULL);
-    st(s)->counts[N_CALLS_PLACED]++;
-    *call = c->handle;
-    return done(OK);
+    object *c;
+    int status = place(s, account, config, now_ms, &c);
+    if (!status)
+        *call = c->handle;
+    return done(status);
 }
 
 static int ring(uint64_t stack, uint64_t call, const tv_call_config *config)
@@ -2178,17 +2188,11 @@ EXPORT int telvario_call_consult(uint64_t stack, uint64_t call, const tv_call_co
     int status = live_call(stack, call, 1, &s, &c);
     if (status)
         return status;
-    object *n = new_call(s, c->account, config->target, now_ms, CALL_CALLING);
-    if (!n)
-        return done(fail(BUSY, "no free handle"));
-    if (apply_call_config(s, n, config)) {
-        forget(n);
-        return done(INVALID_ARGUMENT);
-    }
+    object *n;
+    if ((status = place(s, c->account, config, now_ms, &n)))
+        return done(status);
     c->held = 1;
     call_event(s, c, EV_CALL_MEDIA, 200, 0, 0, NULL);
-    call_event(s, n, EV_CALL_STATE, 0, 0, 0, NULL);
-    st(s)->counts[N_CALLS_PLACED]++;
     *consultation = n->handle;
     return done(OK);
 }
@@ -2223,15 +2227,9 @@ EXPORT int telvario_call_accept_transfer(uint64_t stack, uint64_t call, const tv
     int status = live_call(stack, call, 0, &s, &c);
     if (status)
         return status;
-    object *n = new_call(s, c->account, config->target, now_ms, CALL_CALLING);
-    if (!n)
-        return done(fail(BUSY, "no free handle"));
-    if (apply_call_config(s, n, config)) {
-        forget(n);
-        return done(INVALID_ARGUMENT);
-    }
-    call_event(s, n, EV_CALL_STATE, 0, 0, 0, NULL);
-    st(s)->counts[N_CALLS_PLACED]++;
+    object *n;
+    if ((status = place(s, c->account, config, now_ms, &n)))
+        return done(status);
     transfer_event(s, c, 200, 0, n->target);
     *placed = n->handle;
     end_transferred(s, c, n->handle);
