@@ -423,7 +423,7 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // If we're the second instance that exited early, skip all shutdown logic
         if (_isSecondInstance)
@@ -460,7 +460,7 @@ public partial class App : Application
         try
         {
             var appState = _host.Services.GetRequiredService<AppStateService>();
-            await appState.ShutdownAsync();
+            Task.Run(() => appState.ShutdownAsync()).GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
@@ -473,7 +473,7 @@ public partial class App : Application
 
         SingleInstanceHelper.StopPipeListener();
 
-        await _host.StopAsync();
+        Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
         _host.Dispose();
 
         // The mutex is released only after the host stops. A new instance launched during teardown
@@ -797,6 +797,8 @@ public partial class App : Application
                 {
                     var exe = Environment.ProcessPath
                               ?? System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+                    try { _singleInstanceMutex?.ReleaseMutex(); } catch { }
+                    _singleInstanceMutex?.Dispose();
                     if (!string.IsNullOrEmpty(exe))
                         System.Diagnostics.Process.Start(
                             new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = true });
