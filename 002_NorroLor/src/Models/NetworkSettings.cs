@@ -23,7 +23,7 @@ public class NetworkSettings
     /// <summary>
     /// Verify TLS certificate.
     /// </summary>
-    public bool TlsVerifyCertificate { get; set; }
+    public bool TlsVerifyCertificate { get; set; } = true;
 
     /// <summary>
     /// STUN server address.
