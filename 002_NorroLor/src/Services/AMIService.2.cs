@@ -153,6 +153,8 @@ public sealed class AMIService : IDisposable
             catch (Exception loginEx)
             {
                 _log.Error("[AMI] Login failed, scheduling reconnect", loginEx);
+                _receiveCts.Cancel();
+                CloseConnection();
                 IsConnected = false;
                 IsLoggedIn = false;
                 ConnectionStateChanged?.Invoke();
@@ -341,6 +343,8 @@ public sealed class AMIService : IDisposable
                 }
                 catch (Exception ex)
                 {
+                    if (ct.IsCancellationRequested)
+                        return;
                     _log.Error("[AMI] Receive error, scheduling reconnect", ex);
                     IsConnected = false;
                     IsLoggedIn = false;
