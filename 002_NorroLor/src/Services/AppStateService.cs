@@ -46,6 +46,8 @@ namespace NorroLor.Services
         // Call data cache — keyed by normalized phone number (last 9 digits)
         private readonly Dictionary<string, AMICallInfo> _callDataByPhone = new();
         private readonly Dictionary<string, Dictionary<string, IntegrationData>> _crmDataByPhone = new();
+        private readonly object _crmLock = new();
+        private readonly HashSet<string> _crmLookupsInFlight = new();
         private int _initGuard;  // 0 = not started, 1 = running/completed. Interlocked guard against double-invocation.
 
         public AppStateService(LogService log, SettingsService settings, SIPService sip,
@@ -607,20 +609,25 @@ namespace NorroLor.Services
         public Dictionary<string, IntegrationData>? GetCachedCRMData(string phone)
         {
             var key = NormalizePhoneKey(phone);
-            return _crmDataByPhone.TryGetValue(key, out var data) ? data : null;
+            lock (_crmLock)
+                return _crmDataByPhone.TryGetValue(key, out var data) ? data : null;
         }
 
         public async Task EnsureCRMLookupAsync(string phoneKey, string rawPhone)
         {
             // Skip if already looked up
-            if (_crmDataByPhone.ContainsKey(phoneKey)) return;
+            lock (_crmLock)
+            {
+                if (_crmDataByPhone.ContainsKey(phoneKey) || !_crmLookupsInFlight.Add(phoneKey)) return;
+            }
 
             try
             {
                 var results = await _integration.LookupCallerAsync(rawPhone);
                 if (results.Count > 0)
                 {
-                    _crmDataByPhone[phoneKey] = results;
+                    lock (_crmLock)
+                        _crmDataByPhone[phoneKey] = results;
                     _log.Info($"[AppState] CRM lookup for {phoneKey}: {results.Count} results");
 
                     Application.Current.Dispatcher.BeginInvoke(() =>
@@ -638,6 +645,11 @@ namespace NorroLor.Services
             catch (Exception ex)
             {
                 _log.Error($"[AppState] CRM lookup failed for {phoneKey}: {ex.Message}");
+            }
+            finally
+            {
+                lock (_crmLock)
+                    _crmLookupsInFlight.Remove(phoneKey);
             }
         }
 
