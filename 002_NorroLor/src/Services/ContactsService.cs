@@ -63,8 +63,11 @@ public class ContactsService
         var normalized = NormalizePhoneNumber(phoneNumber);
 
         // Check cache first
-        if (_phoneCache.TryGetValue(normalized, out var cached))
-            return cached;
+        lock (_phoneCache)
+        {
+            if (_phoneCache.TryGetValue(normalized, out var cached))
+                return cached;
+        }
 
         // Search local address book
         foreach (var local in _localContacts)
@@ -75,7 +78,7 @@ public class ContactsService
                 if (PhoneNumbersMatch(normalized, normalizedLocal))
                 {
                     var result = ContactEntryToResult(local);
-                    _phoneCache[normalized] = result;
+                    lock (_phoneCache) _phoneCache[normalized] = result;
                     return result;
                 }
             }
@@ -90,7 +93,7 @@ public class ContactsService
                 if (PhoneNumbersMatch(normalized, normalizedRemote))
                 {
                     var result = ContactEntryToResult(remote);
-                    _phoneCache[normalized] = result;
+                    lock (_phoneCache) _phoneCache[normalized] = result;
                     return result;
                 }
             }
@@ -211,8 +214,8 @@ public class ContactsService
             }
 
             // The new maps are built outside the lock and swapped in only at the end, so the lock
-            // covers just the clear-and-refill of the phone cache. Only this method takes the
-            // lock; other readers and writers of the cache do not.
+            // covers just the clear-and-refill of the phone cache. Lookups and other writers of
+            // the cache take the same lock.
             lock (_phoneCache)
             {
                 _phoneCache.Clear();
@@ -233,7 +236,7 @@ public class ContactsService
     /// </summary>
     public void ClearCache()
     {
-        _phoneCache.Clear();
+        lock (_phoneCache) _phoneCache.Clear();
         _allContactsCache.Clear();
         _isCacheValid = false;
     }
@@ -244,7 +247,7 @@ public class ContactsService
     {
         _localContacts.Add(contact);
         _isCacheValid = false;
-        _phoneCache.Clear();
+        lock (_phoneCache) _phoneCache.Clear();
         SaveLocalAddressBook();
         ContactsChanged?.Invoke();
     }
@@ -253,7 +256,7 @@ public class ContactsService
     {
         _localContacts.RemoveAll(c => c.Id == contactId);
         _isCacheValid = false;
-        _phoneCache.Clear();
+        lock (_phoneCache) _phoneCache.Clear();
         SaveLocalAddressBook();
         ContactsChanged?.Invoke();
     }
@@ -265,7 +268,7 @@ public class ContactsService
         {
             _localContacts[idx] = contact;
             _isCacheValid = false;
-            _phoneCache.Clear();
+            lock (_phoneCache) _phoneCache.Clear();
             SaveLocalAddressBook();
             ContactsChanged?.Invoke();
         }
@@ -661,7 +664,7 @@ public class ContactsService
             _isCacheValid = false;
             // The phone cache is cleared because it may hold results taken from the previous
             // remote list, which would otherwise outlive this refresh.
-            _phoneCache.Clear();
+            lock (_phoneCache) _phoneCache.Clear();
             _log.Info($"[Remote Phonebook] Loaded {fetched.Count} contacts");
             ContactsChanged?.Invoke();
         }
