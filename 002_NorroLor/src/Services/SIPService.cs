@@ -717,10 +717,10 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         }
         else
         {
-            // With no account given, the first key in _accounts and the first settings account
-            // that is registered are chosen separately. Both must exist.
-            var firstRegistered = _accounts.Keys.FirstOrDefault();
+            // With no account given, the first settings account that is registered is chosen,
+            // and its key into _accounts is used. It must exist.
             var firstAccount = _settings.Accounts.FirstOrDefault(a => _accounts.ContainsKey(a.Id.ToString()));
+            var firstRegistered = firstAccount?.Id.ToString();
             if (firstRegistered == null || firstAccount == null)
                 throw new SIPException("No registered account", SIPErrorType.RegistrationFailed);
             pjsipAccountId = firstRegistered;
