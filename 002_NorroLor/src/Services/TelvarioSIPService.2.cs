@@ -322,7 +322,7 @@ public sealed partial class TelvarioSIPService : SIPService
             return;
         }
         if (!IsInitialized) { _log.Warning($" [SIP] UnregisterAllAccounts ignored — TELVARIO not initialized"); return; }
-        foreach (var accountId in _registrationRetries.Keys.ToList()) CancelRegistrationRetry(accountId);
+        foreach (var accountId in _registrationRetries.Keys.Union(_registrationTokens.Keys).ToList()) CancelRegistrationRetry(accountId);
         // The values are copied to a list so that removing accounts while iterating is possible.
         foreach (var ea in _accounts.Values.ToList()) RemoveEngineAccount(ea);
         _accounts.Clear();
@@ -469,8 +469,11 @@ public sealed partial class TelvarioSIPService : SIPService
         if (_isPausedForNetwork) throw new SIPException("Network recovering, please wait...", SIPErrorType.CallFailed);
 
         // Dial-string cleanup: "555-123-4567" goes out as "5551234567". Digits and the
-        // dial specials (+, *, #) are kept; everything else is dropped.
-        var sanitized = new string(destination.Where(c => char.IsDigit(c) || c == '+' || c == '*' || c == '#').ToArray());
+        // dial specials (+, *, #) are kept; everything else is dropped. A destination with
+        // letters (a SIP URI or named extension) is only trimmed.
+        var sanitized = destination.Any(char.IsLetter)
+            ? destination.Trim()
+            : new string(destination.Where(c => char.IsDigit(c) || c == '+' || c == '*' || c == '#').ToArray());
         var dialed = _settings.ApplyDialRules(sanitized);
         _log.Info($"[SIPService] After dial rules: '{destination}' → '{dialed}'");
         _log.Info($"[Network] In force for this call: {_effectiveNatConfig}");
