@@ -194,7 +194,17 @@ public sealed partial class TelvarioSIPService : SIPService
             // The new snapshot is recorded as the stack's network before the notice goes out; it
             // is the "from" side of the next change.
             entry.Network = snapshot with { Link = TelvarioLink.Up };
-            pending.Add((entry, TellNetwork(entry, from, entry.Network)));
+            TelvarioRecovery told;
+            try
+            {
+                told = TellNetwork(entry, from, entry.Network);
+            }
+            catch (TelvarioException ex)
+            {
+                _log.Warning("[SIP] Stack '" + entry.Key + "' refused the network-change notice: " + ex.Message);
+                told = TelvarioRecovery.None;
+            }
+            pending.Add((entry, told));
         }
 
         foreach (var (entry, action) in pending)
@@ -732,10 +742,8 @@ public sealed partial class TelvarioSIPService : SIPService
     {
         // The listed reasons are not subscribed again; every other end reason is.
         return reason is not (TelvarioSubscriptionEnd.ClosedByRequest
-                             or TelvarioSubscriptionEnd.Expired
                              or TelvarioSubscriptionEnd.NodeChanged
                              or TelvarioSubscriptionEnd.OptionsRetryRequired
-                             or TelvarioSubscriptionEnd.RefreshRetryRequired
                              or TelvarioSubscriptionEnd.Unsupported
                              or TelvarioSubscriptionEnd.Rejected);
     }
