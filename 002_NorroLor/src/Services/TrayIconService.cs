@@ -48,10 +48,10 @@ public class TrayIconService : IDisposable
 
         _log.Info("[Tray] Initializing system tray icon");
 
-        _iconGreen  = LoadAppIcon();
-        _iconOrange = LoadAppIcon();
-        _iconRed    = LoadAppIcon();
-        _iconGray   = LoadAppIcon();
+        _iconGreen  = CreateColoredIcon(Color.Green);
+        _iconOrange = CreateColoredIcon(Color.Orange);
+        _iconRed    = CreateColoredIcon(Color.Red);
+        _iconGray   = CreateColoredIcon(Color.Gray);
 
         _contextMenu = new Forms.ContextMenuStrip();
         // The menu is rebuilt each time it opens, so the call duration, registration and BLF lines
