@@ -1151,6 +1151,7 @@ public class CallPopupViewModel : ObservableObject, IDisposable
             // the popup opened is honoured. The constructor value is only the starting value.
             AutoCloseCountdown = _settingsService.CallPopupSettings.AutoCloseDelay;
             AutoCloseActive = true;
+            _autoCloseTimer?.Stop();
             _autoCloseTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _autoCloseTimer.Tick += (_, _) =>
             {
