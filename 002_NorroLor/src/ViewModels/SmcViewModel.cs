@@ -42,6 +42,7 @@ public class SmcViewModel : ObservableObject, IDisposable
     private const int ClaimConfirmTimeoutMs = 8000;
     private readonly object _pendingLock = new();
     private readonly Dictionary<int, CancellationTokenSource> _claimTimeouts = new();
+    private readonly HashSet<int> _claimsInFlight = new();
 
     public ObservableCollection<SmcEntry> Entries { get; } = new();
 
@@ -787,11 +788,10 @@ public class SmcViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // This only blocks a second activation after the first call is placed. Two taps before
-        // DialEntry runs can both send a claim.
+        // This blocks a second activation while the first claim is in flight or its call is placed.
         lock (_pendingLock)
         {
-            if (_pending?.EntryId == entry.Id)
+            if (_pending?.EntryId == entry.Id || !_claimsInFlight.Add(entry.Id))
             {
                 _log.Warning($"[SMC] Ignoring repeat activation of entry {entry.Id} — a callback is already in progress");
                 return;
@@ -817,12 +817,14 @@ public class SmcViewModel : ObservableObject, IDisposable
         catch (Exception ex)
         {
             _log.Error($"[SMC] Claim failed for entry {entry.Id}", ex);
+            lock (_pendingLock) _claimsInFlight.Remove(entry.Id);
             RunOnUI(() => StatusMessage = "Could not claim this call.");
             return;
         }
 
         if (!sent)
         {
+            lock (_pendingLock) _claimsInFlight.Remove(entry.Id);
             _log.Warning($"[SMC] Claim for entry {entry.Id} could not be sent — not dialling");
             RunOnUI(() => StatusMessage = "Could not claim this call — not connected.");
             return;
@@ -834,7 +836,11 @@ public class SmcViewModel : ObservableObject, IDisposable
 
         // The dial is marshalled back because MakeCall, StatusMessage and _pending are driven from
         // the UI thread.
-        RunOnUI(() => DialEntry(entry));
+        RunOnUI(() =>
+        {
+            DialEntry(entry);
+            lock (_pendingLock) _claimsInFlight.Remove(entry.Id);
+        });
     }
 
     // Warns the agent when the entry is still not held by this phone once the
