@@ -123,6 +123,17 @@ public sealed class SipServiceTests : IDisposable
         Assert.Equal("9123", _sip.MakeCall("123").RemoteAddress);
     }
 
+    [Theory]
+    [InlineData("alice")]
+    [InlineData("sip:alice@127.0.0.1")]
+    public void A_named_extension_or_a_SIP_URI_is_dialled_with_its_letters(string destination)
+    {
+        _sip.Initialize();
+        _sip.RegisterAccount(Account());
+
+        Assert.Equal(destination, _sip.MakeCall(destination).RemoteAddress);
+    }
+
     [Fact]
     public void A_call_placed_while_muted_starts_muted()
     {

@@ -556,8 +556,10 @@ public sealed class PjsipSIPService : SIPService
             throw new SIPException("Network recovering, please wait...", SIPErrorType.CallFailed);
 
         // Every character except digits, '+', '*' and '#' is dropped before the dial rules run.
-        // Spaces, dashes and brackets from pasted numbers are removed here.
-        var cleanNumber = new string(destination.Where(c => char.IsDigit(c) || c == '+' || c == '*' || c == '#').ToArray());
+        // Spaces, dashes and brackets from pasted numbers are removed here. A destination with
+        // letters (a SIP URI or named extension) is only trimmed.
+        var cleanNumber = destination.Any(char.IsLetter) ? destination.Trim()
+            : new string(destination.Where(c => char.IsDigit(c) || c == '+' || c == '*' || c == '#').ToArray());
         var dialed = _settings.ApplyDialRules(cleanNumber);
         _log.Info($"[SIPService] After dial rules: '{destination}' → '{dialed}'");
 

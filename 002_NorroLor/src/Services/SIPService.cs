@@ -697,8 +697,9 @@ public class SIPService : NorroLor.Helpers.ObservableObject
             throw new SIPException("Network recovering, please wait...", SIPErrorType.CallFailed);
 
         // Strip non-dialable decoration (carriage returns, spaces, parentheses,
-        // dashes...), keeping digits and the dial chars + * #.
-        var strippedDestination = new string(destination.Where(c =>
+        // dashes...), keeping digits and the dial chars + * #. A destination with letters
+        // (a SIP URI or named extension) is only trimmed.
+        var strippedDestination = destination.Any(char.IsLetter) ? destination.Trim() : new string(destination.Where(c =>
             char.IsDigit(c) || c == '+' || c == '*' || c == '#').ToArray());
 
         // Apply dial rules (prefix/suffix manipulation)
