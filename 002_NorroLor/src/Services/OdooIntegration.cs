@@ -235,8 +235,7 @@ public class OdooIntegration : BaseHTTPIntegration
         var crmLead = await LookupCRMLeadAsync(cleanNumber, last9, last10);
         if (crmLead != null) return crmLead;
 
-        var partner = await LookupPartnerAsync(cleanNumber, last9, last10);
-        return partner;
+        return await LookupPartnerAsync(cleanNumber, last9, last10);
     }
 
     /// <summary>
