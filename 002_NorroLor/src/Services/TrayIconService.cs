@@ -196,8 +196,8 @@ public class TrayIconService : IDisposable
         var activeCall = _sip.ActiveCalls.FirstOrDefault();
         if (activeCall != null)
         {
-            var callState = activeCall.Direction == CallDirection.Incoming ? "📞↙" : "📞↗";
-            var callLine = new Forms.ToolStripMenuItem($"{callState} {activeCall.DisplayName}")
+            var directionIcon = activeCall.Direction == CallDirection.Incoming ? "📞↙" : "📞↗";
+            var callLine = new Forms.ToolStripMenuItem($"{directionIcon} {activeCall.DisplayName}")
             {
                 Enabled = false
             };
@@ -492,9 +492,9 @@ public class TrayIconService : IDisposable
         using var brush = new SolidBrush(color);
         graphics.FillEllipse(brush, 1, 1, 14, 14);
 
-        using var phonePen = new SolidBrush(Color.White);
-        graphics.FillEllipse(phonePen, 4, 4, 3, 3);
-        graphics.FillEllipse(phonePen, 9, 9, 3, 3);
+        using var phoneBrush = new SolidBrush(Color.White);
+        graphics.FillEllipse(phoneBrush, 4, 4, 3, 3);
+        graphics.FillEllipse(phoneBrush, 9, 9, 3, 3);
 
         using var pen = new Pen(Color.White, 2f);
         graphics.DrawLine(pen, 5, 6, 10, 10);
