@@ -147,11 +147,11 @@ public static class PortalSignature
             case JsonValueKind.Array:
                 b.Append('[');
                 var first = true;
-                foreach (var i in value.EnumerateArray())
+                foreach (var item in value.EnumerateArray())
                 {
                     if (!first) { b.Append(','); }
                     first = false;
-                    WriteCanonical(b, i);
+                    WriteCanonical(b, item);
                 }
                 b.Append(']');
                 break;
