@@ -835,7 +835,7 @@ public class ProvisioningService : ObservableObject, IDisposable
                     return;
                 }
 
-                if (response.TryGetValue("status", out var statusStr) && statusStr is JsonElement statusElem && statusElem.GetString() == "active")
+                if (response.TryGetValue("status", out var statusObj) && statusObj is JsonElement statusElem && statusElem.GetString() == "active")
                 {
                     _log.Info($"[Prov] Heartbeat OK — ext. {session.SipExtension}");
                 }
@@ -1178,10 +1178,10 @@ public class ProvisioningService : ObservableObject, IDisposable
         if (CurrentConfig == null) return;
 
         // Use the most recently provisioned session for WS auth
-        var firstSession = CurrentConfig.ActiveSessions
+        var newestSession = CurrentConfig.ActiveSessions
             .OrderByDescending(s => s.ProvisionedAt)
             .FirstOrDefault() ?? CurrentConfig.Sessions.OrderByDescending(s => s.ProvisionedAt).FirstOrDefault();
-        if (firstSession == null) return;
+        if (newestSession == null) return;
         if (string.IsNullOrEmpty(CurrentConfig.WsUrl)) return;
 
         if (!Uri.TryCreate(CurrentConfig.WsUrl, UriKind.Absolute, out var wsUri))
@@ -1214,7 +1214,7 @@ public class ProvisioningService : ObservableObject, IDisposable
                 var authMsg = new Dictionary<string, string>
                 {
                     ["type"] = "auth",
-                    ["session_token"] = firstSession.SessionToken
+                    ["session_token"] = newestSession.SessionToken
                 };
                 await SendWSMessageAsync(authMsg);
 
