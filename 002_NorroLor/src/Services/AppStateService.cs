@@ -353,8 +353,7 @@ namespace NorroLor.Services
             {
                 await Task.Delay(3000);
 
-                var dispatcher = System.Windows.Application.Current;
-                dispatcher?.Dispatcher.BeginInvoke(new Action(() =>
+                Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     try
                     {
