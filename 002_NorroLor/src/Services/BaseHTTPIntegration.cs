@@ -97,8 +97,7 @@ public abstract class BaseHTTPIntegration : IIntegration
         var responseBody = await response.Content.ReadAsStringAsync();
         // Unlike HttpRequestAsync, an empty body is not handled here and makes Parse throw.
         using var doc = JsonDocument.Parse(responseBody);
-        var result = doc.RootElement.Clone();
-        return result;
+        return doc.RootElement.Clone();
     }
 
     public abstract Task ConnectAsync();
