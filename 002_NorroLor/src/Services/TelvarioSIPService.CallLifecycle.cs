@@ -497,7 +497,7 @@ public sealed partial class TelvarioSIPService : SIPService
 
         // This timer fires about every 71 ms (14 Hz). Meter reads are posted at Background
         // priority so they yield to input and rendering.
-        _vuTimer = new Timer(1000.0 / 14.0) { AutoReset = true };
+        _vuTimer = new Timer(1000.0 / VuTimerHz) { AutoReset = true };
         _vuTimer.Elapsed += (_, _) =>
         {
             System.Windows.Application.Current?.Dispatcher.BeginInvoke(

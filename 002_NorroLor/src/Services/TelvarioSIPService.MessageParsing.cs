@@ -20,7 +20,7 @@ public sealed partial class TelvarioSIPService : SIPService
     /// <summary>
     /// Per-frame decay of the VU meters' level: it falls to 2% over 14 frames.
     /// </summary>
-    private static readonly double VuDecayFactor = Math.Pow(0.02, 1.0 / 14);
+    private static readonly double VuDecayFactor = Math.Pow(0.02, 1.0 / VuTimerHz);
 
     /// <summary>
     /// The network captured for a stack: link kind, local address and interface.

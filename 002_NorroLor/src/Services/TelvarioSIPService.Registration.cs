@@ -357,7 +357,7 @@ public sealed partial class TelvarioSIPService : SIPService
         _registrationAttempts[account.Id] = attempt;
         // Exponential backoff (5s, 10s, 20s, 40s, ...) capped at RetryMaxSeconds, so a
         // persistently unreachable registrar is not hammered every 5s.
-        var baseSeconds = Math.Min(5 << Math.Min(attempt - 1, 5), RetryMaxSeconds);
+        var baseSeconds = Math.Min(RetryBaseSeconds << Math.Min(attempt - 1, 5), RetryMaxSeconds);
         var message = $"{reason} — retrying in {baseSeconds}s";
         AccountStatuses[account.Id] = new AccountStatus(account.Id, RegistrationState.Failed, message);
         OnPropertyChanged(nameof(AccountStatuses));
