@@ -127,13 +127,12 @@ public sealed partial class TelvarioSIPService : SIPService
         // Otherwise the wait would never be answered and would only delay history.
         if (!networkCause && noFrameRisk && appState != null && appState.ExpectsPbxCallEndFrames)
         {
-            var graceState = appState;
             // After the grace delay the frame is checked once more and the call is finalized on
             // the UI thread. The context was built beforehand, so later changes to the list cannot
             // alter it.
             Task.Delay(AnsweredElsewhereGraceMs).ContinueWith(_ => RunOnUI(() =>
                 FinalizeEndedCall(endContext,
-                    graceState.ConsumeAnsweredElsewhere(endContext.Call.RemoteAddress))));
+                    appState.ConsumeAnsweredElsewhere(endContext.Call.RemoteAddress))));
         }
         else
         {
@@ -142,13 +141,12 @@ public sealed partial class TelvarioSIPService : SIPService
 
         // Brief display-only retention for the UI transition — 1s is enough for WPF to
         // register the state change before we drop the call from the list.
-        string callToRemove = ourCallId;
         // The removal is delayed while the Ended state below is published now. This order lets the
         // UI show "ended" before the row disappears.
         Task.Delay(1000).ContinueWith(_ => RunOnUI(() =>
         {
-            ActiveCalls.RemoveAll(c => c.Id == callToRemove);
-            if (CurrentCall?.Id == callToRemove)
+            ActiveCalls.RemoveAll(c => c.Id == ourCallId);
+            if (CurrentCall?.Id == ourCallId)
                 CurrentCall = ActiveCalls.FirstOrDefault();
             if (ActiveCalls.Count == 0)
                 StopCallTimer();
@@ -696,10 +694,9 @@ public sealed partial class TelvarioSIPService : SIPService
                 if ((DateTime.UtcNow - _lastMediaRecoveryAt).TotalSeconds > 120 && !_isPausedForNetwork)
                 {
                     _lastMediaRecoveryAt = DateTime.UtcNow;
-                    var callRef = ec;
                     // The renegotiation runs on the call's own queue, behind any engine work
                     // already queued for that call.
-                    ec.Enqueue(() => RenegotiateMedia(callRef));
+                    ec.Enqueue(() => RenegotiateMedia(ec));
                 }
             }
         }
