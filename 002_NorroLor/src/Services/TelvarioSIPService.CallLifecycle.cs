@@ -212,11 +212,11 @@ public sealed partial class TelvarioSIPService : SIPService
         var id = ci.Identity;
         string rawUri = ci.FromUri ?? "";
         string rawName = ci.FromDisplay ?? "";
-        string rpiUri = id.AssertedUri ?? "";
-        string rpiName = id.AssertedDisplay ?? "";
+        string paiUri = id.AssertedUri ?? "";
+        string paiName = id.AssertedDisplay ?? "";
         string diversion = id.DivertedFrom ?? "";
 
-        _log.Info($"[SIPService] Raw incoming: uri='{rawUri}' name='{rawName}' pai='{rpiUri}' paiName='{rpiName}' diversion='{diversion}'");
+        _log.Info($"[SIPService] Raw incoming: uri='{rawUri}' name='{rawName}' pai='{paiUri}' paiName='{paiName}' diversion='{diversion}'");
 
         // While an update/downgrade is pending the client is going away — a call
         // accepted now would just dangle on a dying connection.
@@ -232,18 +232,18 @@ public sealed partial class TelvarioSIPService : SIPService
 
         // A P-Asserted-Identity overrides the From number only when it parses to a non-empty
         // number. The name is overridden only when it is meaningful.
-        if (rpiUri.Length > 0)
+        if (paiUri.Length > 0)
         {
-            string rpiNumber = ParseSIPUri(rpiUri);
-            if (rpiNumber.Length > 0)
+            string paiNumber = ParseSIPUri(paiUri);
+            if (paiNumber.Length > 0)
             {
-                _log.Info($"[SIPService] PAI override: '{number}' → '{rpiNumber}'");
-                number = rpiNumber;
+                _log.Info($"[SIPService] PAI override: '{number}' → '{paiNumber}'");
+                number = paiNumber;
             }
 
-            string rpiClean = CleanCallerInfo(rpiName);
-            if (rpiClean.Length > 0 && rpiClean != "Unknown" && rpiClean != "<unknown>")
-                name = rpiClean;
+            string paiClean = CleanCallerInfo(paiName);
+            if (paiClean.Length > 0 && paiClean != "Unknown" && paiClean != "<unknown>")
+                name = paiClean;
         }
 
         _log.Info($"[SIPService] Parsed: number='{number}' name='{name}'");
@@ -304,10 +304,10 @@ public sealed partial class TelvarioSIPService : SIPService
             Id = ourCallId,
             StartTime = DateTime.UtcNow
         };
-        if (rpiUri.Length > 0)
+        if (paiUri.Length > 0)
         {
-            call.PaiUri = rpiUri;
-            call.PaiName = rpiName;
+            call.PaiUri = paiUri;
+            call.PaiName = paiName;
         }
         if (diversion.Length > 0)
         {
@@ -577,11 +577,11 @@ public sealed partial class TelvarioSIPService : SIPService
     {
         // A call with a pending replacement reports no stats at all. PollMosScore then sets MOS to
         // 0 for that second instead of mixing the two sessions.
-        var call = ec.ReplacementHandle == 0 ? ec.Call?.Media : null;
-        if (call is null) return null;
+        var media = ec.ReplacementHandle == 0 ? ec.Call?.Media : null;
+        if (media is null) return null;
         try
         {
-            var stat = call.Statistics();
+            var stat = media.Statistics();
             ulong rxPkt = stat.PacketsReceived;
             ulong rxLoss = stat.PacketsLost;
             ulong txPkt = stat.PacketsSent;
@@ -653,14 +653,14 @@ public sealed partial class TelvarioSIPService : SIPService
         // The codec the media path is carrying, straight from the core.
         try
         {
-            if (ec.Call?.Media?.Info() is { } kinds)
+            if (ec.Call?.Media?.Info() is { } mediaInfo)
             {
-                string? family = Telvario.Telvario.CodecName((uint)kinds.Codec);
+                string? family = Telvario.Telvario.CodecName((uint)mediaInfo.Codec);
                 if (family is { Length: > 0 })
-                    _lastCallCodec = family.Contains('/') ? family : $"{family}/{kinds.ClockRate}";
+                    _lastCallCodec = family.Contains('/') ? family : $"{family}/{mediaInfo.ClockRate}";
             }
         }
-        catch (TelvarioException) { /* kinds read best-effort */ }
+        catch (TelvarioException) { /* media info read best-effort */ }
 
         // These are deltas against the previous poll. Because the previous counters are updated
         // right after, every path below sees this second's movement only once.
@@ -725,25 +725,25 @@ public sealed partial class TelvarioSIPService : SIPService
         // One-way delay is estimated as half the round trip plus the current jitter. A missing RTT
         // reads as 0, so the estimate then rests on jitter alone.
         double delayMs = raw.RttMs / 2.0 + raw.JitterMs;
-        double id = 94.2;
+        double r = 94.2;
         // The delay slope steepens past the 177.3 ms knee. At 200 ms the loss in R is 4.8 +
         // 0.11·22.7 ≈ 7.3, against 4.8 on the straight line alone.
-        if (delayMs <= 177.3) id -= 0.024 * delayMs;
-        else id -= 0.024 * delayMs + 0.11 * (delayMs - 177.3);
+        if (delayMs <= 177.3) r -= 0.024 * delayMs;
+        else r -= 0.024 * delayMs + 0.11 * (delayMs - 177.3);
 
         if (lossRate > 0)
         {
             // The loss term is 7 plus a log curve that reaches 30 at exactly 1% loss. At 1% loss R
             // drops by 37, so even light loss costs more than moderate delay.
-            id -= 7.0 + 30.0 * Math.Log(1.0 + 15.0 * lossRate) / Math.Log(16.0);
+            r -= 7.0 + 30.0 * Math.Log(1.0 + 15.0 * lossRate) / Math.Log(16.0);
         }
-        id = Math.Clamp(id, 0.0, 100.0);
+        r = Math.Clamp(r, 0.0, 100.0);
 
         // R maps to MOS along the G.107 curve. Worked example with 40 ms delay and no loss: R =
         // 94.2 − 0.96 = 93.24, giving 1 + 3.263 + 93.24·33.24·6.76·7e-6 ≈ 4.41, shown as 4.4.
         // Below R 6.5 the curve is pinned at 1.0 so the result never drops under the scale's
         // floor.
-        double mos = id < 6.5 ? 1.0 : 1.0 + 0.035 * id + id * (id - 60.0) * (100.0 - id) * 7.0E-6;
+        double mos = r < 6.5 ? 1.0 : 1.0 + 0.035 * r + r * (r - 60.0) * (100.0 - r) * 7.0E-6;
         MosScore = Math.Round(mos, 1);
     }
 

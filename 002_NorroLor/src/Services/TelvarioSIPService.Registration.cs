@@ -314,9 +314,9 @@ public sealed partial class TelvarioSIPService : SIPService
     public override void UnregisterAllAccounts()
     {
         // Called off the UI thread: run the whole teardown there.
-        var shuttingDown = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
         // With no application or dispatcher the teardown runs directly on the current thread.
-        if (shuttingDown is not null && !shuttingDown.CheckAccess())
+        if (dispatcher is not null && !dispatcher.CheckAccess())
         {
             RunOnUISync(UnregisterAllAccounts, "UnregisterAllAccounts");
             return;
@@ -554,11 +554,11 @@ public sealed partial class TelvarioSIPService : SIPService
         {
             try
             {
-                var task = stack.PlaceCall(telvarioAccount, sipUri, mediaHost);
-                ec.Call = task;
+                var placedCall = stack.PlaceCall(telvarioAccount, sipUri, mediaHost);
+                ec.Call = placedCall;
                 _ = Task.Run(async () =>
                 {
-                    await foreach (var e in task.Events)
+                    await foreach (var e in placedCall.Events)
                     {
                         // Only the first event is read; if it has no handle, the mapping is never
                         // learned from this stream.
@@ -570,7 +570,7 @@ public sealed partial class TelvarioSIPService : SIPService
                 // A hangup posted before the call existed: apply it now.
                 if (ec.HangupRequested)
                 {
-                    try { task.Hangup(); }
+                    try { placedCall.Hangup(); }
                     catch (TelvarioException ex) { _log.Warning($"[SIP] Hangup of a call just placed failed: {ex.Message}"); }
                 }
             }
