@@ -700,7 +700,7 @@ public sealed partial class TelvarioSIPService : SIPService
         {
             if (info.State == TelvarioSubscriptionState.Terminated)
             {
-                var retry = EndCanPass(info.Reason);
+                var retry = ShouldResubscribe(info.Reason);
                 _log.Info($"[MWI] Subscription for {owner.Username} ended ({info.Reason}, SIP {info.StatusCode}){(retry ? "" : " — not retried")}");
                 owner.Mwi = null;
                 // A watch ended for a reason that is not retried is marked given up, so EnsureMwi
@@ -722,7 +722,7 @@ public sealed partial class TelvarioSIPService : SIPService
                 BlfStatuses[entry.Key] = BLFStatus.Unknown;
                 OnPropertyChanged(nameof(BlfStatuses));
                 _log.Info($"[BLF] Subscription for {entry.Key} ended ({info.Reason}, SIP {info.StatusCode})");
-                if (EndCanPass(info.Reason)) ScheduleResubscribe();
+                if (ShouldResubscribe(info.Reason)) ScheduleResubscribe();
             }
             return;
         }
@@ -738,7 +738,7 @@ public sealed partial class TelvarioSIPService : SIPService
     }
 
     // Whether a subscription that ended for this reason is worth subscribing again.
-    private static bool EndCanPass(TelvarioSubscriptionEnd reason)
+    private static bool ShouldResubscribe(TelvarioSubscriptionEnd reason)
     {
         // The listed reasons are not subscribed again; every other end reason is.
         return reason is not (TelvarioSubscriptionEnd.ClosedByRequest

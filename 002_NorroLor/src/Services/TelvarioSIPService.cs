@@ -28,7 +28,7 @@ public sealed partial class TelvarioSIPService : SIPService
     private readonly System.Action<TelvarioLogLevel, string, string, ulong> _engineLog;
     private const string PrimaryStackKey = "udp";
     private const string RouteProbeHost = "8.8.8.8";
-    private const uint DatagramWithoutStreamBytes = 4096;
+    private const uint UdpReceiveBufferBytes = 4096;
     private const int RetryBaseSeconds = 5;
     private const int RetryMaxSeconds = 120;
     private const int EarlyCallEventLimit = 32;
@@ -481,7 +481,7 @@ public sealed partial class TelvarioSIPService : SIPService
             rtpPortMin: config.RtpPortMin, rtpPortMax: config.RtpPortMax,
             transport: config.Transport, server: config.Server, tlsServerName: config.TlsServerName,
             tlsVerifyChain: !udp, allowedSrtpSuites: udp ? UdpSrtpSuites : null,
-            requestedReceiveBufferBytes: udp ? DatagramWithoutStreamBytes : 0,
+            requestedReceiveBufferBytes: udp ? UdpReceiveBufferBytes : 0,
             diagnosticTrace: config.DiagnosticTrace, echoCancellation: config.EchoCancellation);
     }
 
