@@ -13,7 +13,7 @@ using Telvario;
 namespace NorroLor.Services;
 
 /// <summary>
-/// <see cref="SIPService"/> over libsipral.
+/// <see cref="SIPService"/> over Telvario.
 /// </summary>
 public sealed partial class TelvarioSIPService : SIPService
 {
