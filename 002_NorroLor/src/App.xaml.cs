@@ -27,7 +27,7 @@ public partial class App : Application
     private readonly IHost _host;
     private Mutex? _singleInstanceMutex;
     private bool _isSecondInstance;
-    // v3.2.6 Hardening 3: persisted-token handoff (FileSystemWatcher + token file).
+    // Persisted-token handoff (FileSystemWatcher + token file).
     private FileSystemWatcher? _pendingProvisionWatcher;
     // The same lock the activation box's code path holds: one consume at a time, link or code.
     private static readonly SemaphoreSlim _consumeLock = PendingProvisionToken.ConsumeLock;
@@ -160,7 +160,7 @@ public partial class App : Application
 
         // --- Existing startup logic ---
         var log = _host.Services.GetRequiredService<LogService>();
-        // v3.5.1 crash-triage: if the previous run (any version) died without
+        // Crash triage: if the previous run (any version) died without
         // its clean-shutdown path deleting the sentinel (i.e. a NATIVE crash that
         // skips .NET unhandled-exception handlers — typically codec FFI), stash
         // its final app.log lines to CrashReports before this run's logging
@@ -218,14 +218,14 @@ public partial class App : Application
         var appState = _host.Services.GetRequiredService<AppStateService>();
         await appState.InitializeAsync();
 
-        // v3.2.6 hardening defect #2: mark init complete BEFORE the pending-token
+        // Mark init complete BEFORE the pending-token
         // drain below resolves ProvisionConsumeService. Until this
         // flag is set, the token stays on disk; HandleProvisionUrl will also
         // defer its consume kickoff to this moment when init is still in flight.
         _appInitialized = true;
         log.Info("[Provision] App init complete — URL/pending-token consume is now safe to run.");
 
-        // v3.2.6 Hardening 3: persisted-token handoff.
+        // Persisted-token handoff.
         // 1. Start FileSystemWatcher so any future writes to %APPDATA%\NorroLor\
         //    pending_provision.token (e.g. second-instance URL handoff) trigger consume
         //    asynchronously — survives the Shell IPC quirk where the pipe send
@@ -249,7 +249,7 @@ public partial class App : Application
         log.Info("Application startup complete. ");
     }
 
-    // v3.2.6 Hardening 3: persisted-token consume path.
+    // Persisted-token consume path.
     // Serialized via _consumeLock so repeated writes (URL-handoff + watcher)
     // don't fire overlapping consume requests.
     private async Task ConsumePendingTokenAsync(string trigger)
@@ -502,10 +502,10 @@ public partial class App : Application
         {
             case PowerModes.Resume:
                 // CRITICAL: After sleep, TCP connections are dead.
-                // v3.0.1: WAIT 4s for the NIC / Wi-Fi adapter stack to
+                // WAIT 4s for the NIC / Wi-Fi adapter stack to
                 // actually come up before touching SIP.
                 log.Info(" System waking up — scheduling recovery in 4s...");
-                // Debounced (v3.2.4): other events that fire at almost the
+                // Debounced: other events that fire at almost the
                 // same instant (NetworkAvailabilityChanged, NetworkAddressChanged)
                 // cancel this and schedule their own recovery. Without this
                 // we'd run multiple recovery attempts in parallel, which
@@ -548,7 +548,7 @@ public partial class App : Application
 
         if (e.IsAvailable)
         {
-            // Network restored — debounced re-registration (v3.2.4).
+            // Network restored — debounced re-registration.
             //
             // WHY THE DELAY: within ~1 second of network availability being
             // restored, two OS events fire in rapid succession:
@@ -679,7 +679,7 @@ public partial class App : Application
         e.SetObserved();
     }
 
-    // v3.5.1 — Unclean-shutdown / native-crash triage.
+    // Unclean-shutdown / native-crash triage.
     // A native (codec FFI) crash kills the process BEFORE .NET's unhandled-
     // exception handlers fire, so no crash report is written. The write-through
     // per-session app.log still holds everything up to the moment of death.
@@ -783,7 +783,7 @@ public partial class App : Application
             var appState = _host.Services.GetRequiredService<AppStateService>();
             appState.EmergencyShutdown();
 
-            // v3.3.3 auto-restart: a crashed process that stays dead makes
+            // Auto-restart: a crashed process that stays dead makes
             // SIP absence look like missed calls, so bring it back.
             // Guard: only a run that survived >10s is restarted — never a
             // startup crash (avoid a restart loop).
@@ -850,7 +850,7 @@ public partial class App : Application
             // norrolor://provision?token=<JWT> — one-click customer enrollment
             if (arg.StartsWith("norrolor://", StringComparison.OrdinalIgnoreCase))
             {
-                // v3.2.6: norrolor://provision?token=<JWT> — claims
+                // norrolor://provision?token=<JWT> — claims
                 // a provisioning token. Always shows a visible
                 // result MessageBox so the user can tell what happened.
                 HandleProvisionUrl(arg, log);
@@ -909,7 +909,7 @@ public partial class App : Application
             char.IsDigit(c) || c == '+' || c == '*' || c == '#').ToArray());
     }
 
-    // ---- v3.2.6 Hardening 3: persisted-token handoff wiring ----
+    // ---- Persisted-token handoff wiring ----
 
     /// <summary>
     /// Start a FileSystemWatcher on %APPDATA%\NorroLor\ filtered to
@@ -1030,7 +1030,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// v3.2.6 Phase 2A — handoff from OS URL-protocol activation.
+    /// Handoff from OS URL-protocol activation.
     /// 1. Parse the token out of the norrolor:// URL
     /// 2. Write it to %APPDATA%\NorroLor\pending_provision.token
     ///    so it's durable across any IPC quirks
@@ -1051,11 +1051,11 @@ public partial class App : Application
         // runs, the file is still drained at the next start or watcher event.
         PendingProvisionToken.Write(token);
 
-        // v3.2.6 Hardening (defect #2): bring the main window to the
+        // Bring the main window to the
         // foreground first so the result MessageBox has a visible owner.
         RestoreMainWindowFromTray(log);
 
-        // v3.2.6 Hardening (defect #2): if services aren't up yet (cold
+        // If services aren't up yet (cold
         // launch, protocol handler firing before
         // AppStateService.InitializeAsync in OnStartup), the ProvisionConsumeService DI
         // graph is not resolvable yet. Skip the in-line consume; the
@@ -1348,7 +1348,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// v3.4.8: Capabilities + RegisteredApplications — the sanctioned way to
+    /// Capabilities + RegisteredApplications — the sanctioned way to
     /// appear in the Windows "Default apps" page.
     /// We never write UserChoice (hash-protected) — the user makes the
     /// sanctioned choice from the settings page.
