@@ -7,5 +7,5 @@ namespace NorroLor.Views.Settings;
 /// </summary>
 public partial class MessagingSettingsPage : UserControl
 {
-    // The constructor and handlers are in MessagingSettingsPage.2.xaml.cs.
+    // The constructor and handlers are in MessagingSettingsPage.Handlers.xaml.cs.
 }
