@@ -1148,9 +1148,9 @@ public sealed class PjsipSIPService : SIPService
         PjsipBridge.pjsip_bridge_refresh_blf();
     }
 
-    public override BLFStatus GetBLFStatus(string extension_)
+    public override BLFStatus GetBLFStatus(string extension)
     {
-        var status = PjsipBridge.pjsip_bridge_get_blf_status(extension_);
+        var status = PjsipBridge.pjsip_bridge_get_blf_status(extension);
         return status switch
         {
             1 => BLFStatus.Available,
@@ -1161,11 +1161,11 @@ public sealed class PjsipSIPService : SIPService
         };
     }
 
-    public override void UnsubscribeBLF(string extension_)
+    public override void UnsubscribeBLF(string extension)
     {
-        PjsipBridge.pjsip_bridge_unsubscribe_blf(extension_);
-        _blfSubscriptions.Remove(extension_);
-        BlfStatuses.Remove(extension_);
+        PjsipBridge.pjsip_bridge_unsubscribe_blf(extension);
+        _blfSubscriptions.Remove(extension);
+        BlfStatuses.Remove(extension);
         OnPropertyChanged(nameof(BlfStatuses));
     }
 
@@ -1427,11 +1427,11 @@ public sealed class PjsipSIPService : SIPService
         }
     }
 
-    public ActiveCall? ExecuteFeatureCode(string code, string? extension_ = null)
+    public ActiveCall? ExecuteFeatureCode(string code, string? extension = null)
     {
         // Feature codes are sent as ordinary calls. The extension is appended directly, for
         // example code *33 plus extension 201 dials *33201.
-        var dialString = extension_ != null ? code + extension_ : code;
+        var dialString = extension != null ? code + extension : code;
         return MakeCall(dialString);
     }
 

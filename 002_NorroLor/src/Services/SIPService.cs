@@ -1246,10 +1246,10 @@ public class SIPService : NorroLor.Helpers.ObservableObject
     /// The bridge's status codes map as 1 Available, 2 Busy, 3 Ringing and 4 Offline; anything else
     /// is Unknown. HandleBLFState uses the same mapping.
     /// </summary>
-    public BLFStatus GetBLFStatus(string extension_)
+    public BLFStatus GetBLFStatus(string extension)
     {
         if (!IsNativeAvailable) return BLFStatus.Unknown;
-        var state = Native.PjsipBridge.pjsip_bridge_get_blf_status(extension_);
+        var state = Native.PjsipBridge.pjsip_bridge_get_blf_status(extension);
         return state switch
         {
             1 => BLFStatus.Available,
@@ -1260,12 +1260,12 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         };
     }
 
-    public void UnsubscribeBLF(string extension_)
+    public void UnsubscribeBLF(string extension)
     {
         if (!IsNativeAvailable) return;
-        Native.PjsipBridge.pjsip_bridge_unsubscribe_blf(extension_);
-        _blfSubscriptions.Remove(extension_);
-        _blfStatuses.Remove(extension_);
+        Native.PjsipBridge.pjsip_bridge_unsubscribe_blf(extension);
+        _blfSubscriptions.Remove(extension);
+        _blfStatuses.Remove(extension);
         OnPropertyChanged(nameof(BlfStatuses));
     }
 
@@ -1560,11 +1560,11 @@ public class SIPService : NorroLor.Helpers.ObservableObject
 
     // ==================== FEATURE CODES ====================
 
-    public ActiveCall ExecuteFeatureCode(string code, string? extension_ = null)
+    public ActiveCall ExecuteFeatureCode(string code, string? extension = null)
     {
         // The code and extension are joined as is, so "*33" with "201" dials "*33201". The call
         // then goes through MakeCall's stripping and dial rules.
-        var dialCode = extension_ != null ? $"{code}{extension_}" : code;
+        var dialCode = extension != null ? $"{code}{extension}" : code;
         return MakeCall(dialCode);
     }
 

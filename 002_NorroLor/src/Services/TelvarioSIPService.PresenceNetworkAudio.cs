@@ -71,19 +71,19 @@ public sealed partial class TelvarioSIPService : SIPService
         if (!_blfPaused) RefreshBLFLamps(presence.Subscription);
     }
 
-    public override BLFStatus GetBLFStatus(string extension_)
+    public override BLFStatus GetBLFStatus(string extension)
     {
-        return _blfSubscriptions.TryGetValue(extension_, out var blf) ? LampStatus(blf)
+        return _blfSubscriptions.TryGetValue(extension, out var blf) ? LampStatus(blf)
                : BLFStatus.Unknown;
     }
 
-    public override void UnsubscribeBLF(string extension_)
+    public override void UnsubscribeBLF(string extension)
     {
         // The lamp entry is removed and announced even when no subscription existed for the
         // extension.
-        if (_blfSubscriptions.Remove(extension_, out var blf))
+        if (_blfSubscriptions.Remove(extension, out var blf))
             EndSubscription(blf.Subscription);
-        BlfStatuses.Remove(extension_);
+        BlfStatuses.Remove(extension);
         OnPropertyChanged(nameof(BlfStatuses));
     }
 
