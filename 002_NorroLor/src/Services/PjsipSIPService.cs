@@ -468,9 +468,9 @@ public sealed class PjsipSIPService : SIPService
 
             // Extensions and IPs joined into one string act as a change key. The native ACL is
             // pushed only when either list differs from the last push.
-            var hash = extensions + "|" + ips;
-            if (hash == _lastPushedAcl) return;
-            _lastPushedAcl = hash;
+            var aclKey = extensions + "|" + ips;
+            if (aclKey == _lastPushedAcl) return;
+            _lastPushedAcl = aclKey;
 
             _log.Info($"[ACL] Pushing to bridge: extensions=[{extensions}] ips=[{ips}]");
             PjsipBridge.pjsip_bridge_set_invite_acl(extensions, ips);
@@ -1767,7 +1767,7 @@ public sealed class PjsipSIPService : SIPService
                 var duration = ActiveCalls[idx].ConnectTime.HasValue
                     ? (int)(DateTime.UtcNow - ActiveCalls[idx].ConnectTime.Value).TotalSeconds : 0;
                 CommandHooks?.ExecuteHook(CallHookEvent.Ended, ActiveCalls[idx], duration);
-                var disconnected = ActiveCalls[idx].ConnectTime != null;
+                var wasConnected = ActiveCalls[idx].ConnectTime != null;
                 var wasRejected = _rejectedCallIds.Contains(ActiveCalls[idx].Id);
                 _rejectedCallIds.Remove(ActiveCalls[idx].Id);
                 MarkRecordingsFinished(ourCallId);
@@ -1822,7 +1822,7 @@ public sealed class PjsipSIPService : SIPService
                 // An incoming call that never connected and was not declined here
                 // may have been answered on another handset. The SIP cause decides
                 // first; the flag set by the PBX connection is the fallback.
-                var wasNeverAnswered = !disconnected
+                var wasNeverAnswered = !wasConnected
                     && !wasRejected
                     && ended.Direction == CallDirection.Incoming;
                 // The SIP reason is checked first. The PBX flag is consumed only when the reason
@@ -1831,7 +1831,7 @@ public sealed class PjsipSIPService : SIPService
                 if (!answeredElsewhere && wasNeverAnswered && appState != null)
                     answeredElsewhere = appState.ConsumeAnsweredElsewhere(ended.RemoteAddress);
 
-                var endContext = new EndedCallContext(ended, ourCallId, talkSeconds, disconnected,
+                var endContext = new EndedCallContext(ended, ourCallId, talkSeconds, wasConnected,
                     wasRejected, popupCallInfo, ucmCachedCall, crmDataCache);
 
                 // When the PBX announces calls answered elsewhere, its notice can
@@ -2016,12 +2016,12 @@ public sealed class PjsipSIPService : SIPService
         // extensionUri is usually the SUBSCRIBE URI ("sip:533@pbx.example");
         // keep only the user part between "sip:" and "@" as the lookup key.
         var cleanUri = extensionUri;
-        var atIdx = extensionUri.IndexOf("sip:", StringComparison.OrdinalIgnoreCase);
-        if (atIdx >= 0)
+        var sipIdx = extensionUri.IndexOf("sip:", StringComparison.OrdinalIgnoreCase);
+        if (sipIdx >= 0)
         {
-            cleanUri = extensionUri.Substring(atIdx + 4);
-            var dotIdx = cleanUri.IndexOf('@');
-            if (dotIdx >= 0) cleanUri = cleanUri.Substring(0, dotIdx);
+            cleanUri = extensionUri.Substring(sipIdx + 4);
+            var atIdx = cleanUri.IndexOf('@');
+            if (atIdx >= 0) cleanUri = cleanUri.Substring(0, atIdx);
         }
 
         var status = state switch
@@ -2127,12 +2127,12 @@ public sealed class PjsipSIPService : SIPService
             var micAmplified = hwTxLevel / 255.0 * micGain;
             // sqrt() spreads the 0..1 level onto the bar's perceptual scale;
             // values are clamped to 1.0 first so a high gain cannot pin the meter.
-            var spkRaw = Math.Min(Math.Sqrt(Math.Min(spkAmplified, 1.0)), 1.0);
-            var micRaw = Math.Min(Math.Sqrt(Math.Min(micAmplified, 1.0)), 1.0);
+            var spkTarget = Math.Min(Math.Sqrt(Math.Min(spkAmplified, 1.0)), 1.0);
+            var micTarget = Math.Min(Math.Sqrt(Math.Min(micAmplified, 1.0)), 1.0);
             // Hold the peak for a fraction of a second with a fast decay, so the
             // meter does not collapse to zero on the next poll.
-            SpeakerLevel = Math.Max(spkRaw, SpeakerLevel * VuDecayFactor);
-            MicLevel = Math.Max(micRaw, MicLevel * VuDecayFactor);
+            SpeakerLevel = Math.Max(spkTarget, SpeakerLevel * VuDecayFactor);
+            MicLevel = Math.Max(micTarget, MicLevel * VuDecayFactor);
         }
         catch
         {
@@ -2286,12 +2286,12 @@ public sealed class PjsipSIPService : SIPService
             // Adaptive E-model (ITU-T G.107 subset): delay impairment from half
             // the RTT plus jitter, equipment impairment from the per-second loss.
             const double Ro = 94.2;
-            // Example: rtt 40 ms and jitter 10 ms give Id = 20 + 10 = 30, so the delay impairment
+            // Example: rtt 40 ms and jitter 10 ms give oneWayDelay = 20 + 10 = 30, so the delay impairment
             // is 0.024 × 30 = 0.72 and r = 93.48. With no loss, MOS = 1 + 3.27 + 0.14 ≈ 4.4.
-            var Id = (rtt / 2.0) + jitterMs;
+            var oneWayDelay = (rtt / 2.0) + jitterMs;
             // Above 177.3 ms of one-way delay the impairment grows by an extra 0.11 per ms. That
             // is the knee of the G.107 delay curve.
-            var delayImpairment = Id > 177.3 ? (0.024 * Id) + (0.11 * (Id - 177.3)) : 0.024 * Id;
+            var delayImpairment = oneWayDelay > 177.3 ? (0.024 * oneWayDelay) + (0.11 * (oneWayDelay - 177.3)) : 0.024 * oneWayDelay;
             var r = Ro - delayImpairment;
 
             // Any loss costs at least 7 points. Exactly 1 % per second gives 7 + 30 × log16(16) =

@@ -629,13 +629,13 @@ public class SIPService : NorroLor.Helpers.ObservableObject
 
             // Resolve every configured domain & outbound proxy to its IPv4
             // addresses so the native layer can match requests by source IP.
-            var sinkHosts = new System.Collections.Generic.HashSet<string>();
+            var serverIps = new System.Collections.Generic.HashSet<string>();
             foreach (var a in accounts)
             {
-                AddResolvedIPv4(sinkHosts, a.Domain);
-                AddResolvedIPv4(sinkHosts, a.OutboundProxy);
+                AddResolvedIPv4(serverIps, a.Domain);
+                AddResolvedIPv4(serverIps, a.OutboundProxy);
             }
-            var ipsCsv = string.Join(",", sinkHosts);
+            var ipsCsv = string.Join(",", serverIps);
 
             _log.Info($"[ACL] Pushing to bridge: extensions=[{usernamesCsv}] ips=[{ipsCsv}]");
             Native.PjsipBridge.pjsip_bridge_set_invite_acl(usernamesCsv, ipsCsv);
@@ -707,12 +707,12 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         _log.Info($"[SIPService] After dial rules: '{destination}' → '{finalDest}'");
 
         // Select account
-        string pjsipAccountId;
+        string accountKey;
         SIPAccount selectedAccount;
 
         if (account != null)
         {
-            pjsipAccountId = account.Id.ToString();
+            accountKey = account.Id.ToString();
             selectedAccount = account;
             _log.Info($"[SIPService] Using specified account: {account.Username}");
         }
@@ -724,13 +724,13 @@ public class SIPService : NorroLor.Helpers.ObservableObject
             var firstRegistered = firstAccount?.Id.ToString();
             if (firstRegistered == null || firstAccount == null)
                 throw new SIPException("No registered account", SIPErrorType.RegistrationFailed);
-            pjsipAccountId = firstRegistered;
+            accountKey = firstRegistered;
             selectedAccount = firstAccount;
             _log.Info($"[SIPService] Using first registered account: {firstAccount.Username}");
         }
 
         // A specified account must also be registered; its Guid string is the key into _accounts.
-        if (!_accounts.TryGetValue(pjsipAccountId, out var pjsipId))
+        if (!_accounts.TryGetValue(accountKey, out var pjsipId))
             throw new SIPException("Account not registered", SIPErrorType.RegistrationFailed);
 
         var sipUri = finalDest;
@@ -2108,10 +2108,10 @@ public class SIPService : NorroLor.Helpers.ObservableObject
         var accountGuid = firstKey != null && Guid.TryParse(firstKey, out var g) ? g : Guid.NewGuid();
 
         // DND check — reject the call with 486 Busy Here if any account is in DND.
-        var ownerAccount = _settings.Accounts.FirstOrDefault(a => _settings.IsDNDEnabled(a));
-        if (ownerAccount != null)
+        var dndAccount = _settings.Accounts.FirstOrDefault(a => _settings.IsDNDEnabled(a));
+        if (dndAccount != null)
         {
-            _log.Info($"[SIPService] DND active on '{ownerAccount.DisplayName}' — rejecting call from {number} with 486 Busy Here");
+            _log.Info($"[SIPService] DND active on '{dndAccount.DisplayName}' — rejecting call from {number} with 486 Busy Here");
             // The status passed to the answer call sets the SIP response code; 486 is Busy Here.
             Native.PjsipBridge.pjsip_bridge_answer_call(callId, 486);
             return;
