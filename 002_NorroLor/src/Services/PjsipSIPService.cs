@@ -1855,17 +1855,15 @@ public sealed class PjsipSIPService : SIPService
                     FinalizeEndedCall(endContext, answeredElsewhere);
                 }
 
-                var callToRemove = ourCallId;
-                var pjCallIdToRemove = callId;
                 // Removal is delayed 1 s so that the Ended state and event below still find the
                 // call at idx.
                 Task.Delay(1000).ContinueWith(_ => RunOnUI(() =>
                 {
-                    ActiveCalls.RemoveAll(c => c.Id == callToRemove);
-                    _callIdMap.Remove(pjCallIdToRemove);
+                    ActiveCalls.RemoveAll(c => c.Id == ourCallId);
+                    _callIdMap.Remove(callId);
                     // A second call may still be active; make it the current one
                     // instead of pointing at the call just removed.
-                    if (CurrentCall?.Id == callToRemove)
+                    if (CurrentCall?.Id == ourCallId)
                         CurrentCall = ActiveCalls.FirstOrDefault();
                     if (ActiveCalls.Count == 0) StopCallTimer();
                     OnPropertyChanged(nameof(ActiveCalls));

@@ -1951,9 +1951,8 @@ public class SIPService : NorroLor.Helpers.ObservableObject
                 // Defensive: ring tone may still be on if the call ended in
                 // a non-obvious transition.
                 Ringtone?.StopRingtone();
-                var endedCallRef = _activeCalls[index];
-                var finalDuration = endedCallRef.ConnectTime is { } et ? (DateTime.UtcNow - et).TotalSeconds : 0;
-                bool wasAnswered = endedCallRef.ConnectTime is not null;
+                var finalDuration = endedCall.ConnectTime is { } et ? (DateTime.UtcNow - et).TotalSeconds : 0;
+                bool wasAnswered = endedCall.ConnectTime is not null;
                 if (wasAnswered)
                     _usageStats.RecordTalkSeconds((int)finalDuration);
 
@@ -1981,7 +1980,7 @@ public class SIPService : NorroLor.Helpers.ObservableObject
                 _haveStreamStat = false;
                 _callCodec = "";
 
-                _log.Info($"[SIPService] Saving to history: remote={endedCallRef.RemoteAddress}, name={endedCallRef.DisplayName}, direction={endedCallRef.Direction}, wasAnswered={wasAnswered}");
+                _log.Info($"[SIPService] Saving to history: remote={endedCall.RemoteAddress}, name={endedCall.DisplayName}, direction={endedCall.Direction}, wasAnswered={wasAnswered}");
 
                 // Grab popup and cached PBX/CRM metadata for the history entry;
                 // popup data wins, cached data fills the gaps.
@@ -1994,17 +1993,17 @@ public class SIPService : NorroLor.Helpers.ObservableObject
                     var appState = App.GetService<AppStateService>();
                     if (appState != null)
                     {
-                        cachedCallInfo = appState.GetCachedCallInfo(endedCallRef.RemoteAddress);
-                        crmData = appState.GetCachedCRMData(endedCallRef.RemoteAddress);
+                        cachedCallInfo = appState.GetCachedCallInfo(endedCall.RemoteAddress);
+                        crmData = appState.GetCachedCRMData(endedCall.RemoteAddress);
                     }
                 }
                 catch (Exception ex) { _log.Error($"[SIPService] PBX/CRM info lookup failed: {ex.Message}"); }
 
                 var historyEntry = new CallHistoryEntry(
-                    endedCallRef.RemoteAddress,
-                    endedCallRef.DisplayName,
-                    endedCallRef.Direction,
-                    endedCallRef.StartTime ?? DateTime.UtcNow,
+                    endedCall.RemoteAddress,
+                    endedCall.DisplayName,
+                    endedCall.Direction,
+                    endedCall.StartTime ?? DateTime.UtcNow,
                     finalDuration,
                     wasAnswered)
                 {
@@ -2026,21 +2025,17 @@ public class SIPService : NorroLor.Helpers.ObservableObject
                     historyEntry.IntegrationData = integrationData;
                 }
                 _settings.AddToHistory(historyEntry);
-                _log.Info($"[SIPService] Call saved to history: {endedCallRef.RemoteAddress}, duration: {(int)finalDuration}s, entries: {_settings.CallHistory.Count}");
+                _log.Info($"[SIPService] Call saved to history: {endedCall.RemoteAddress}, duration: {(int)finalDuration}s, entries: {_settings.CallHistory.Count}");
 
                 // Small delay before removing from active calls so UI can show final state
-                var callToRemove = ourCallId;
-                // The ids are copied into locals so the delayed lambda removes exactly this call
-                // and this PJSIP mapping.
-                var pjCallIdToRemove = callId;
                 // Removal is delayed by 1 s so the UI can show the Ended state. It is posted back
                 // through RunOnUI because the continuation runs on a pool thread, and the lists
                 // here are only touched on the UI thread.
                 Threading.Task.Delay(1000).ContinueWith(_ => RunOnUI(() =>
                 {
-                    _activeCalls.RemoveAll(c => c.Id == callToRemove);
-                    _callIdMap.Remove(pjCallIdToRemove);
-                    if (CurrentCall?.Id == callToRemove)
+                    _activeCalls.RemoveAll(c => c.Id == ourCallId);
+                    _callIdMap.Remove(callId);
+                    if (CurrentCall?.Id == ourCallId)
                         CurrentCall = _activeCalls.FirstOrDefault();
                     if (_activeCalls.Count == 0)
                         StopCallTimer();
@@ -2485,10 +2480,9 @@ public class SIPService : NorroLor.Helpers.ObservableObject
                 MediaFrozenDetected = false;
             }
             // Loss rate during the receive interval
-            double lossInInterval = deltaLoss; double packets = deltaPkt;
             // The loss is expressed as a percentage of the packets received in this interval only.
             // For example, 2 lost and 48 received gives about 4.17.
-            double lossRate = lossInInterval / packets * 100.0;  // %
+            double lossRate = deltaLoss / deltaPkt * 100.0;  // %
 
             // Current RTT + jitter used as the delay/variance inputs to G.107.
             double jitterMs = stat.RxJitterMs;
