@@ -899,13 +899,13 @@ public class SettingsViewModel : ObservableObject
     private ObservableCollection<SMSDevice> _messagingDevices = new();
     public ObservableCollection<SMSDevice> MessagingDevices { get => _messagingDevices; set => SetProperty(ref _messagingDevices, value); }
 
-    private SMSDevice? _messagingDeviceId;
-    public SMSDevice? MessagingDeviceId
+    private SMSDevice? _messagingDevice;
+    public SMSDevice? MessagingDevice
     {
-        get => _messagingDeviceId;
+        get => _messagingDevice;
         set
         {
-            if (SetProperty(ref _messagingDeviceId, value))
+            if (SetProperty(ref _messagingDevice, value))
                 OnPropertyChanged(nameof(MessagingDeviceOnline));
         }
     }
@@ -949,7 +949,7 @@ public class SettingsViewModel : ObservableObject
 
     public bool HasDevices => MessagingDevices.Count > 0;
     public bool HasWhatsAppAccounts => MessagingWhatsAppAccounts.Count > 0;
-    public bool MessagingDeviceOnline => MessagingDeviceId?.Online == true;
+    public bool MessagingDeviceOnline => MessagingDevice?.Online == true;
 
     public AsyncRelayCommand TestMessagingConnectionCommand { get; }
     public AsyncRelayCommand RefreshDevicesCommand { get; }
@@ -2500,7 +2500,7 @@ public class SettingsViewModel : ObservableObject
             OnPropertyChanged(nameof(HasDevices));
             OnPropertyChanged(nameof(HasWhatsAppAccounts));
             // Pre-select the saved default device/account if none was explicitly chosen
-            MessagingDeviceId ??= MessagingDevices.FirstOrDefault(d => d.Id == _messagingDefaultDeviceId);
+            MessagingDevice ??= MessagingDevices.FirstOrDefault(d => d.Id == _messagingDefaultDeviceId);
             MessagingWhatsAppAccount ??= MessagingWhatsAppAccounts.FirstOrDefault(a => a.Id == _messagingDefaultWhatsApp);
             // Raised because loading sets the SIM field directly, so the combo box index must
             // re-read it.
@@ -2699,8 +2699,8 @@ public class SettingsViewModel : ObservableObject
         try { App.GetService<Services.RingtoneService>()?.SaveSettings(); } catch { }
 
         // Messaging (write to dedicated key, then save it separately from the generic SettingsService round-trip)
-        if (MessagingDeviceId != null)
-            MessagingDefaultDeviceId = MessagingDeviceId.Id;
+        if (MessagingDevice != null)
+            MessagingDefaultDeviceId = MessagingDevice.Id;
         MessagingDefaultSim = MessagingSim;
         if (MessagingWhatsAppAccount != null)
             MessagingDefaultWhatsApp = MessagingWhatsAppAccount.Id;
