@@ -940,7 +940,7 @@ public class SmcViewModel : ObservableObject, IDisposable
         return null;
     }
 
-    // --- SMC1: detail and manual re-claim --------------------------------
+    // --- detail and manual re-claim --------------------------------------
 
     // Opens the detail pane for a row. The CRM lookup is advisory and the pane
     // opens without waiting for it.
@@ -1051,7 +1051,7 @@ public class SmcViewModel : ObservableObject, IDisposable
         ActivateEntry(entry);
     }
 
-    // --- SMC2: CRM display ------------------------------------------------
+    // --- CRM display ------------------------------------------------------
     //
     // Nothing here alters a call flow or the server contract. Every failure is
     // logged and leaves the section empty; the existing SMC rows never depend
