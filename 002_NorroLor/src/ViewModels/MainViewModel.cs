@@ -356,8 +356,7 @@ public class MainViewModel : ObservableObject
     {
         get
         {
-            var updateSvc = App.GetService<UpdateService>();
-            return updateSvc?.Channel == UpdateChannel.Testing;
+            return App.GetService<UpdateService>()?.Channel == UpdateChannel.Testing;
         }
     }
 
@@ -792,8 +791,7 @@ public class MainViewModel : ObservableObject
     {
         Contacts.Clear();
         // At most 1000 contacts are loaded, whatever the display limits.
-        var outlookContacts = _contactsService.GetAllContacts(1000);
-        foreach (var c in outlookContacts)
+        foreach (var c in _contactsService.GetAllContacts(1000))
         {
             Contacts.Add(new ContactEntry
             {

@@ -1852,8 +1852,7 @@ public class SettingsViewModel : ObservableObject
 
     private void ExecuteAddStripPrefixRule()
     {
-        var rule = DialRule.CreateDefaultStripPrefixRule();
-        AddDialRule(rule);
+        AddDialRule(DialRule.CreateDefaultStripPrefixRule());
     }
 
     public void AddIntegration(Models.IntegrationConfig config)
