@@ -10,109 +10,109 @@ public static class Telvario
     /// Zero stands for "no handle" wherever a stack, account, call or media handle is expected or
     /// returned.
     /// </summary>
-    public const ulong HandleNone = unchecked((ulong)0x0ul);
-    public const uint AbiVersionMajor = unchecked((uint)0x1u);
-    public const uint AbiVersionMinor = unchecked((uint)0xcu);
-    public const uint AbiVersionPatch = unchecked((uint)0x0u);
+    public const ulong HandleNone = 0x0ul;
+    public const uint AbiVersionMajor = 0x1u;
+    public const uint AbiVersionMinor = 0xcu;
+    public const uint AbiVersionPatch = 0x0u;
     /// <summary>
     /// Transport bits are single flags and may be OR-ed together; for example, UDP plus TLS is 0x1
     /// | 0x4 = 0x5.
     /// </summary>
-    public const uint TransportBitUdp = unchecked((uint)0x1u);
-    public const uint TransportBitTcp = unchecked((uint)0x2u);
-    public const uint TransportBitTls = unchecked((uint)0x4u);
-    public const uint TransportBitWs = unchecked((uint)0x8u);
-    public const uint TransportBitWss = unchecked((uint)0x10u);
+    public const uint TransportBitUdp = 0x1u;
+    public const uint TransportBitTcp = 0x2u;
+    public const uint TransportBitTls = 0x4u;
+    public const uint TransportBitWs = 0x8u;
+    public const uint TransportBitWss = 0x10u;
     /// <summary>
     /// Feature bits are distinct powers of two, from 0x1 up to 0x2000000. They are meant to be
     /// tested as a mask, one bit per feature.
     /// </summary>
-    public const uint FeatureDtmf = unchecked((uint)0x1u);
-    public const uint FeatureRtcpMux = unchecked((uint)0x2u);
-    public const uint FeatureRecording = unchecked((uint)0x4u);
-    public const uint FeatureMediaStallWatchdog = unchecked((uint)0x8u);
-    public const uint FeatureSrtp = unchecked((uint)0x10u);
-    public const uint FeatureSubscriptions = unchecked((uint)0x20u);
-    public const uint FeatureOpus = unchecked((uint)0x40u);
-    public const uint FeatureDtlsSrtp = unchecked((uint)0x80u);
-    public const uint FeatureIce = unchecked((uint)0x100u);
-    public const uint FeatureStun = unchecked((uint)0x200u);
-    public const uint FeatureTurnStream = unchecked((uint)0x400u);
-    public const uint FeatureAudioDevice = unchecked((uint)0x800u);
-    public const uint FeatureCallerIdentity = unchecked((uint)0x1000u);
-    public const uint FeatureCallReaddress = unchecked((uint)0x2000u);
-    public const uint FeatureLogging = unchecked((uint)0x4000u);
-    public const uint FeatureLimits = unchecked((uint)0x8000u);
-    public const uint FeatureStir = unchecked((uint)0x10000u);
-    public const uint FeatureSrtpPolicy = unchecked((uint)0x20000u);
-    public const uint FeatureInBandSignals = unchecked((uint)0x40000u);
-    public const uint FeatureRecordingFormats = unchecked((uint)0x80000u);
-    public const uint FeatureSiprec = unchecked((uint)0x100000u);
-    public const uint FeatureConference = unchecked((uint)0x200000u);
-    public const uint FeatureRealtimeText = unchecked((uint)0x400000u);
-    public const uint FeatureRtcpFeedback = unchecked((uint)0x800000u);
-    public const uint FeatureLocalConference = unchecked((uint)0x1000000u);
-    public const uint FeatureNetwork = unchecked((uint)0x2000000u);
+    public const uint FeatureDtmf = 0x1u;
+    public const uint FeatureRtcpMux = 0x2u;
+    public const uint FeatureRecording = 0x4u;
+    public const uint FeatureMediaStallWatchdog = 0x8u;
+    public const uint FeatureSrtp = 0x10u;
+    public const uint FeatureSubscriptions = 0x20u;
+    public const uint FeatureOpus = 0x40u;
+    public const uint FeatureDtlsSrtp = 0x80u;
+    public const uint FeatureIce = 0x100u;
+    public const uint FeatureStun = 0x200u;
+    public const uint FeatureTurnStream = 0x400u;
+    public const uint FeatureAudioDevice = 0x800u;
+    public const uint FeatureCallerIdentity = 0x1000u;
+    public const uint FeatureCallReaddress = 0x2000u;
+    public const uint FeatureLogging = 0x4000u;
+    public const uint FeatureLimits = 0x8000u;
+    public const uint FeatureStir = 0x10000u;
+    public const uint FeatureSrtpPolicy = 0x20000u;
+    public const uint FeatureInBandSignals = 0x40000u;
+    public const uint FeatureRecordingFormats = 0x80000u;
+    public const uint FeatureSiprec = 0x100000u;
+    public const uint FeatureConference = 0x200000u;
+    public const uint FeatureRealtimeText = 0x400000u;
+    public const uint FeatureRtcpFeedback = 0x800000u;
+    public const uint FeatureLocalConference = 0x1000000u;
+    public const uint FeatureNetwork = 0x2000000u;
     /// <summary>
     /// 0x5dc is 1500 bytes per media packet buffer.
     /// </summary>
-    public const nuint MediaPacketBytes = unchecked((nuint)0x5dcu);
+    public const nuint MediaPacketBytes = 0x5dcu;
     /// <summary>
     /// 0x2000 is 8192 bytes for control packets.
     /// </summary>
-    public const nuint MediaRtcpBytes = unchecked((nuint)0x2000u);
+    public const nuint MediaRtcpBytes = 0x2000u;
     /// <summary>
     /// 0x40 is 64 bytes for an address text.
     /// </summary>
-    public const nuint AddressBytes = unchecked((nuint)0x40u);
-    public const uint TransportMain = unchecked((uint)0x0u);
+    public const nuint AddressBytes = 0x40u;
+    public const uint TransportMain = 0x0u;
     /// <summary>
     /// 0xffff is 65535 bytes for a whole message.
     /// </summary>
-    public const nuint MessageBytes = unchecked((nuint)0xffffu);
+    public const nuint MessageBytes = 0xffffu;
     /// <summary>
     /// 0x400 is 1024 bytes.
     /// </summary>
-    public const nuint TransportDetailBytes = unchecked((nuint)0x400u);
+    public const nuint TransportDetailBytes = 0x400u;
     /// <summary>
     /// 0xc8 is 200.
     /// </summary>
-    public const uint ScreenAccept = unchecked((uint)0xc8u);
+    public const uint ScreenAccept = 0xc8u;
     /// <summary>
     /// The default limit allows a burst of 10 invites, refilled every 2000 ms (0x7d0).
     /// </summary>
-    public const uint InviteLimitBurst = unchecked((uint)0xau);
-    public const ulong InviteLimitEveryMs = unchecked((ulong)0x7d0ul);
+    public const uint InviteLimitBurst = 0xau;
+    public const ulong InviteLimitEveryMs = 0x7d0ul;
     /// <summary>
     /// The voice-agent preset allows a burst of 128 every 50 ms (0x32), which is a far higher rate
     /// than the default of 10 per 2000 ms.
     /// </summary>
-    public const uint InviteLimitVoiceAgentBurst = unchecked((uint)0x80u);
-    public const ulong InviteLimitVoiceAgentEveryMs = unchecked((ulong)0x32ul);
+    public const uint InviteLimitVoiceAgentBurst = 0x80u;
+    public const ulong InviteLimitVoiceAgentEveryMs = 0x32ul;
     /// <summary>
     /// Hook direction bits may be combined; 0x3 selects both directions.
     /// </summary>
-    public const uint HookOutgoing = unchecked((uint)0x1u);
-    public const uint HookIncoming = unchecked((uint)0x2u);
+    public const uint HookOutgoing = 0x1u;
+    public const uint HookIncoming = 0x2u;
     /// <summary>
     /// Hook verdicts are plain values 0, 1 and 2, not flags, so they must not be combined.
     /// </summary>
-    public const uint HookKeep = unchecked((uint)0x0u);
-    public const uint HookReplace = unchecked((uint)0x1u);
-    public const uint HookDrop = unchecked((uint)0x2u);
+    public const uint HookKeep = 0x0u;
+    public const uint HookReplace = 0x1u;
+    public const uint HookDrop = 0x2u;
     /// <summary>
     /// Privacy values are flags and can be OR-ed, up to 0x3f for all six.
     /// </summary>
-    public const uint PrivacyHeader = unchecked((uint)0x1u);
-    public const uint PrivacySession = unchecked((uint)0x2u);
-    public const uint PrivacyUser = unchecked((uint)0x4u);
-    public const uint PrivacyId = unchecked((uint)0x8u);
-    public const uint PrivacyCritical = unchecked((uint)0x10u);
-    public const uint PrivacyNone = unchecked((uint)0x20u);
+    public const uint PrivacyHeader = 0x1u;
+    public const uint PrivacySession = 0x2u;
+    public const uint PrivacyUser = 0x4u;
+    public const uint PrivacyId = 0x8u;
+    public const uint PrivacyCritical = 0x10u;
+    public const uint PrivacyNone = 0x20u;
     /// <summary>
     /// 0x4000 is 16384 bytes.
     /// </summary>
-    public const nuint StateTextMax = unchecked((nuint)0x4000u);
+    public const nuint StateTextMax = 0x4000u;
     /// <summary>
     /// Runs before any native entry point is touched, so the loader registration is in place before
     /// the first P/Invoke has to resolve the library.
@@ -143,80 +143,80 @@ public static class Telvario
     {
         return
         [
-            (Name: "telvario_abi_version_t", Size: Marshal.SizeOf<TelvarioAbiVersion>(), Align: (int)(24ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_capabilities_t", Size: Marshal.SizeOf<TelvarioCapabilities>(), Align: (int)(24ul), Align32: (int)(16ul), Align64: (int)(16ul)),
-            (Name: "telvario_counters_t", Size: Marshal.SizeOf<TelvarioCounters>(), Align: (int)(232ul), Align32: (int)(228ul), Align64: (int)(232ul)),
-            (Name: "telvario_stack_config_t", Size: Marshal.SizeOf<TelvarioStackConfig>(), Align: (int)(440ul), Align32: (int)(304ul), Align64: (int)(312ul)),
-            (Name: "telvario_poll_result_t", Size: Marshal.SizeOf<TelvarioPollResult>(), Align: (int)(48ul), Align32: (int)(28ul), Align64: (int)(32ul)),
-            (Name: "telvario_stack_settings_t", Size: Marshal.SizeOf<TelvarioStackSettings>(), Align: (int)(136ul), Align32: (int)(128ul), Align64: (int)(136ul)),
-            (Name: "telvario_header_t", Size: Marshal.SizeOf<TelvarioHeader>(), Align: (int)(32ul), Align32: (int)(16ul), Align64: (int)(16ul)),
-            (Name: "telvario_account_config_t", Size: Marshal.SizeOf<TelvarioAccountConfig>(), Align: (int)(528ul), Align32: (int)(296ul), Align64: (int)(304ul)),
-            (Name: "telvario_call_config_t", Size: Marshal.SizeOf<TelvarioCallConfig>(), Align: (int)(168ul), Align32: (int)(100ul), Align64: (int)(100ul)),
-            (Name: "telvario_codec_info_t", Size: Marshal.SizeOf<TelvarioCodecInfo>(), Align: (int)(32ul), Align32: (int)(28ul), Align64: (int)(28ul)),
-            (Name: "telvario_codec_candidate_t", Size: Marshal.SizeOf<TelvarioCodecCandidate>(), Align: (int)(24ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_path_candidate_t", Size: Marshal.SizeOf<TelvarioPathCandidate>(), Align: (int)(88ul), Align32: (int)(60ul), Align64: (int)(64ul)),
-            (Name: "telvario_media_info_t", Size: Marshal.SizeOf<TelvarioMediaInfo>(), Align: (int)(104ul), Align32: (int)(92ul), Align64: (int)(96ul)),
-            (Name: "telvario_stream_stats_t", Size: Marshal.SizeOf<TelvarioStreamStats>(), Align: (int)(328ul), Align32: (int)(312ul), Align64: (int)(328ul)),
-            (Name: "telvario_media_packet_t", Size: Marshal.SizeOf<TelvarioMediaPacket>(), Align: (int)(64ul), Align32: (int)(36ul), Align64: (int)(36ul)),
-            (Name: "telvario_processor_frame_t", Size: Marshal.SizeOf<TelvarioProcessorFrame>(), Align: (int)(64ul), Align32: (int)(32ul), Align64: (int)(32ul)),
-            (Name: "telvario_transmit_t", Size: Marshal.SizeOf<TelvarioTransmit>(), Align: (int)(88ul), Align32: (int)(48ul), Align64: (int)(48ul)),
-            (Name: "telvario_transport_failure_t", Size: Marshal.SizeOf<TelvarioTransportFailure>(), Align: (int)(40ul), Align32: (int)(24ul), Align64: (int)(24ul)),
-            (Name: "telvario_stream_opening_t", Size: Marshal.SizeOf<TelvarioStreamOpening>(), Align: (int)(80ul), Align32: (int)(44ul), Align64: (int)(44ul)),
-            (Name: "telvario_registration_event_t", Size: Marshal.SizeOf<TelvarioRegistrationEvent>(), Align: (int)(40ul), Align32: (int)(36ul), Align64: (int)(40ul)),
-            (Name: "telvario_call_event_t", Size: Marshal.SizeOf<TelvarioCallEvent>(), Align: (int)(328ul), Align32: (int)(208ul), Align64: (int)(216ul)),
-            (Name: "telvario_transfer_event_t", Size: Marshal.SizeOf<TelvarioTransferEvent>(), Align: (int)(24ul), Align32: (int)(16ul), Align64: (int)(16ul)),
-            (Name: "telvario_media_event_t", Size: Marshal.SizeOf<TelvarioMediaEvent>(), Align: (int)(96ul), Align32: (int)(80ul), Align64: (int)(80ul)),
-            (Name: "telvario_recovery_event_t", Size: Marshal.SizeOf<TelvarioRecoveryEvent>(), Align: (int)(16ul), Align32: (int)(16ul), Align64: (int)(16ul)),
-            (Name: "telvario_transport_wanted_event_t", Size: Marshal.SizeOf<TelvarioTransportWantedEvent>(), Align: (int)(88ul), Align32: (int)(44ul), Align64: (int)(44ul)),
-            (Name: "telvario_subscription_event_t", Size: Marshal.SizeOf<TelvarioSubscriptionEvent>(), Align: (int)(56ul), Align32: (int)(56ul), Align64: (int)(56ul)),
-            (Name: "telvario_announce_event_t", Size: Marshal.SizeOf<TelvarioAnnounceEvent>(), Align: (int)(16ul), Align32: (int)(16ul), Align64: (int)(16ul)),
-            (Name: "telvario_resolve_event_t", Size: Marshal.SizeOf<TelvarioResolveEvent>(), Align: (int)(32ul), Align32: (int)(24ul), Align64: (int)(24ul)),
-            (Name: "telvario_message_event_t", Size: Marshal.SizeOf<TelvarioMessageEvent>(), Align: (int)(96ul), Align32: (int)(64ul), Align64: (int)(64ul)),
-            (Name: "telvario_nat_event_t", Size: Marshal.SizeOf<TelvarioNatEvent>(), Align: (int)(64ul), Align32: (int)(40ul), Align64: (int)(40ul)),
-            (Name: "telvario_nat_relay_event_t", Size: Marshal.SizeOf<TelvarioNatRelayEvent>(), Align: (int)(72ul), Align32: (int)(40ul), Align64: (int)(40ul)),
-            (Name: "telvario_referral_event_t", Size: Marshal.SizeOf<TelvarioReferralEvent>(), Align: (int)(40ul), Align32: (int)(24ul), Align64: (int)(24ul)),
-            (Name: "telvario_turn_stream_event_t", Size: Marshal.SizeOf<TelvarioTurnStreamEvent>(), Align: (int)(40ul), Align32: (int)(24ul), Align64: (int)(24ul)),
-            (Name: "telvario_audio_event_t", Size: Marshal.SizeOf<TelvarioAudioEvent>(), Align: (int)(20ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_stun_server_event_t", Size: Marshal.SizeOf<TelvarioStunServerEvent>(), Align: (int)(40ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_verification_event_t", Size: Marshal.SizeOf<TelvarioVerificationEvent>(), Align: (int)(96ul), Align32: (int)(60ul), Align64: (int)(60ul)),
-            (Name: "telvario_progress_event_t", Size: Marshal.SizeOf<TelvarioProgressEvent>(), Align: (int)(80ul), Align32: (int)(80ul), Align64: (int)(80ul)),
-            (Name: "telvario_conference_event_t", Size: Marshal.SizeOf<TelvarioConferenceEvent>(), Align: (int)(24ul), Align32: (int)(20ul), Align64: (int)(24ul)),
-            (Name: "telvario_text_event_t", Size: Marshal.SizeOf<TelvarioTextEvent>(), Align: (int)(24ul), Align32: (int)(12ul), Align64: (int)(12ul)),
-            (Name: "telvario_presence_event_t", Size: Marshal.SizeOf<TelvarioPresenceEvent>(), Align: (int)(88ul), Align32: (int)(64ul), Align64: (int)(72ul)),
-            (Name: "telvario_transport_failed_event_t", Size: Marshal.SizeOf<TelvarioTransportFailedEvent>(), Align: (int)(32ul), Align32: (int)(24ul), Align64: (int)(24ul)),
-            (Name: "telvario_local_conference_event_t", Size: Marshal.SizeOf<TelvarioLocalConferenceEvent>(), Align: (int)(40ul), Align32: (int)(40ul), Align64: (int)(40ul)),
-            (Name: "telvario_locate_event_t", Size: Marshal.SizeOf<TelvarioLocateEvent>(), Align: (int)(48ul), Align32: (int)(32ul), Align64: (int)(32ul)),
-            (Name: "telvario_challenge_event_t", Size: Marshal.SizeOf<TelvarioChallengeEvent>(), Align: (int)(40ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_token_event_t", Size: Marshal.SizeOf<TelvarioTokenEvent>(), Align: (int)(88ul), Align32: (int)(48ul), Align64: (int)(48ul)),
-            (Name: "telvario_network_test_event_t", Size: Marshal.SizeOf<TelvarioNetworkTestEvent>(), Align: (int)(104ul), Align32: (int)(88ul), Align64: (int)(88ul)),
-            (Name: "telvario_event_payload_t", Size: Marshal.SizeOf<TelvarioEventPayload>(), Align: (int)(328ul), Align32: (int)(208ul), Align64: (int)(216ul)),
-            (Name: "telvario_event_t", Size: Marshal.SizeOf<TelvarioEvent>(), Align: (int)(384ul), Align32: (int)(248ul), Align64: (int)(264ul)),
-            (Name: "telvario_suspending_t", Size: Marshal.SizeOf<TelvarioSuspending>(), Align: (int)(32ul), Align32: (int)(16ul), Align64: (int)(16ul)),
-            (Name: "telvario_screen_request_t", Size: Marshal.SizeOf<TelvarioScreenRequest>(), Align: (int)(48ul), Align32: (int)(28ul), Align64: (int)(32ul)),
-            (Name: "telvario_hooked_message_t", Size: Marshal.SizeOf<TelvarioHookedMessage>(), Align: (int)(56ul), Align32: (int)(36ul), Align64: (int)(40ul)),
-            (Name: "telvario_subscribe_config_t", Size: Marshal.SizeOf<TelvarioSubscribeConfig>(), Align: (int)(88ul), Align32: (int)(48ul), Align64: (int)(48ul)),
-            (Name: "telvario_watched_dialog_t", Size: Marshal.SizeOf<TelvarioWatchedDialog>(), Align: (int)(32ul), Align32: (int)(28ul), Align64: (int)(32ul)),
-            (Name: "telvario_push_echo_t", Size: Marshal.SizeOf<TelvarioPushEcho>(), Align: (int)(24ul), Align32: (int)(20ul), Align64: (int)(24ul)),
-            (Name: "telvario_audio_device_t", Size: Marshal.SizeOf<TelvarioAudioDevice>(), Align: (int)(32ul), Align32: (int)(28ul), Align64: (int)(28ul)),
-            (Name: "telvario_audio_info_t", Size: Marshal.SizeOf<TelvarioAudioInfo>(), Align: (int)(48ul), Align32: (int)(44ul), Align64: (int)(48ul)),
-            (Name: "telvario_audio_transmit_t", Size: Marshal.SizeOf<TelvarioAudioTransmit>(), Align: (int)(56ul), Align32: (int)(36ul), Align64: (int)(40ul)),
-            (Name: "telvario_log_record_t", Size: Marshal.SizeOf<TelvarioLogRecord>(), Align: (int)(64ul), Align32: (int)(40ul), Align64: (int)(48ul)),
-            (Name: "telvario_stir_config_t", Size: Marshal.SizeOf<TelvarioStirConfig>(), Align: (int)(56ul), Align32: (int)(44ul), Align64: (int)(48ul)),
-            (Name: "telvario_stream_encryption_t", Size: Marshal.SizeOf<TelvarioStreamEncryption>(), Align: (int)(32ul), Align32: (int)(28ul), Align64: (int)(28ul)),
-            (Name: "telvario_progress_config_t", Size: Marshal.SizeOf<TelvarioProgressConfig>(), Align: (int)(72ul), Align32: (int)(68ul), Align64: (int)(68ul)),
-            (Name: "telvario_consent_tone_t", Size: Marshal.SizeOf<TelvarioConsentTone>(), Align: (int)(32ul), Align32: (int)(28ul), Align64: (int)(28ul)),
-            (Name: "telvario_recording_options_t", Size: Marshal.SizeOf<TelvarioRecordingOptions>(), Align: (int)(32ul), Align32: (int)(28ul), Align64: (int)(28ul)),
-            (Name: "telvario_conference_t", Size: Marshal.SizeOf<TelvarioConference>(), Align: (int)(32ul), Align32: (int)(28ul), Align64: (int)(28ul)),
-            (Name: "telvario_conference_user_t", Size: Marshal.SizeOf<TelvarioConferenceUser>(), Align: (int)(24ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_presence_t", Size: Marshal.SizeOf<TelvarioPresence>(), Align: (int)(32ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_record_config_t", Size: Marshal.SizeOf<TelvarioRecordConfig>(), Align: (int)(80ul), Align32: (int)(40ul), Align64: (int)(40ul)),
-            (Name: "telvario_local_conference_config_t", Size: Marshal.SizeOf<TelvarioLocalConferenceConfig>(), Align: (int)(24ul), Align32: (int)(20ul), Align64: (int)(20ul)),
-            (Name: "telvario_local_conference_info_t", Size: Marshal.SizeOf<TelvarioLocalConferenceInfo>(), Align: (int)(56ul), Align32: (int)(48ul), Align64: (int)(48ul)),
-            (Name: "telvario_local_conference_member_t", Size: Marshal.SizeOf<TelvarioLocalConferenceMember>(), Align: (int)(40ul), Align32: (int)(36ul), Align64: (int)(40ul)),
-            (Name: "telvario_pinned_certificate_t", Size: Marshal.SizeOf<TelvarioPinnedCertificate>(), Align: (int)(40ul), Align32: (int)(36ul), Align64: (int)(40ul)),
-            (Name: "telvario_network_test_config_t", Size: Marshal.SizeOf<TelvarioNetworkTestConfig>(), Align: (int)(48ul), Align32: (int)(36ul), Align64: (int)(40ul)),
-            (Name: "telvario_isup_t", Size: Marshal.SizeOf<TelvarioIsup>(), Align: (int)(80ul), Align32: (int)(76ul), Align64: (int)(76ul)),
-            (Name: "telvario_network_config_t", Size: Marshal.SizeOf<TelvarioNetworkConfig>(), Align: (int)(216ul), Align32: (int)(124ul), Align64: (int)(124ul))
+            (Name: "telvario_abi_version_t", Size: Marshal.SizeOf<TelvarioAbiVersion>(), Align: 24, Align32: 20, Align64: 20),
+            (Name: "telvario_capabilities_t", Size: Marshal.SizeOf<TelvarioCapabilities>(), Align: 24, Align32: 16, Align64: 16),
+            (Name: "telvario_counters_t", Size: Marshal.SizeOf<TelvarioCounters>(), Align: 232, Align32: 228, Align64: 232),
+            (Name: "telvario_stack_config_t", Size: Marshal.SizeOf<TelvarioStackConfig>(), Align: 440, Align32: 304, Align64: 312),
+            (Name: "telvario_poll_result_t", Size: Marshal.SizeOf<TelvarioPollResult>(), Align: 48, Align32: 28, Align64: 32),
+            (Name: "telvario_stack_settings_t", Size: Marshal.SizeOf<TelvarioStackSettings>(), Align: 136, Align32: 128, Align64: 136),
+            (Name: "telvario_header_t", Size: Marshal.SizeOf<TelvarioHeader>(), Align: 32, Align32: 16, Align64: 16),
+            (Name: "telvario_account_config_t", Size: Marshal.SizeOf<TelvarioAccountConfig>(), Align: 528, Align32: 296, Align64: 304),
+            (Name: "telvario_call_config_t", Size: Marshal.SizeOf<TelvarioCallConfig>(), Align: 168, Align32: 100, Align64: 100),
+            (Name: "telvario_codec_info_t", Size: Marshal.SizeOf<TelvarioCodecInfo>(), Align: 32, Align32: 28, Align64: 28),
+            (Name: "telvario_codec_candidate_t", Size: Marshal.SizeOf<TelvarioCodecCandidate>(), Align: 24, Align32: 20, Align64: 20),
+            (Name: "telvario_path_candidate_t", Size: Marshal.SizeOf<TelvarioPathCandidate>(), Align: 88, Align32: 60, Align64: 64),
+            (Name: "telvario_media_info_t", Size: Marshal.SizeOf<TelvarioMediaInfo>(), Align: 104, Align32: 92, Align64: 96),
+            (Name: "telvario_stream_stats_t", Size: Marshal.SizeOf<TelvarioStreamStats>(), Align: 328, Align32: 312, Align64: 328),
+            (Name: "telvario_media_packet_t", Size: Marshal.SizeOf<TelvarioMediaPacket>(), Align: 64, Align32: 36, Align64: 36),
+            (Name: "telvario_processor_frame_t", Size: Marshal.SizeOf<TelvarioProcessorFrame>(), Align: 64, Align32: 32, Align64: 32),
+            (Name: "telvario_transmit_t", Size: Marshal.SizeOf<TelvarioTransmit>(), Align: 88, Align32: 48, Align64: 48),
+            (Name: "telvario_transport_failure_t", Size: Marshal.SizeOf<TelvarioTransportFailure>(), Align: 40, Align32: 24, Align64: 24),
+            (Name: "telvario_stream_opening_t", Size: Marshal.SizeOf<TelvarioStreamOpening>(), Align: 80, Align32: 44, Align64: 44),
+            (Name: "telvario_registration_event_t", Size: Marshal.SizeOf<TelvarioRegistrationEvent>(), Align: 40, Align32: 36, Align64: 40),
+            (Name: "telvario_call_event_t", Size: Marshal.SizeOf<TelvarioCallEvent>(), Align: 328, Align32: 208, Align64: 216),
+            (Name: "telvario_transfer_event_t", Size: Marshal.SizeOf<TelvarioTransferEvent>(), Align: 24, Align32: 16, Align64: 16),
+            (Name: "telvario_media_event_t", Size: Marshal.SizeOf<TelvarioMediaEvent>(), Align: 96, Align32: 80, Align64: 80),
+            (Name: "telvario_recovery_event_t", Size: Marshal.SizeOf<TelvarioRecoveryEvent>(), Align: 16, Align32: 16, Align64: 16),
+            (Name: "telvario_transport_wanted_event_t", Size: Marshal.SizeOf<TelvarioTransportWantedEvent>(), Align: 88, Align32: 44, Align64: 44),
+            (Name: "telvario_subscription_event_t", Size: Marshal.SizeOf<TelvarioSubscriptionEvent>(), Align: 56, Align32: 56, Align64: 56),
+            (Name: "telvario_announce_event_t", Size: Marshal.SizeOf<TelvarioAnnounceEvent>(), Align: 16, Align32: 16, Align64: 16),
+            (Name: "telvario_resolve_event_t", Size: Marshal.SizeOf<TelvarioResolveEvent>(), Align: 32, Align32: 24, Align64: 24),
+            (Name: "telvario_message_event_t", Size: Marshal.SizeOf<TelvarioMessageEvent>(), Align: 96, Align32: 64, Align64: 64),
+            (Name: "telvario_nat_event_t", Size: Marshal.SizeOf<TelvarioNatEvent>(), Align: 64, Align32: 40, Align64: 40),
+            (Name: "telvario_nat_relay_event_t", Size: Marshal.SizeOf<TelvarioNatRelayEvent>(), Align: 72, Align32: 40, Align64: 40),
+            (Name: "telvario_referral_event_t", Size: Marshal.SizeOf<TelvarioReferralEvent>(), Align: 40, Align32: 24, Align64: 24),
+            (Name: "telvario_turn_stream_event_t", Size: Marshal.SizeOf<TelvarioTurnStreamEvent>(), Align: 40, Align32: 24, Align64: 24),
+            (Name: "telvario_audio_event_t", Size: Marshal.SizeOf<TelvarioAudioEvent>(), Align: 20, Align32: 20, Align64: 20),
+            (Name: "telvario_stun_server_event_t", Size: Marshal.SizeOf<TelvarioStunServerEvent>(), Align: 40, Align32: 20, Align64: 20),
+            (Name: "telvario_verification_event_t", Size: Marshal.SizeOf<TelvarioVerificationEvent>(), Align: 96, Align32: 60, Align64: 60),
+            (Name: "telvario_progress_event_t", Size: Marshal.SizeOf<TelvarioProgressEvent>(), Align: 80, Align32: 80, Align64: 80),
+            (Name: "telvario_conference_event_t", Size: Marshal.SizeOf<TelvarioConferenceEvent>(), Align: 24, Align32: 20, Align64: 24),
+            (Name: "telvario_text_event_t", Size: Marshal.SizeOf<TelvarioTextEvent>(), Align: 24, Align32: 12, Align64: 12),
+            (Name: "telvario_presence_event_t", Size: Marshal.SizeOf<TelvarioPresenceEvent>(), Align: 88, Align32: 64, Align64: 72),
+            (Name: "telvario_transport_failed_event_t", Size: Marshal.SizeOf<TelvarioTransportFailedEvent>(), Align: 32, Align32: 24, Align64: 24),
+            (Name: "telvario_local_conference_event_t", Size: Marshal.SizeOf<TelvarioLocalConferenceEvent>(), Align: 40, Align32: 40, Align64: 40),
+            (Name: "telvario_locate_event_t", Size: Marshal.SizeOf<TelvarioLocateEvent>(), Align: 48, Align32: 32, Align64: 32),
+            (Name: "telvario_challenge_event_t", Size: Marshal.SizeOf<TelvarioChallengeEvent>(), Align: 40, Align32: 20, Align64: 20),
+            (Name: "telvario_token_event_t", Size: Marshal.SizeOf<TelvarioTokenEvent>(), Align: 88, Align32: 48, Align64: 48),
+            (Name: "telvario_network_test_event_t", Size: Marshal.SizeOf<TelvarioNetworkTestEvent>(), Align: 104, Align32: 88, Align64: 88),
+            (Name: "telvario_event_payload_t", Size: Marshal.SizeOf<TelvarioEventPayload>(), Align: 328, Align32: 208, Align64: 216),
+            (Name: "telvario_event_t", Size: Marshal.SizeOf<TelvarioEvent>(), Align: 384, Align32: 248, Align64: 264),
+            (Name: "telvario_suspending_t", Size: Marshal.SizeOf<TelvarioSuspending>(), Align: 32, Align32: 16, Align64: 16),
+            (Name: "telvario_screen_request_t", Size: Marshal.SizeOf<TelvarioScreenRequest>(), Align: 48, Align32: 28, Align64: 32),
+            (Name: "telvario_hooked_message_t", Size: Marshal.SizeOf<TelvarioHookedMessage>(), Align: 56, Align32: 36, Align64: 40),
+            (Name: "telvario_subscribe_config_t", Size: Marshal.SizeOf<TelvarioSubscribeConfig>(), Align: 88, Align32: 48, Align64: 48),
+            (Name: "telvario_watched_dialog_t", Size: Marshal.SizeOf<TelvarioWatchedDialog>(), Align: 32, Align32: 28, Align64: 32),
+            (Name: "telvario_push_echo_t", Size: Marshal.SizeOf<TelvarioPushEcho>(), Align: 24, Align32: 20, Align64: 24),
+            (Name: "telvario_audio_device_t", Size: Marshal.SizeOf<TelvarioAudioDevice>(), Align: 32, Align32: 28, Align64: 28),
+            (Name: "telvario_audio_info_t", Size: Marshal.SizeOf<TelvarioAudioInfo>(), Align: 48, Align32: 44, Align64: 48),
+            (Name: "telvario_audio_transmit_t", Size: Marshal.SizeOf<TelvarioAudioTransmit>(), Align: 56, Align32: 36, Align64: 40),
+            (Name: "telvario_log_record_t", Size: Marshal.SizeOf<TelvarioLogRecord>(), Align: 64, Align32: 40, Align64: 48),
+            (Name: "telvario_stir_config_t", Size: Marshal.SizeOf<TelvarioStirConfig>(), Align: 56, Align32: 44, Align64: 48),
+            (Name: "telvario_stream_encryption_t", Size: Marshal.SizeOf<TelvarioStreamEncryption>(), Align: 32, Align32: 28, Align64: 28),
+            (Name: "telvario_progress_config_t", Size: Marshal.SizeOf<TelvarioProgressConfig>(), Align: 72, Align32: 68, Align64: 68),
+            (Name: "telvario_consent_tone_t", Size: Marshal.SizeOf<TelvarioConsentTone>(), Align: 32, Align32: 28, Align64: 28),
+            (Name: "telvario_recording_options_t", Size: Marshal.SizeOf<TelvarioRecordingOptions>(), Align: 32, Align32: 28, Align64: 28),
+            (Name: "telvario_conference_t", Size: Marshal.SizeOf<TelvarioConference>(), Align: 32, Align32: 28, Align64: 28),
+            (Name: "telvario_conference_user_t", Size: Marshal.SizeOf<TelvarioConferenceUser>(), Align: 24, Align32: 20, Align64: 20),
+            (Name: "telvario_presence_t", Size: Marshal.SizeOf<TelvarioPresence>(), Align: 32, Align32: 20, Align64: 20),
+            (Name: "telvario_record_config_t", Size: Marshal.SizeOf<TelvarioRecordConfig>(), Align: 80, Align32: 40, Align64: 40),
+            (Name: "telvario_local_conference_config_t", Size: Marshal.SizeOf<TelvarioLocalConferenceConfig>(), Align: 24, Align32: 20, Align64: 20),
+            (Name: "telvario_local_conference_info_t", Size: Marshal.SizeOf<TelvarioLocalConferenceInfo>(), Align: 56, Align32: 48, Align64: 48),
+            (Name: "telvario_local_conference_member_t", Size: Marshal.SizeOf<TelvarioLocalConferenceMember>(), Align: 40, Align32: 36, Align64: 40),
+            (Name: "telvario_pinned_certificate_t", Size: Marshal.SizeOf<TelvarioPinnedCertificate>(), Align: 40, Align32: 36, Align64: 40),
+            (Name: "telvario_network_test_config_t", Size: Marshal.SizeOf<TelvarioNetworkTestConfig>(), Align: 48, Align32: 36, Align64: 40),
+            (Name: "telvario_isup_t", Size: Marshal.SizeOf<TelvarioIsup>(), Align: 80, Align32: 76, Align64: 76),
+            (Name: "telvario_network_config_t", Size: Marshal.SizeOf<TelvarioNetworkConfig>(), Align: 216, Align32: 124, Align64: 124)
         ];
     }
     /// <summary>
@@ -227,9 +227,9 @@ public static class Telvario
     public static unsafe string LastErrorMessage()
     {
         nuint needed;
-        NativeMethods.telvario_last_error_message([], (nuint)(0ul), out needed);
+        NativeMethods.telvario_last_error_message([], 0, out needed);
         // A count of 0 or 1 means nothing beyond the terminator, so there is no text to fetch.
-        if (needed <= unchecked((nuint)(1ul)))
+        if (needed <= 1)
         {
             return string.Empty;
         }
