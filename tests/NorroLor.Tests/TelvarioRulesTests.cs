@@ -13,9 +13,9 @@ public class TelvarioRulesTests
     public void EveryRecordHasTheSizeOfTheLayoutTable()
     {
         var layouts = Telvario.Telvario.RecordLayouts();
-        // Align is 64-bit; Align32 is i386; Align64 is 32-bit with 8-aligned 64-bit integers.
-        Func<(string Name, int Size, int Align, int Align32, int Align64), int> expected = IntPtr.Size == 8 ? l => l.Align
-            : RuntimeInformation.ProcessArchitecture == Architecture.X86 ? l => l.Align32 : l => l.Align64;
+        // Size64Bit is 64-bit; SizeX86 is i386; Size32Bit is 32-bit with 8-aligned 64-bit integers.
+        Func<(string Name, int Size, int Size64Bit, int SizeX86, int Size32Bit), int> expected = IntPtr.Size == 8 ? l => l.Size64Bit
+            : RuntimeInformation.ProcessArchitecture == Architecture.X86 ? l => l.SizeX86 : l => l.Size32Bit;
 
         Assert.Empty(layouts.Where(l => l.Size != expected(l)).Select(l => $"{l.Name} {l.Size} != {expected(l)}"));
     }
