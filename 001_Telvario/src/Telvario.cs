@@ -1059,9 +1059,9 @@ public static class Telvario
         byte[] toInterfaceBytes = System.Text.Encoding.UTF8.GetBytes(toInterface);
         sbyte[] toInterfaceC = new sbyte[toInterfaceBytes.Length];
         Buffer.BlockCopy(toInterfaceBytes, 0, toInterfaceC, 0, toInterfaceBytes.Length);
-        uint hz;
-        Telvario.Check(NativeMethods.telvario_stack_network_changed(stack, fromLink, fromAddressC, (nuint)fromAddressC.Length, fromInterfaceC, (nuint)fromInterfaceC.Length, fromResolves, toLink, toAddressC, (nuint)toAddressC.Length, toInterfaceC, (nuint)toInterfaceC.Length, toResolves, nowMs, out hz));
-        return hz;
+        uint recovery;
+        Telvario.Check(NativeMethods.telvario_stack_network_changed(stack, fromLink, fromAddressC, (nuint)fromAddressC.Length, fromInterfaceC, (nuint)fromInterfaceC.Length, fromResolves, toLink, toAddressC, (nuint)toAddressC.Length, toInterfaceC, (nuint)toInterfaceC.Length, toResolves, nowMs, out recovery));
+        return recovery;
     }
     public static unsafe void StackInterfaceLost(ulong stack, ulong nowMs)
     {
@@ -1424,9 +1424,9 @@ public static class Telvario
     }
     public static unsafe ulong LocalConferenceTalkerAt(ulong conference, nuint index)
     {
-        ulong call;
-        Telvario.Check(NativeMethods.telvario_local_conference_talker_at(conference, index, out call));
-        return call;
+        ulong member;
+        Telvario.Check(NativeMethods.telvario_local_conference_talker_at(conference, index, out member));
+        return member;
     }
     /// <summary>
     /// mic and speaker are separate arrays, each passed with its own length. The returned count
