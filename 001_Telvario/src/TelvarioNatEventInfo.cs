@@ -1,7 +1,7 @@
 namespace Telvario
 {
     /// <summary>Immutable view of the NAT mapping a <see cref="TelvarioNatCallback" /> has
-    /// just been told about (FR-NAT-09): the new mapping with the one it displaces, what
+    /// just been told about: the new mapping with the one it displaces, what
     /// that displacement implies, and how many calls are left to re-register.</summary>
     /// <param name="Mapping">The mapping now in force; <see cref="TelvarioNatMapping.Unknown" />
     /// once the keepalive path has failed and none has yet displaced it.</param>

@@ -1,7 +1,7 @@
 namespace Telvario
 {
     /// <summary>Immutable view of a TURN allocation <see cref="TelvarioNatRelayCallback" />
-    /// reports (FR-NAT-06, FR-NAT-07): where it ended up and, where that is its own
+    /// reports: where it ended up and, where that is its own
     /// reflexive address, the public candidate it now stands for.</summary>
     /// <param name="Outcome">Whether the allocation was granted and whether the relayed
     /// address is the transport's own server-reflexive reflection.</param>

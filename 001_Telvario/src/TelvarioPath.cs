@@ -1,7 +1,7 @@
 namespace Telvario
 {
     /// <summary>Immutable account of one candidate pair the connectivity check
-    /// evaluated, nominated, succeeded and failed (FR-MED-25, FR-MED-26); what a
+    /// evaluated, nominated, succeeded and failed; what a
     /// <see cref="TelvarioPathCallback" /> carries.</summary>
     /// <param name="Kind">Whether the check is still under way, has completed, or is
     /// being withdrawn after the negotiation moved on.</param>

@@ -1,7 +1,7 @@
 namespace Telvario
 {
     /// <summary>Immutable view a host hands to <see cref="TelvarioResolvingCallback" />
-    /// before an identifier is converted (FR-DNS-05): the call that produced it and
+    /// before an identifier is converted: the call that produced it and
     /// the transport the destination will be dialled over.</summary>
     /// <param name="Dialog">The dialogue that requested the lookup.</param>
     /// <param name="Host">The identifier being resolved, exactly as profiled.</param>
