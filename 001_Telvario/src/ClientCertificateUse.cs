@@ -39,7 +39,7 @@ internal sealed class ClientCertificateUse
     /// </summary>
     private static readonly HashSet<int> Refusals =
     [
-        42, 43, 44, 46, 48, 49, 116
+        42, 43, 44, 46, 48, 49, CertificateRequired
     ];
 
     /// <summary>
@@ -47,23 +47,23 @@ internal sealed class ClientCertificateUse
     /// </summary>
     private static readonly Dictionary<int, int> SchannelAlerts = new()
     {
-        [-2146893016] = 45, // SEC_E_CERT_EXPIRED
+        [-2146893016] = CertificateExpired, // SEC_E_CERT_EXPIRED
         [-2146893017] = 46, // SEC_E_CERT_UNKNOWN
-        [-2146893018] = -1, // SEC_E_ILLEGAL_MESSAGE: alerta sin motivo conocido
+        [-2146893018] = UnknownAlert, // SEC_E_ILLEGAL_MESSAGE: alerta sin motivo conocido
     };
 
     /// <summary>Los <c>errSSL</c> de Apple y la alerta que nombran.</summary>
     private static readonly Dictionary<int, int> AppleAlerts = new()
     {
-        [-9824] = 40,  // errSSLPeerHandshakeFail
+        [-9824] = HandshakeFailure,  // errSSLPeerHandshakeFail
         [-9825] = 42,  // errSSLPeerBadCert
         [-9826] = 43,  // errSSLPeerUnsupportedCert
         [-9827] = 44,  // errSSLPeerCertRevoked
-        [-9828] = 45,  // errSSLPeerCertExpired
+        [-9828] = CertificateExpired,  // errSSLPeerCertExpired
         [-9829] = 46,  // errSSLPeerCertUnknown
         [-9831] = 48,  // errSSLPeerUnknownCA
         [-9832] = 49,  // errSSLPeerAccessDenied
-        [-9863] = 116, // errSSLCertificateRequired
+        [-9863] = CertificateRequired, // errSSLCertificateRequired
     };
 
     /// <summary>
@@ -71,15 +71,15 @@ internal sealed class ClientCertificateUse
     /// </summary>
     private static readonly (string Text, int Number)[] OpenSslAlerts =
     [
-        ("handshake failure", 40),
+        ("handshake failure", HandshakeFailure),
         ("bad certificate", 42),
         ("unsupported certificate", 43),
         ("certificate revoked", 44),
-        ("certificate expired", 45),
+        ("certificate expired", CertificateExpired),
         ("certificate unknown", 46),
         ("unknown ca", 48),
         ("access denied", 49),
-        ("certificate required", 116),
+        ("certificate required", CertificateRequired),
     ];
 
     /// <summary>
@@ -218,7 +218,7 @@ internal sealed class ClientCertificateUse
             else if (number is null && keyFailed)
                 refusal = TelvarioTlsFailure.ClientKeyUnavailable;
         }
-        else if (number is { } absent && (Refusals.Contains(absent) || ((absent == -1 || absent == HandshakeFailure) && Asked)))
+        else if (number is { } absent && (Refusals.Contains(absent) || ((absent == UnknownAlert || absent == HandshakeFailure) && Asked)))
         {
             // Without a certificate, a generic handshake failure or an alert with no known reason
             // counts only if the server actually asked for one.
