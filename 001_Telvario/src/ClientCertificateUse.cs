@@ -262,14 +262,14 @@ internal sealed class ClientCertificateUse
                 return code;
             if (inner is Win32Exception native && SchannelAlerts.TryGetValue(native.NativeErrorCode, out var sch))
                 return sch;
-            if (OpenSslAlertNumber.Match(inner.Message) is { Success: true } owner && int.TryParse(owner.Groups[1].Value, out var alertNumber))
+            if (OpenSslAlertNumber.Match(inner.Message) is { Success: true } numberMatch && int.TryParse(numberMatch.Groups[1].Value, out var alertNumber))
                 return alertNumber;
-            if (OpenSslAlert.Match(inner.Message) is { Success: true } owner2)
+            if (OpenSslAlert.Match(inner.Message) is { Success: true } nameMatch)
             {
                 // The lazy group stops at the first character outside letters and spaces, so
                 // "alert bad certificate." yields "bad certificate"; trimming drops a trailing
                 // space before the exact-name comparison.
-                var text = owner2.Groups[1].Value.Trim().ToLowerInvariant();
+                var text = nameMatch.Groups[1].Value.Trim().ToLowerInvariant();
                 foreach (var (name, number) in OpenSslAlerts)
                     if (text == name)
                         return number;
