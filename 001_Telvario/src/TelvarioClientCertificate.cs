@@ -50,8 +50,8 @@ public sealed class TelvarioClientCertificate
         var intermediates = new X509Certificate2Collection();
         // The first certificate in the file is the leaf, already loaded with its key; only the
         // certificates after it count as chain.
-        foreach (var certificate2 in chain.Cast<X509Certificate2>().Skip(1))
-            intermediates.Add(certificate2);
+        foreach (var intermediate in chain.Cast<X509Certificate2>().Skip(1))
+            intermediates.Add(intermediate);
 
         // Пара, созданная из PEM, живет в памяти процесса, а не в хранилище операционной системы: канал Secure Channel от нее откажется. Перезагрузка пары через PFX — известный обход.
         if (OperatingSystem.IsWindows())
