@@ -460,24 +460,6 @@ public class TrayIconService : IDisposable
         return $"{minutes:D2}:{seconds:D2}";
     }
 
-    private static Icon LoadAppIcon()
-    {
-        try
-        {
-            var iconUri = new Uri("pack://application:,,,/Resources/Icons/app.ico");
-            // Any failure to load the packaged icon, including a thrown exception, falls through
-            // to the drawn icon below.
-            var stream = System.Windows.Application.GetResourceStream(iconUri)?.Stream;
-            if (stream != null)
-                return new Icon(stream, 16, 16);
-        }
-        catch
-        {
-        }
-
-        return CreateColoredIcon(Color.FromArgb(30, 136, 229));
-    }
-
     /// <summary>
     /// Draws a 16×16 icon at runtime: a filled circle with a white mark, on a transparent
     /// background.
