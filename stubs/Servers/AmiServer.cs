@@ -2,9 +2,12 @@
 // message) as AMIService uses it: greeting, Login checked against the user and secret it holds (a failed
 // login is answered with an error and the connection closed, as Asterisk does), Ping, Logoff, ActionID
 // echoed on every response. PlayCall / Hangup send a call's events (Newchannel, VarSet FROM_DID, Newexten
-// NoOp "IVR:<name>", VarSet QUEUENAME, Hangup) to every logged-in session.
+// NoOp "IVR:<name>", VarSet QUEUENAME, Hangup) to every logged-in session. Given a certificate, it speaks
+// AMI over TLS.
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 namespace NorroLor.Stubs.Servers;
@@ -13,14 +16,15 @@ public sealed class AmiServer : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly string _user, _secret;
-    private readonly List<NetworkStream> _sessions = new();
+    private readonly X509Certificate2? _certificate;
+    private readonly List<Stream> _sessions = new();
     private int _channelSeq;
 
     public int Port { get; }
 
-    public AmiServer(string user, string secret)
+    public AmiServer(string user, string secret, X509Certificate2? certificate = null)
     {
-        (_user, _secret) = (user, secret);
+        (_user, _secret, _certificate) = (user, secret, certificate);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _ = Task.Run(AcceptLoopAsync);
@@ -40,7 +44,13 @@ public sealed class AmiServer : IDisposable
     private async Task SessionAsync(TcpClient client)
     {
         using var _ = client;
-        var stream = client.GetStream();
+        Stream stream = client.GetStream();
+        if (_certificate != null)
+        {
+            var tls = new SslStream(stream);
+            try { await tls.AuthenticateAsServerAsync(_certificate); } catch { return; }
+            stream = tls;
+        }
         Write(stream, "Asterisk Call Manager/5.0.2\r\n");
         var buffer = new StringBuilder();
         var chunk = new byte[4096];
@@ -97,7 +107,7 @@ public sealed class AmiServer : IDisposable
         finally { lock (_sessions) _sessions.Remove(stream); }
     }
 
-    private static void Write(NetworkStream s, string text)
+    private static void Write(Stream s, string text)
     {
         var bytes = Encoding.UTF8.GetBytes(text);
         lock (s) s.Write(bytes, 0, bytes.Length);
@@ -128,7 +138,7 @@ public sealed class AmiServer : IDisposable
 
     private void Broadcast(List<string> events)
     {
-        List<NetworkStream> targets;
+        List<Stream> targets;
         lock (_sessions) targets = _sessions.ToList();
         foreach (var s in targets)
             foreach (var e in events)

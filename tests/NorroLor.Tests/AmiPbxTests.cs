@@ -1,3 +1,6 @@
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using NorroLor.Models;
 using NorroLor.Services;
 using NorroLor.Stubs.Servers;
@@ -47,5 +50,21 @@ public class AmiPbxTests
         Assert.Contains("Authentication failed", ex.Message);
         Assert.False(ami.IsLoggedIn);
         Assert.False(ami.IsConnected);
+    }
+
+    [Fact]
+    public async Task Tls_ToAPbxWhoseCertificateIsNotTrusted_IsRefusedBeforeLogin()
+    {
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var pbx = new AmiServer("norrolor", "s3cret", certificate);
+        using var ami = new AMIService(new LogService());
+        var settings = Settings(pbx, "s3cret");
+        (settings.UseTLS, settings.TlsPort) = (true, pbx.Port);
+
+        await Assert.ThrowsAsync<AuthenticationException>(() => ami.ConnectAsync(settings));
+
+        Assert.False(ami.IsLoggedIn);
     }
 }

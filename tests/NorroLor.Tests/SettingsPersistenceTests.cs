@@ -87,4 +87,27 @@ public class SettingsPersistenceTests
         Assert.Equal(("Back office", "202", false, false), (second.DisplayName, second.EffectiveAuthUsername, second.Enabled, second.IsDefault));
         Assert.Equal(source.DialRules[0].Id, Assert.Single(Start().DialRules).Id);
     }
+
+    [Fact]
+    public void Plain_accounts_and_integrations_are_kept_while_their_encrypted_copy_cannot_be_saved()
+    {
+        // Off Windows there is no data protection, so the encrypted save fails here.
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NorroLor");
+        var accounts = Path.Combine(dir, "accounts.json");
+        var integrations = Path.Combine(dir, "integrations.json");
+        File.WriteAllText(accounts, """[{"username":"301","domain":"pbx.local"}]""");
+        File.WriteAllText(integrations, """[{"name":"Desk CRM"}]""");
+        try
+        {
+            Start();
+            var next = Start();
+            Assert.Equal("301", Assert.Single(next.Accounts).Username);
+            Assert.Equal("Desk CRM", Assert.Single(next.Integrations).Name);
+        }
+        finally
+        {
+            File.Delete(accounts);
+            File.Delete(integrations);
+        }
+    }
 }

@@ -123,11 +123,8 @@ public sealed class AMIService : IDisposable
             
             if (settings.UseTLS)
             {
-                var sslStream = new SslStream(networkStream, false, (sender, cert, chain, errors) =>
-                {
-                    // Accept all certificates (self-signed server certificates)
-                    return true;
-                });
+                // The PBX's certificate is checked as usual: a self-signed one must be trusted on this machine.
+                var sslStream = new SslStream(networkStream, false);
                 
                 await sslStream.AuthenticateAsClientAsync(settings.Host);
                 _stream = sslStream;

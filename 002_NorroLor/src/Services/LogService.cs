@@ -61,11 +61,10 @@ public sealed class LogService : IDisposable
 
     public void SetLoggingEnabled(bool enabled)
     {
-        // Set before Initialize, because Initialize would otherwise reset it to false and switch
-        // detailed logging straight back off.
-        IsLoggingEnabled = enabled;
         if (enabled && !_isInitialized)
             Initialize();
+        // Set after Initialize, which starts detailed logging off.
+        IsLoggingEnabled = enabled;
         WriteLog("INFO", enabled ? "Detailed logging ENABLED" : "Detailed logging DISABLED");
     }
 

@@ -260,10 +260,9 @@ public class SettingsService : ObservableObject
                 {
                     Accounts = accounts;
                     _log.Warning($" Migrating {Accounts.Count} accounts to encrypted storage");
-                    // The plain file is deleted right after SaveAccounts, even though SaveAccounts
-                    // only logs on failure. If encryption fails here, the accounts survive only in
-                    // memory until the next successful save.
-                    SaveAccounts(); // Move to encrypted
+                    // The plain file is deleted only once the encrypted copy is saved; otherwise it
+                    // stays, and the next load migrates it again.
+                    if (!SaveAccounts()) return; // Move to encrypted
                     File.Delete(legacyPath);
                     _log.Info("Migration complete, removed unencrypted file");
                     return;
@@ -280,15 +279,17 @@ public class SettingsService : ObservableObject
         Accounts = [];
     }
 
-    public void SaveAccounts()
+    public bool SaveAccounts()
     {
         if (_encryption.SaveSecure(Accounts, "accounts"))
         {
             _log.Info("Accounts saved securely");
+            return true;
         }
         else
         {
             _log.Error("Failed to save accounts securely");
+            return false;
         }
     }
 
@@ -540,9 +541,8 @@ public class SettingsService : ObservableObject
                 {
                     Integrations = list;
                     _log.Warning($" Migrating {Integrations.Count} integrations to encrypted storage");
-                    // SaveIntegrations reports nothing on failure, yet the plain file is still
-                    // deleted on the next line.
-                    SaveIntegrations();
+                    // As with accounts, the plain file stays until the encrypted copy is saved.
+                    if (!SaveIntegrations()) return;
                     File.Delete(path);
                     return;
                 }
@@ -552,12 +552,14 @@ public class SettingsService : ObservableObject
         Integrations = [];
     }
 
-    public void SaveIntegrations()
+    public bool SaveIntegrations()
     {
         if (_encryption.SaveSecure(Integrations, "integrations"))
         {
             _log.Info("Integrations saved securely");
+            return true;
         }
+        return false;
     }
 
     public void AddIntegration(IntegrationConfig integration)

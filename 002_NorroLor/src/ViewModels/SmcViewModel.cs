@@ -1159,8 +1159,6 @@ public class SmcViewModel : ObservableObject, IDisposable
 
             switch (call.State)
             {
-                case CallState.OutgoingInit:
-                case CallState.OutgoingProgress:
                 case CallState.OutgoingRinging:
                 case CallState.OutgoingEarlyMedia:
                 case CallState.Connected:
@@ -1184,7 +1182,7 @@ public class SmcViewModel : ObservableObject, IDisposable
             // The callback progressed and ended. The hold did its job — give
             // the entry back instead of leaving it held by the agent.
             _log.Info($"[SMC] Callback for entry {pending.EntryId} ended after progressing — releasing");
-            // The release is sent once, only for a call that reached at least OutgoingInit, and it
+            // The release is sent once, only for a call that reached at least ringing, and it
             // is tagged "callback" so the server can tell it from a manual release.
             _ = _provisioning.SendSmcReleaseAsync(pending.EntryId, pending.Scope, "callback");
             return;
